@@ -132,17 +132,15 @@ namespace PrisaDex
                                                                                                         sampleThickness.Value)
                                                          : double.NaN;
 
-            // Geometry B indexes the source list by position 2 and 3, not by configuration name,
-            // so it matches the R4312/R1423 factor only when the source list holds those
-            // configurations at those positions.
+            // Geometry B uses R4312 and R1423, the same two resistances that produced its factor.
             sample.GeometryBSheetResistivityInOhmsPerSquare = ResistivityCalculator.Calculate2DResistivity(sample.GeometryBFValue.Value,
-                                                                                                           resistivityResult.ContactConfigurationMeasurements[2].ResistanceInOhms,
-                                                                                                           resistivityResult.ContactConfigurationMeasurements[3].ResistanceInOhms);
+                                                                                                           sample.Measurements[2].ResistanceInOhms,
+                                                                                                           sample.Measurements[3].ResistanceInOhms);
 
             sample.GeometryBResistivityInOhmMeters = sampleThickness != null
                                                          ? ResistivityCalculator.Calculate3DResistivity(sample.GeometryBFValue.Value,
-                                                                                                        resistivityResult.ContactConfigurationMeasurements[2].ResistanceInOhms,
-                                                                                                        resistivityResult.ContactConfigurationMeasurements[3].ResistanceInOhms,
+                                                                                                        sample.Measurements[2].ResistanceInOhms,
+                                                                                                        sample.Measurements[3].ResistanceInOhms,
                                                                                                         sampleThickness.Value)
                                                          : double.NaN;
 

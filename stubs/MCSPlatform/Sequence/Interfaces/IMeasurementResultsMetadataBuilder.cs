@@ -10,7 +10,7 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
     /// </summary>
     public interface IMeasurementResultsMetadataBuilder
     {
-        /// <summary>The loops that enclose the node being built, outermost first.</summary>
+        /// <summary>The loops that enclose the node being built, innermost first (a stack).</summary>
         IReadOnlyCollection<LoopInfo> Loops { get; }
 
         /// <summary>The metadata added so far.</summary>

@@ -1,4 +1,6 @@
 // Stand-in for the host application's SDK (PrisaDex.MCSPlatform.Sequence.ScriptGenerator): an instrument a node uses.
+using MCSPlatformCommon.Drivers;
+
 namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 {
     /// <summary>
@@ -23,7 +25,7 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         public DriverInfo DriverInfo { get; }
 
         /// <summary>The driver instance, or null while the instrument is not connected.</summary>
-        public object Device { get; set; }
+        public InstrumentDriverBase Device { get; set; }
     }
 
     /// <summary>

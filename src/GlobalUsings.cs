@@ -1,0 +1,6 @@
+// The files of the project name the host's field and special-value types without agreeing on
+// their namespaces (for example SpecialDouble with only PrisaDex.MLInfrastructure imported), so
+// these namespaces are imported once for the whole project.
+global using PrisaDex.MLInfrastructure;
+global using PrisaDex.MLInfrastructure.Enums;
+global using PrisaDex.MLInfrastructure.Types;

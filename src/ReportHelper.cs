@@ -4,9 +4,6 @@ namespace PrisaDex
    using System.Windows;
 
    using PrisaDex.MLInfrastructure;
-   using PrisaDex.MLInfrastructure.Services;
-
-   using MCSPlatformCommon.Enums;
 
    /// <summary>
    /// Measurement report helper functions.

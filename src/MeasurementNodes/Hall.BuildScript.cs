@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using MCSPlatformCommon.Models;
 
 // This is an extension class that allows for consolidation between the three hall drivers(Hall M90, Hall M91, and HighCurrent M91 Hall)
 
@@ -26,7 +25,7 @@ namespace PrisaDex.MeasurementNodes
                 // Each offset is the metadata count before the stage appends its entries, so it
                 // marks where that stage's results begin in the table.
                 metadataOffsets.Add(metadataBuilder.MeasurementResultsMetadata.Count);
-                ContactCheckMeasurementResult.BuildMeasurementResultsMetadata(metadataBuilder, hallNode.SampleGeometry, hallNode.MeasurementMode == HallMeasurementMode.HighResistance, hallNode, channelPrefix: "hall", sensorBase: "Hall");
+                ContactCheckMeasurementResult.BuildMeasurementResultsMetadata(metadataBuilder, hallNode.SampleGeometry, hallNode.MeasurementMode == HallMeasurementMode.HighResistance, hallNode, variableName: "hall", tableName: "Hall");
             }
 
             if (hallNode.EnableResistivity)

@@ -7,9 +7,7 @@ using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MLInfrastructure;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Models;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.ViewModels;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -348,8 +346,9 @@ namespace PrisaDex.MeasurementNodes
         /// <summary>
         /// FullOptimization and EnableContactCheck are linked. Turning this on forces contact check
         /// on, and turning contact check off forces this off. Either change rebuilds the result
-        /// metadata. This property is not a DataMember.
+        /// metadata.
         /// </summary>
+        [DataMember]
         public bool FullOptimization
         {
             get => fullOptimization;
@@ -947,9 +946,9 @@ namespace PrisaDex.MeasurementNodes
 
         #endregion
 
-        public List<int> MetadataOffsets { get; }
+        public List<int> MetadataOffsets { get; private set; }
 
-        public StringBuilder DataSaveScript { get; }
+        public StringBuilder DataSaveScript { get; private set; }
 
         public string OptimizationFunctionName => "RunOptimization_" + ScriptFriendlyAddress;
 
@@ -1318,6 +1317,11 @@ namespace PrisaDex.MeasurementNodes
         [OnDeserialized]
         private void OnDeserialized(StreamingContext c)
         {
+            // Deserialization skips the constructor, so the buffers the script build fills are
+            // created here.
+            MetadataOffsets = new List<int>();
+            DataSaveScript = new StringBuilder();
+
             // A HallNplc or ResistivityNplc of 0 is not usable, so it is reset to 1 (DefaultNplc).
             if (HallNplc == 0)
             {

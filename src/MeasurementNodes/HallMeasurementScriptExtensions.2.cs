@@ -9,7 +9,7 @@ namespace PrisaDex.MeasurementNodes
     /// <summary>
     /// Extension methods used to help generate VB script code.
     /// </summary>
-    public static class HallMeasurementScriptExtensions
+    public static partial class HallMeasurementScriptExtensions
     {
         /// <summary>
         /// Helper method to generate build dc hall summary report subroutine.

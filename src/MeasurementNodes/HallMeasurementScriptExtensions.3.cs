@@ -392,8 +392,8 @@ namespace PrisaDex.MeasurementNodes
             // When a gate bias instrument is set, its compliance check subroutine is passed by
             // AddressOf so the instrument can call it during the measurement.
             scriptBuilder.Subroutines.Append(hallNode.HallGateBiasInstrument == null
-                ? ScriptHelpers.Indent($"{contactCheckResult.Name} = {hallNode.HallInstrumentName}.{nameof(IHallMeasuringInstrument.MeasureContactCheckOptimization)}({setup.Name})", scriptBuilder.CurrentIndent)
-                : ScriptHelpers.Indent($"{contactCheckResult.Name} = {hallNode.HallInstrumentName}.{nameof(IHallMeasuringInstrument.MeasureContactCheckOptimization)}({setup.Name}, AddressOf {hallNode.CheckGateBiasDeviceComplianceSubroutineName})", scriptBuilder.CurrentIndent));
+                ? ScriptHelpers.Indent($"{contactCheckResult.Name} = {hallNode.HallInstrumentName}.{nameof(M91FastHallDriver.MeasureContactCheckOptimization)}({setup.Name})", scriptBuilder.CurrentIndent)
+                : ScriptHelpers.Indent($"{contactCheckResult.Name} = {hallNode.HallInstrumentName}.{nameof(M91FastHallDriver.MeasureContactCheckOptimization)}({setup.Name}, AddressOf {hallNode.CheckGateBiasDeviceComplianceSubroutineName})", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -401,7 +401,7 @@ namespace PrisaDex.MeasurementNodes
             // loops the call takes just the collection.
             var comma = loopVarParams == string.Empty ? string.Empty : ", ";
 
-            string convertToResultsCollection = $"{contactCheckResult.Name}.{nameof(ContactCheckResult.ConvertToMeasurementResults)}({contactCheckMeasurementResultsCollection.Name}{comma}{loopVarParams})";
+            string convertToResultsCollection = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.ConvertToMeasurementResults)}({contactCheckMeasurementResultsCollection.Name}{comma}{loopVarParams})";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(convertToResultsCollection, scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();

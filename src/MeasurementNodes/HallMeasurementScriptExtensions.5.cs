@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using M91EventLogs;
 using MCSPlatformCommon.Drivers;
 using Newtonsoft.Json;
 

@@ -1,12 +1,9 @@
 using System;
 using System.Linq;
-using PrisaDex.MCSPlatform.Resources;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.Services;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Units;
 
 
 namespace PrisaDex.MeasurementNodes
@@ -198,7 +195,7 @@ namespace PrisaDex.MeasurementNodes
 
             if (!hallNode.IsHallBar)
             {
-                string strFValueB = $"{pResult.Name}.GeometryAFValueAverage";
+                string strFValueB = $"{pResult.Name}.GeometryBFValueAverage";
                 // The closing break is appended to the F value line, so the else branch still
                 // emits the break when no F value is written.
                 scriptBuilder.Subroutines.Append($"{pReport.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({strFValueB}, 0, \"Geometry B F value\")}}</br/>\"".Indent(scriptBuilder.CurrentIndent));

@@ -1,15 +1,8 @@
 using System;
 using System.Linq;
 using System.Windows.Media.Media3D;
-using PrisaDex.MCSPlatform.FieldSteps;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Measurements;
-using MCSPlatformCommon.Modules.DataSaving;
-using MCSPlatformCommon.VisaClients.Enums;
-using MCSPlatformCommon.VisaClients.GPIBTransportLayer.Enums;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.Nodes;
-using PrisaDex.MCSPlatform.Sequence.Nodes.MeasurementNodes.OptionalMeasurementInformationProviders;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 
 namespace PrisaDex.MeasurementNodes

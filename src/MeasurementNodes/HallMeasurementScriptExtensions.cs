@@ -76,10 +76,10 @@ namespace PrisaDex.MeasurementNodes
             // this branch.
             if (hallNode.FullOptimization)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(DcHallMeasurementSetup.ExcitationType)} = {contactCheckResults.Name}.{nameof(DcHallMeasurementSetup.Setup)}.{nameof(DcHallMeasurementSetup.ExcitationType)}", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(DcHallMeasurementSetup.ComplianceLimit)} = {contactCheckResults.Name}.{nameof(DcHallMeasurementSetup.Setup)}.{nameof(DcHallMeasurementSetup.ComplianceLimit)}"), scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(DcHallMeasurementSetup.ExcitationValue)} = {contactCheckResults.Name}.{nameof(DcHallMeasurementSetup.Setup)}.{nameof(DcHallMeasurementSetup.ExcitationValueStart)}"), scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(DcHallMeasurementSetup.BlankingTimeInSeconds)} = {contactCheckResults.Name}.{nameof(DcHallMeasurementSetup.Setup)}.{nameof(DcHallMeasurementSetup.BlankingTimeInSeconds)}"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(DcHallMeasurementSetup.ExcitationType)} = {contactCheckResults.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(DcHallMeasurementSetup.ExcitationType)}", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(DcHallMeasurementSetup.ComplianceLimit)} = {contactCheckResults.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(DcHallMeasurementSetup.ComplianceLimit)}"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(DcHallMeasurementSetup.ExcitationValue)} = {contactCheckResults.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.ExcitationValueStart)}"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(DcHallMeasurementSetup.BlankingTimeInSeconds)} = {contactCheckResults.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(DcHallMeasurementSetup.BlankingTimeInSeconds)}"), scriptBuilder.CurrentIndent));
             }
             else if(hallNode.MeasurementMode == HallMeasurementMode.HighResistance)
             {

@@ -8,7 +8,6 @@ namespace PrisaDex.MeasurementNodes
     using FluentValidation.Results;
     using MCSPlatformCommon.Drivers;
     using MCSPlatformCommon.Interfaces;
-    using MCSPlatformCommon.Models;
     using MLInfrastructure;
     using MLInfrastructure.Enums;
     using MCSPlatform.Models;
@@ -101,7 +100,7 @@ namespace PrisaDex.MeasurementNodes
                 }
             }
 
-            this.BuildHallMeasurementScript(scriptBuilder, rawHallReport);
+            this.BuildHallMeasurementScript(scriptBuilder, rawHallReport, this.HallGateBiasInstrument);
         }
 
         public override bool Equals(Node model)
@@ -646,8 +645,8 @@ namespace PrisaDex.MeasurementNodes
                     : nameof(FastHallMeasurementResult.SheetCarrierConcentrationUnitsCgs);
 
             var mobilityUnitsVariableName = this.UseSiUnits
-                ? nameof(M91HallMeasurementResult.MobilityUnitsSi)
-                : nameof(M91HallMeasurementResult.MobilityUnitsCgs);
+                ? nameof(FastHallMeasurementResult.MobilityUnitsSi)
+                : nameof(FastHallMeasurementResult.MobilityUnitsCgs);
             // Mobility in CGS is SI times 10^4, m²/Vs to cm²/Vs.
             var mobilityConversionString = this.UseSiUnits
                 ? string.Empty

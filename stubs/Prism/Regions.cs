@@ -1,0 +1,73 @@
+// Stand-in for Prism (Prism.Regions): navigation between the views of a region.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace Prism.Regions
+{
+    /// <summary>Navigates the regions of the application.</summary>
+    public interface IRegionManager
+    {
+        /// <summary>Navigates <paramref name="regionName"/> to the view named <paramref name="source"/>.</summary>
+        void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
+    }
+
+    /// <summary>Named values handed to the view navigated to.</summary>
+    public class NavigationParameters : IEnumerable<KeyValuePair<string, object>>
+    {
+        private readonly List<KeyValuePair<string, object>> entries = new List<KeyValuePair<string, object>>();
+
+        /// <summary>The value stored under <paramref name="key"/>, or null.</summary>
+        public object this[string key]
+        {
+            get
+            {
+                foreach (var entry in entries)
+                {
+                    if (entry.Key == key)
+                    {
+                        return entry.Value;
+                    }
+                }
+
+                return null;
+            }
+        }
+
+        /// <summary>Adds a value.</summary>
+        public void Add(string key, object value)
+        {
+            entries.Add(new KeyValuePair<string, object>(key, value));
+        }
+
+        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => entries.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>What the view navigated to receives.</summary>
+    public class NavigationContext
+    {
+        /// <summary>Creates a context with the given parameters.</summary>
+        public NavigationContext(NavigationParameters parameters)
+        {
+            Parameters = parameters ?? new NavigationParameters();
+        }
+
+        /// <summary>The navigation parameters.</summary>
+        public NavigationParameters Parameters { get; }
+    }
+
+    /// <summary>The outcome of a navigation request.</summary>
+    public class NavigationResult
+    {
+        /// <summary>Creates a result; <paramref name="error"/> is null on success.</summary>
+        public NavigationResult(Exception error = null)
+        {
+            Error = error;
+        }
+
+        /// <summary>Why the navigation failed, or null.</summary>
+        public Exception Error { get; }
+    }
+}

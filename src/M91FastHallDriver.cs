@@ -1,6 +1,5 @@
 using PrisaDex.MLInfrastructure.Communicators;
 using PrisaDex.MLInfrastructure.Enums;
-using PrisaDex.MLInfrastructure.UserSettings;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
 using static MCSPlatformCommon.Drivers.ScpiUtilities;
@@ -21,8 +20,6 @@ namespace PrisaDex
   using PrisaDex.MLInfrastructure.Types;
 
   using MCSPlatformCommon;
-  using MCSPlatformCommon.DriversImpl.CommunicatorImpl;
-  using MCSPlatformCommon.Settings;
 
   using Newtonsoft.Json;
 

@@ -1531,9 +1531,9 @@ namespace PrisaDex
         }
         finally
         {
-          // Runs after the try or catch branches, so it overwrites the Waiting status set for a
-          // field-reversal run with Idle.
-          this.UpdateStatus(InstrumentStatus.Idle, Settings.CurrentInterface);
+          // Read only for its side effect, as on the instrument path: a run that waits for field
+          // reversal marks the waiting state, so later polls keep the Waiting status set above.
+          var temp = this.IsDcHallMeasurementWaiting;
           this.cancellationTokenSource.Dispose();
           this.cancellationTokenSource = null;
         }

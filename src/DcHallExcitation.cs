@@ -54,6 +54,7 @@ namespace PrisaDex
         /// The measured Hall voltage.
         /// </summary>
         [DataMember(Order = 1)]
+        [JsonProperty("VoltageXInVolts")]
         [Scriptable]
         public double VoltageInVolts { get; }
 

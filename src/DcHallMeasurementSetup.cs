@@ -224,6 +224,7 @@ namespace PrisaDex
         /// Holds the raw excitation data for one contact configuration, with a positive and a
         /// negative excitation.
         /// </summary>
+        [Newtonsoft.Json.JsonConstructor]
         public DcHallRawData(DcHallExcitation positiveExcitation, DcHallExcitation negativeExcitation, string contactConfiguration)
         {
             PositiveExcitation = positiveExcitation;

@@ -43,8 +43,8 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// Used by Json.NET to deserialize. The get-only properties are then filled by the
-        /// serializer, not by this constructor.
+        /// Used by Json.NET to deserialize. The properties are then filled by the serializer
+        /// through their private setters, not by this constructor.
         /// </summary>
         [JsonConstructor]
         private DcHallResultSample ()
@@ -62,14 +62,14 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double HallVoltageInVolts { get; }
+        public double HallVoltageInVolts { get; private set; }
 
         /// <summary>
         /// Gets the hall voltage computed with geometry C contacts
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryCHallVoltageInVolts { get; }
+        public double GeometryCHallVoltageInVolts { get; private set; }
 
 
         /// <summary>
@@ -77,83 +77,83 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryDHallVoltageInVolts { get; }
+        public double GeometryDHallVoltageInVolts { get; private set; }
 
         /// <summary>
         /// Gets a value indicating the average of the measured currents.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double CurrentAverageInAmps { get; }
+        public double CurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// Gets a value indicating the average of the measured currents for geometry C.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryCCurrentAverageInAmps { get; }
+        public double GeometryCCurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// Gets a value indicating the average of the measured currents for geometry D.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double GeometryDCurrentAverageInAmps { get; }
+        public double GeometryDCurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// Gets the sample's carrier type.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public CarrierType CarrierType { get; }
+        public CarrierType CarrierType { get; private set; }
 
         /// <summary>
         /// Gets a value indicating the raw data for a positive field measurement using the low resistance configuration.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData PositiveFieldGeometryCData { get; }
+        public DcHallRawData PositiveFieldGeometryCData { get; private set; }
 
         /// <summary>
         /// Gets a value indicating the raw data for a positive field measurement using the high resistance configuration.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData PositiveFieldGeometryDData { get; }
+        public DcHallRawData PositiveFieldGeometryDData { get; private set; }
 
         /// <summary>
         /// Gets a value indicating the raw data for the low resistance measurement when the field is reversed.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData NegativeFieldGeometryCData { get; }
+        public DcHallRawData NegativeFieldGeometryCData { get; private set; }
 
         /// <summary>
         /// Gets a value indicating the raw data for the high resistance measurement when the field is reversed.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public DcHallRawData NegativeFieldGeometryDData { get; }
+        public DcHallRawData NegativeFieldGeometryDData { get; private set; }
 
         /// <summary>
         /// Gets a value indicating whether the sample is in compliance.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>
         /// Gets a value indicating whether the voltage measured is above the range setting.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>
         /// Gets a value indicating whether the current sourced is above the range setting.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

@@ -15,7 +15,7 @@ namespace PrisaDex.MLInfrastructure
         public string AddTemplate(object driver)
         {
             var id = "template" + (templates.Count + 1);
-            templates.Add(id, new MonitorPaneTemplate(driver));
+            templates.Add(id, new MonitorPaneTemplate());
             return id;
         }
 
@@ -28,15 +28,6 @@ namespace PrisaDex.MLInfrastructure
     /// <summary>One monitor pane entry.</summary>
     public sealed class MonitorPaneTemplate : IMonitorPaneTemplate
     {
-        /// <summary>Creates the entry of <paramref name="driver"/>.</summary>
-        public MonitorPaneTemplate(object driver)
-        {
-            Driver = driver;
-        }
-
-        /// <summary>The driver the entry shows.</summary>
-        public object Driver { get; }
-
         public string Header { get; set; }
 
         public string Status { get; set; }

@@ -1,6 +1,5 @@
 using PrisaDex.MLInfrastructure.Communicators;
 using PrisaDex.MLInfrastructure.Enums;
-using PrisaDex.MLInfrastructure.UserSettings;
 using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.Drivers;
 using static MCSPlatformCommon.Drivers.ScpiUtilities;
@@ -21,8 +20,6 @@ namespace PrisaDex
   using PrisaDex.MLInfrastructure.Types;
 
   using MCSPlatformCommon;
-  using MCSPlatformCommon.DriversImpl.CommunicatorImpl;
-  using MCSPlatformCommon.Settings;
 
   using Newtonsoft.Json;
 
@@ -1534,9 +1531,9 @@ namespace PrisaDex
         }
         finally
         {
-          // Runs after the try or catch branches, so it overwrites the Waiting status set for a
-          // field-reversal run with Idle.
-          this.UpdateStatus(InstrumentStatus.Idle, Settings.CurrentInterface);
+          // Read only for its side effect, as on the instrument path: a run that waits for field
+          // reversal marks the waiting state, so later polls keep the Waiting status set above.
+          var temp = this.IsDcHallMeasurementWaiting;
           this.cancellationTokenSource.Dispose();
           this.cancellationTokenSource = null;
         }

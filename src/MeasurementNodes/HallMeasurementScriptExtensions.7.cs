@@ -2,6 +2,7 @@ using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
+using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.MLInfrastructure.Types;
 using System;
 using System.Collections.Generic;

@@ -39,5 +39,8 @@ namespace MCSPlatformCommon.Drivers
     {
         /// <summary>SCPI boolean: "1" or "0".</summary>
         public static string ToScpi(this bool value) => PrisaDex.MCSPlatformCommon.Drivers.ScpiUtilities.ToScpi(value);
+
+        /// <summary>Script (VB) boolean literal: "True" or "False".</summary>
+        public static string ToVb(this bool value) => PrisaDex.MCSPlatformCommon.Drivers.ScpiUtilities.ToVb(value);
     }
 }

@@ -19,7 +19,30 @@ namespace PrisaDex.MLInfrastructure
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static object LoadCallingAssemblyBitmap(string name)
         {
-            var assembly = Assembly.GetCallingAssembly();
+            return Load(Assembly.GetCallingAssembly(), name);
+        }
+
+        /// <summary>
+        /// As <see cref="LoadCallingAssemblyBitmap"/>: the image's bytes, or null.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static object LoadCallingAssemblyImage(string name)
+        {
+            return Load(Assembly.GetCallingAssembly(), name);
+        }
+
+        /// <summary>
+        /// The bytes of the resource <paramref name="name"/> of the loaded assembly named
+        /// <paramref name="assemblyName"/>, or null when either is not there.
+        /// </summary>
+        public static object LoadImageFromAssembly(string assemblyName, string name)
+        {
+            var assembly = System.AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == assemblyName);
+            return assembly == null ? null : Load(assembly, name);
+        }
+
+        private static object Load(Assembly assembly, string name)
+        {
             var resourceName = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(name));
             if (resourceName == null)
             {

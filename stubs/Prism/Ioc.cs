@@ -1,5 +1,7 @@
-// Stand-in for Prism (Prism.Ioc): the container the application resolves its services from.
+// Stand-in for Prism (Prism.Ioc): the container the application registers and resolves its services with.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Prism.Ioc
 {
@@ -8,6 +10,97 @@ namespace Prism.Ioc
     {
         /// <summary>Resolves an instance of <paramref name="type"/>.</summary>
         object Resolve(Type type);
+
+        /// <summary>Resolves the registration of <paramref name="type"/> named <paramref name="name"/>.</summary>
+        object Resolve(Type type, string name);
+    }
+
+    /// <summary>Registers services.</summary>
+    public interface IContainerRegistry
+    {
+        /// <summary>Registers <paramref name="instance"/> as the service <paramref name="type"/>.</summary>
+        IContainerRegistry RegisterInstance(Type type, object instance);
+
+        /// <summary>Registers <paramref name="to"/> as a new instance per resolve of <paramref name="from"/>.</summary>
+        IContainerRegistry Register(Type from, Type to);
+
+        /// <summary>Registers <paramref name="to"/> under <paramref name="name"/> as a new instance per resolve of <paramref name="from"/>.</summary>
+        IContainerRegistry Register(Type from, Type to, string name);
+
+        /// <summary>Registers <paramref name="to"/> as the one instance of <paramref name="from"/>.</summary>
+        IContainerRegistry RegisterSingleton(Type from, Type to);
+    }
+
+    /// <summary>A container that is both registry and provider.</summary>
+    public interface IContainerExtension : IContainerProvider, IContainerRegistry
+    {
+    }
+
+    /// <summary>
+    /// A small working container: instances, transient and singleton registrations, named
+    /// registrations, and concrete types built through their public constructor with the most
+    /// parameters, each parameter resolved in turn.
+    /// </summary>
+    public class ContainerExtension : IContainerExtension
+    {
+        private readonly Dictionary<(Type, string), Func<object>> registrations = new Dictionary<(Type, string), Func<object>>();
+
+        public ContainerExtension()
+        {
+            RegisterInstance(typeof(IContainerProvider), this);
+            RegisterInstance(typeof(IContainerExtension), this);
+        }
+
+        public IContainerRegistry RegisterInstance(Type type, object instance)
+        {
+            registrations[(type, null)] = () => instance;
+            return this;
+        }
+
+        public IContainerRegistry Register(Type from, Type to)
+        {
+            return Register(from, to, null);
+        }
+
+        public IContainerRegistry Register(Type from, Type to, string name)
+        {
+            registrations[(from, name)] = () => Create(to);
+            return this;
+        }
+
+        public IContainerRegistry RegisterSingleton(Type from, Type to)
+        {
+            var instance = new Lazy<object>(() => Create(to));
+            registrations[(from, null)] = () => instance.Value;
+            return this;
+        }
+
+        public object Resolve(Type type)
+        {
+            return Resolve(type, null);
+        }
+
+        public object Resolve(Type type, string name)
+        {
+            if (registrations.TryGetValue((type, name), out var factory))
+            {
+                return factory();
+            }
+
+            if (name != null || type.IsAbstract || type.IsInterface)
+            {
+                throw new InvalidOperationException($"Nothing is registered for {type.FullName}{(name == null ? string.Empty : " named " + name)}.");
+            }
+
+            return Create(type);
+        }
+
+        private object Create(Type type)
+        {
+            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).FirstOrDefault()
+                ?? throw new InvalidOperationException($"{type.FullName} has no public constructor.");
+            return constructor.Invoke(constructor.GetParameters().Select(p => Resolve(p.ParameterType)).ToArray());
+        }
     }
 
     /// <summary>Generic form of <see cref="IContainerProvider.Resolve(Type)"/>.</summary>
@@ -17,6 +110,29 @@ namespace Prism.Ioc
         public static T Resolve<T>(this IContainerProvider provider)
         {
             return (T)provider.Resolve(typeof(T));
+        }
+    }
+
+    /// <summary>Generic forms of the <see cref="IContainerRegistry"/> members.</summary>
+    public static class IContainerRegistryExtensions
+    {
+        /// <summary>Registers <typeparamref name="TTo"/> for <typeparamref name="TFrom"/>.</summary>
+        public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry)
+            where TTo : TFrom
+        {
+            return registry.Register(typeof(TFrom), typeof(TTo));
+        }
+
+        /// <summary>Registers <paramref name="instance"/> as the service <typeparamref name="T"/>.</summary>
+        public static IContainerRegistry RegisterInstance<T>(this IContainerRegistry registry, T instance)
+        {
+            return registry.RegisterInstance(typeof(T), instance);
+        }
+
+        /// <summary>Registers the view <typeparamref name="TView"/> as the navigation target <paramref name="name"/>.</summary>
+        public static IContainerRegistry RegisterForNavigation<TView>(this IContainerRegistry registry, string name)
+        {
+            return registry.Register(typeof(object), typeof(TView), name);
         }
     }
 

@@ -18,7 +18,7 @@ namespace PrisaDex.MCSPlatform.Models
     [DataContract(Namespace = "")]
     public abstract class Node : INotifyPropertyChanged
     {
-        private List<DeviceInfo> deviceMetadata;
+        private DeviceMetadataCollection deviceMetadata;
         private ObservableCollection<object> childModels;
 
         protected Node()
@@ -40,6 +40,12 @@ namespace PrisaDex.MCSPlatform.Models
         /// <summary>Icon shown in the sequence (an image resource, passed on as is).</summary>
         public object Icon { get; set; }
 
+        /// <summary>Title shown for the node; its name.</summary>
+        public virtual string Title => Name;
+
+        /// <summary>Set when a setting changed, so that the host estimates the run time again.</summary>
+        public bool TimeEstimateDirty { get; set; }
+
         /// <summary>Whether other nodes can be placed inside this one.</summary>
         public bool IsBranchNode { get; set; }
 
@@ -59,7 +65,7 @@ namespace PrisaDex.MCSPlatform.Models
         public IUserPreferences UserPreferences { get; set; }
 
         /// <summary>The instruments the node uses.</summary>
-        public List<DeviceInfo> DeviceMetadata => deviceMetadata ?? (deviceMetadata = new List<DeviceInfo>());
+        public DeviceMetadataCollection DeviceMetadata => deviceMetadata ?? (deviceMetadata = new DeviceMetadataCollection());
 
         /// <summary>Models owned by the node and edited with it.</summary>
         public ObservableCollection<object> ChildModels => childModels ?? (childModels = new ObservableCollection<object>());

@@ -40,15 +40,33 @@ namespace PrisaDex.MCSPlatform.Models
         }
 
         /// <summary>
+        /// Whether the node sits in a join: its enclosing loop collects the rows of the nodes
+        /// inside it in the loop's row variable, so the node declares no table of its own.
+        /// </summary>
+        public bool IsInJoin(IScriptBuilder scriptBuilder)
+        {
+            return scriptBuilder.CurrentLoop?.LoopRowTargetVariable != null;
+        }
+
+        /// <summary>
         /// Writes the script lines that create the results table of <paramref name="metadata"/>
         /// in its variable, with its columns.
         /// </summary>
         protected void DeclareMeasurementResult(IScriptBuilder scriptBuilder, MeasurementResultsMetadata metadata)
         {
-            scriptBuilder.Subroutines.Append($"{metadata.VariableName} = Script.CreateMeasurementResults(\"{metadata.Name}\")".Indent(scriptBuilder.CurrentIndent));
-            foreach (var column in metadata.Columns)
+            DeclareMeasurementResult(scriptBuilder, metadata.VariableName, metadata.Name, metadata.Columns);
+        }
+
+        /// <summary>
+        /// Writes the script lines that create the results table <paramref name="name"/> in the
+        /// variable <paramref name="variableName"/>, with <paramref name="columns"/>.
+        /// </summary>
+        protected void DeclareMeasurementResult(IScriptBuilder scriptBuilder, string variableName, string name, IEnumerable<ColumnInfo> columns)
+        {
+            scriptBuilder.Subroutines.Append($"{variableName} = Script.CreateMeasurementResults(\"{name}\")".Indent(scriptBuilder.CurrentIndent));
+            foreach (var column in columns)
             {
-                scriptBuilder.Subroutines.Append($"{metadata.VariableName}.AddColumn(\"{column.Name}\", DataType.{column.DataType})".Indent(scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(column.BuildColumn(variableName, scriptBuilder.CurrentIndent));
             }
         }
     }

@@ -37,6 +37,7 @@ namespace PrisaDex.MLInfrastructure.Types
         Int64,
         Int,
         String,
-        Integer
+        Integer,
+        DateTime
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for the host application's SDK (PrisaDex.MCSPlatform.Sequence.Extensions): script naming helpers for nodes and loops.
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
+using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure.Types;
@@ -69,6 +71,28 @@ namespace PrisaDex.MCSPlatform.Sequence.Extensions
         {
             var loopArguments = loops.Reverse().SelectMany(loop => loop.ResultsColumns).Select(column => column.Name.ColumnNameToVariableName());
             return $"{subroutineName}({string.Join(", ", loopArguments.Concat(arguments.Select(argument => argument.Name)))})";
+        }
+
+        /// <summary>
+        /// A call of <paramref name="subroutineName"/> that a node declared with the values of
+        /// <paramref name="loops"/> (innermost first; passed outermost first): each loop's nominal
+        /// value variable and its measured value variable, if any, and then
+        /// <paramref name="arguments"/>.
+        /// </summary>
+        public static string AssembleSubCall(this Node node, IEnumerable<LoopInfo> loops, string subroutineName, params IVariableInfo[] arguments)
+        {
+            var loopArguments = loops.Reverse().Where(loop => loop.NominalValueVar != null)
+                .SelectMany(loop => new[] { loop.NominalValueVar, loop.MeasuredValueVar }.Where(variable => variable != null));
+            return $"{subroutineName}({string.Join(", ", loopArguments.Concat(arguments).Select(argument => argument.Name))})";
+        }
+
+        /// <summary>Adds <paramref name="items"/> to <paramref name="collection"/>, one after the other.</summary>
+        public static void AddRange<T>(this ObservableCollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (var item in items.ToList())
+            {
+                collection.Add(item);
+            }
         }
     }
 }

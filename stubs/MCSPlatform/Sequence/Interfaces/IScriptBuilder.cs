@@ -28,6 +28,12 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
         /// <summary>The current indent level.</summary>
         int CurrentIndent { get; }
 
+        /// <summary>The innermost loop around the node, or null outside loops.</summary>
+        LoopInfo CurrentLoop { get; }
+
+        /// <summary>Writes the subroutine line that starts a new series on <paramref name="chart"/>.</summary>
+        void BuildIncrementSeries(VariableInfo chart);
+
         /// <summary>Goes one indent level deeper.</summary>
         void Indent();
 

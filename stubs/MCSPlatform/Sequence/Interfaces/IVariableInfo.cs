@@ -8,5 +8,8 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
     {
         /// <summary>Script identifier.</summary>
         string Name { get; }
+
+        /// <summary>Script type name.</summary>
+        string Type { get; }
     }
 }

@@ -34,5 +34,14 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         /// <summary>Optional units.</summary>
         public string Units { get; }
+
+        /// <summary>
+        /// The script line that adds this column to the results table in
+        /// <paramref name="measurementResultsVariableName"/>, indented by <paramref name="indent"/> levels.
+        /// </summary>
+        public string BuildColumn(string measurementResultsVariableName, int indent)
+        {
+            return $"{measurementResultsVariableName}.AddColumn(\"{Name}\", DataType.{DataType})".Indent(indent);
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the host application's SDK (PrisaDex.MCSPlatform.Sequence.ScriptGenerator): a loop around a node in a sequence.
 using System.Collections.Generic;
+using System.Text;
 
 namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 {
@@ -19,5 +20,20 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         /// <summary>Script expression that gives the loop's current value as text.</summary>
         public string CodeToFormatVariableForDisplay { get; set; }
+
+        /// <summary>The script variable of the value the loop sets.</summary>
+        public VariableInfo NominalValueVar { get; set; }
+
+        /// <summary>The script variable of the value measured at each step, or null.</summary>
+        public VariableInfo MeasuredValueVar { get; set; }
+
+        /// <summary>
+        /// For a join: the script variable of the row the nodes inside append their values to;
+        /// null for other loops.
+        /// </summary>
+        public VariableInfo LoopRowTargetVariable { get; set; }
+
+        /// <summary>Code run at the end of every pass of the loop.</summary>
+        public StringBuilder LoopCode { get; } = new StringBuilder();
     }
 }

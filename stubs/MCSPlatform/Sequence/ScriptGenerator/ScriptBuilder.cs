@@ -51,6 +51,15 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         public int CurrentIndent { get; private set; }
 
         /// <inheritdoc />
+        public LoopInfo CurrentLoop => loops.Count > 0 ? loops.Peek() : null;
+
+        /// <inheritdoc />
+        public void BuildIncrementSeries(VariableInfo chart)
+        {
+            Subroutines.Append($"{chart.Name}.IncrementSeries()".Indent(CurrentIndent));
+        }
+
+        /// <inheritdoc />
         public void AddMetadata(MeasurementResultsMetadata metadata)
         {
             MeasurementResultsMetadata.Add(metadata);

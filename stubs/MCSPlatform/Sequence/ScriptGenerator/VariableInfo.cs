@@ -46,6 +46,9 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         /// <summary>Whether the variable is passed by reference.</summary>
         public bool IsByRef { get; }
 
+        /// <summary>The script expression that reads the variable's value.</summary>
+        public string InlineCode => Name;
+
         /// <summary>
         /// The declaration line "Dim name As Type[ = initialValue]", indented by
         /// <paramref name="depth"/> levels and ended with a line break. With

@@ -8,14 +8,12 @@ using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.ResultsDisplay.Charts;
-using MCSPlatformCommon.Models;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using System.Windows.Media;
 using static System.FormattableString;
 
 namespace PrisaDex.MeasurementNodes
@@ -72,7 +70,7 @@ namespace PrisaDex.MeasurementNodes
             this.validator = new M91FourWireIvCurveNodeValidator();
             Name = TitleText;
             IsBranchNode = false;
-            Icon = (ImageSource)ImageResourceLoader.LoadCallingAssemblyBitmap("4-wireMeasurement.png");
+            Icon = ImageResourceLoader.LoadCallingAssemblyBitmap("4-wireMeasurement.png");
             // Setting properties here goes through the setters, so each assignment also runs
             // ValidateModel.
             VoltageExcitationRange = DefaultVoltageRange;

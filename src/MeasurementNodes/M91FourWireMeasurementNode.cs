@@ -8,7 +8,6 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Windows;
 using FluentValidation.Results;
-using PrisaDex.MCSPlatform.Extensions;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
@@ -16,7 +15,6 @@ using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MeasurementNodes.Validators;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Types;
-using MCSPlatformCommon.Models;
 using PrisaDex.MCSPlatform.Sequence;
 
 namespace PrisaDex.MeasurementNodes

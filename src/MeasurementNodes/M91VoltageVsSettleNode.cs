@@ -7,7 +7,6 @@ namespace PrisaDex.MeasurementNodes
     using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
     using PrisaDex.MeasurementNodes.Validators;
     using PrisaDex.MLInfrastructure.Types;
-    using MCSPlatformCommon.Models;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
@@ -400,10 +399,10 @@ namespace PrisaDex.MeasurementNodes
 
         public override void BuildScript(IScriptBuilder scriptBuilder)
         {
-            var measurementResults = new VariableInfo(GetMeasurementResultsVariableName(), nameof(PrisaDex.MCSPlatform.Sequence.Models.MeasurementResults));
+            var measurementResults = new VariableInfo(GetMeasurementResultsVariableName(), nameof(MLInfrastructure.MeasurementResults));
             scriptBuilder.GlobalVariables.Add(measurementResults);
 
-            var chart = new VariableInfo("fastHallVoltageVsSettleTimeChart_" + ScriptFriendlyAddress, nameof(PrisaDex.MCSPlatform.Sequence.Models.Chart));
+            var chart = new VariableInfo("fastHallVoltageVsSettleTimeChart_" + ScriptFriendlyAddress, nameof(ResultsDisplay.Charts.Chart));
             scriptBuilder.GlobalVariables.Add(chart);
 
             // generate init subroutine call
@@ -601,7 +600,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine($"Sub {sbSubroutineName}({parameterString})");
             scriptBuilder.Indent();
 
-            var resultVar = new VariableInfo("fastHallResult", nameof(PrisaDex.MCSPlatform.Sequence.Models.FastHallMeasurementResult));
+            var resultVar = new VariableInfo("fastHallResult", nameof(FastHallMeasurementResult));
             scriptBuilder.Subroutines.Append(resultVar.BuildCode(scriptBuilder.CurrentIndent));
 
             var varSettleTimes = new VariableInfo("settleTimes", "Double()");
@@ -649,11 +648,11 @@ namespace PrisaDex.MeasurementNodes
 
             // define the function name
             var methodNameTmp = "RunFastHall_" + ScriptFriendlyAddress;
-            var resultVar = new VariableInfo("result", nameof(PrisaDex.MCSPlatform.Sequence.Models.FastHallMeasurementResult));
+            var resultVar = new VariableInfo("result", nameof(FastHallMeasurementResult));
             scriptBuilder.Subroutines.AppendLine($"Function {methodNameTmp}({varSettleTime.Name} As {varSettleTime.Type}) As {resultVar.Type}");
             scriptBuilder.Indent();
 
-            var setup = new VariableInfo("setup", nameof(PrisaDex.MCSPlatform.Sequence.Models.FastHallMeasurementSetup));
+            var setup = new VariableInfo("setup", nameof(FastHallMeasurementSetup));
             scriptBuilder.Subroutines.Append(setup.BuildCode(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{setup.Name} = {setup.Type}.Create", scriptBuilder.CurrentIndent));
 
@@ -673,42 +672,42 @@ namespace PrisaDex.MeasurementNodes
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".ExcitationType = ExcitationType.Current", scriptBuilder.CurrentIndent));
                 // In current mode the compliance limit is a voltage, so it is written unscaled in
                 // volts.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(M91XDrive.ComplianceLimit)} = {ComplianceVoltage}"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ComplianceLimit)} = {ComplianceVoltage}"), scriptBuilder.CurrentIndent));
                 // The excitation is converted from milliamps to amps. For example, the default 10
                 // mA is written as 0.01.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(M91XDrive.ExcitationValue)} = {CurrentInMilliamps / 1000.0}"), scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.MeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({measurementRangeValue})", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({excitationMeasurementRangeValue})", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ExcitationValue)} = {CurrentInMilliamps / 1000.0}"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({measurementRangeValue})", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({excitationMeasurementRangeValue})", scriptBuilder.CurrentIndent));
             }
             else
             {
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".ExcitationType = ExcitationType.Voltage", scriptBuilder.CurrentIndent));
                 // The compliance current is converted from milliamps to amps. For example, the
                 // default 100 mA is written as 0.1.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(M91XDrive.ComplianceLimit)} = {ComplianceCurrentInMilliamps / 1000.0}"), scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(M91XDrive.ExcitationValue)} = {VoltageInVolts}"), scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.MeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({excitationMeasurementRangeValue})", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({measurementRangeValue})", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ComplianceLimit)} = {ComplianceCurrentInMilliamps / 1000.0}"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ExcitationValue)} = {VoltageInVolts}"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({excitationMeasurementRangeValue})", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({measurementRangeValue})", scriptBuilder.CurrentIndent));
             }
 
             // Each settle time from the loop is sent to the instrument as its blanking time.
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".BlankingTimeInSeconds = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({varSettleTime.Name})", scriptBuilder.CurrentIndent));
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.ExcitationRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Auto)}", scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.MaxNumberOfSamples)} = {nameof(SpecialInteger)}.{nameof(SpecialInteger.Create)}({MaxNumberOfSamples})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Auto)}", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MaxNumberOfSamples)} = {nameof(SpecialInteger)}.{nameof(SpecialInteger.Create)}({MaxNumberOfSamples})", scriptBuilder.CurrentIndent));
 
             // This always matches UserDefinedFieldRangeInTesla, which is fixed at 0.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.UserDefinedFieldReadingInTesla)} = 0.0", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.UserDefinedFieldReadingInTesla)} = 0.0", scriptBuilder.CurrentIndent));
 
             if (!UseSnr)
             {
                 // With SNR off, the minimum is set to infinity instead of being left out. In the
                 // other branch the user's SnrValue is emitted as a number.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(M91XDrive.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Infinity)}", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Infinity)}", scriptBuilder.CurrentIndent));
             }
             else
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(M91XDrive.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({SnrValue})"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Create)}({SnrValue})"), scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.UnIndent();
@@ -716,7 +715,7 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(resultVar.BuildCode(), scriptBuilder.CurrentIndent));
 
             // call the hall measurement with the setup parameters
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{resultVar.Name} = {InstrumentName}.{nameof(M91XDrive.MeasureFastHall)}({setup.Name})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{resultVar.Name} = {InstrumentName}.{nameof(M91FastHallDriver.MeasureFastHall)}({setup.Name})", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Return {resultVar.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();

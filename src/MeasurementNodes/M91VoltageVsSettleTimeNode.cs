@@ -1,5 +1,4 @@
 using FluentValidation.Results;
-using PrisaDex.MCSPlatform.Drivers;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
@@ -11,10 +10,7 @@ using PrisaDex.MLInfrastructure.ReadOnlyCorrectExperimentalResult;
 using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.ResultsDisplay;
 using PrisaDex.ResultsDisplay.Charts;
-using M91FastHallDriverModule;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Models;
-using MCSPlatformCommon.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -132,12 +132,14 @@ namespace PrisaDex.MeasurementNodes
             set { if (SetProperty(ref nplc, value)) { ValidateModel(); TimeEstimateDirty = true; } }
         }
 
+        [DataMember]
         public bool UseSourceVoltage
         {
             get => useSourceVoltage;
             set { if (SetProperty(ref useSourceVoltage, value)) { ValidateModel(); TimeEstimateDirty = true; } }
         }
 
+        [DataMember]
         public bool UseSourceCurrent
         {
             get => useSourceCurrent;

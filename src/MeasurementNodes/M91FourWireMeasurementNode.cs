@@ -537,7 +537,7 @@ namespace PrisaDex.MeasurementNodes
 
 		public bool Equals(M91FourWireMeasurementNode other)
 		{
-			return base.Equals(other);
+			return Equals((Node)other);
 		}
 
 		public M91FourWireMeasurementNode Copy()

@@ -19,7 +19,7 @@ namespace PrisaDex.MeasurementNodes
     /// <summary>
     /// Node that measures voltage versus settle time
     /// </summary>
-    [DataContract(Namespace = " ")]
+    [DataContract(Namespace = "")]
     public class M91VoltageVsSettleNode : NodeWithResults
     {
         #region Private Constants
@@ -171,7 +171,6 @@ namespace PrisaDex.MeasurementNodes
             }
         }
 
-        [DataMember]
         public double UserDefinedFieldRangeInTesla => 0.0;
 
         /// <summary>
@@ -615,7 +614,7 @@ namespace PrisaDex.MeasurementNodes
             formattedTimes = formattedTimes.Remove(formattedTimes.Length - 2, 2) + "}";
             scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"{initializedSettleTimes} = {formattedTimes}", scriptBuilder.CurrentIndent));
 
-            VariableInfo varSettleTime = new VariableInfo("settleTime", DataType.time.ToString());
+            VariableInfo varSettleTime = new VariableInfo("settleTime", "Double");
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"For Each {varSettleTime.Name} As {varSettleTime.Type} In {varSettleTimes.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 

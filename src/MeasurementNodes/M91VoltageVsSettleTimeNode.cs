@@ -26,7 +26,7 @@ namespace PrisaDex.MeasurementNodes
 	{
 		private const string TitleText = "M91 Voltage vs. Settle Time Measurement";
 		private const string ResetCommand = "*RST";
-		private readonly M91VoltageVsSettleTimeNodeValidator validator;
+		private M91VoltageVsSettleTimeNodeValidator validator;
 		private int excitationContactOne;
 		private int excitationContactTwo;
 		private int senseContactOne;
@@ -343,7 +343,7 @@ namespace PrisaDex.MeasurementNodes
 
 		public bool Equals(M91VoltageVsSettleTimeNode other)
 		{
-			return base.Equals(other);
+			return Equals((Node)other);
 		}
 
 		/// <summary>
@@ -408,9 +408,9 @@ namespace PrisaDex.MeasurementNodes
 		}
 
 		/// <summary>
-		/// The validator can be null when the object comes from deserialization, because the
-		/// constructor did not run. In that case the null-conditional call returns null instead of
-		/// throwing.
+		/// The validator is null while the object is being deserialized, because the constructor
+		/// did not run; OnDeserialized creates it. Until then the null-conditional call returns null
+		/// instead of throwing.
 		/// </summary>
 		protected override ValidationResult Validate()
 		{
@@ -717,6 +717,7 @@ namespace PrisaDex.MeasurementNodes
 		[OnDeserialized]
 		private void OnDeserialized(StreamingContext context)
 		{
+			validator = new M91VoltageVsSettleTimeNodeValidator();
 			if (VoltageRange.HasValue)
 			{
 				SetVoltageMeasureRange();

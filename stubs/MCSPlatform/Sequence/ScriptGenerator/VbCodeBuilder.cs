@@ -33,10 +33,10 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
             return $"{functionName}({string.Join(", ", arguments)})";
         }
 
-        /// <summary>Adds a line of code at the current indent level.</summary>
+        /// <summary>Adds a line of code at the current indent level, whatever indent it came with.</summary>
         public VbCodeBuilder AppendCode(string line)
         {
-            code.Append(line.Indent(IndentLevel));
+            code.Append(line.TrimStart().Indent(IndentLevel));
             return this;
         }
 

@@ -1,5 +1,4 @@
 using FluentValidation.Results;
-using PrisaDex.MCSPlatform.Drivers;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
@@ -11,10 +10,7 @@ using PrisaDex.MLInfrastructure.ReadOnlyCorrectExperimentalResult;
 using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.ResultsDisplay;
 using PrisaDex.ResultsDisplay.Charts;
-using M91FastHallDriverModule;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Models;
-using MCSPlatformCommon.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -30,7 +26,7 @@ namespace PrisaDex.MeasurementNodes
 	{
 		private const string TitleText = "M91 Voltage vs. Settle Time Measurement";
 		private const string ResetCommand = "*RST";
-		private readonly M91VoltageVsSettleTimeNodeValidator validator;
+		private M91VoltageVsSettleTimeNodeValidator validator;
 		private int excitationContactOne;
 		private int excitationContactTwo;
 		private int senseContactOne;
@@ -347,7 +343,7 @@ namespace PrisaDex.MeasurementNodes
 
 		public bool Equals(M91VoltageVsSettleTimeNode other)
 		{
-			return base.Equals(other);
+			return Equals((Node)other);
 		}
 
 		/// <summary>
@@ -412,9 +408,9 @@ namespace PrisaDex.MeasurementNodes
 		}
 
 		/// <summary>
-		/// The validator can be null when the object comes from deserialization, because the
-		/// constructor did not run. In that case the null-conditional call returns null instead of
-		/// throwing.
+		/// The validator is null while the object is being deserialized, because the constructor
+		/// did not run; OnDeserialized creates it. Until then the null-conditional call returns null
+		/// instead of throwing.
 		/// </summary>
 		protected override ValidationResult Validate()
 		{
@@ -721,6 +717,7 @@ namespace PrisaDex.MeasurementNodes
 		[OnDeserialized]
 		private void OnDeserialized(StreamingContext context)
 		{
+			validator = new M91VoltageVsSettleTimeNodeValidator();
 			if (VoltageRange.HasValue)
 			{
 				SetVoltageMeasureRange();

@@ -6,6 +6,7 @@ using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MeasurementNodes;
+using PrisaDex.MeasurementNodes.Views;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
 using Prism.Ioc;
@@ -30,6 +31,19 @@ namespace PrisaDex
         private IContainerProvider container;
 
         /// <summary>
+        /// Registers the views the host navigates to by name: the device settings view that
+        /// M91FastHallSettings.ShowProperties requests, and the node views. The container builds
+        /// each view's view model for its constructor.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterForNavigation<M91FastHallSettingsView>(nameof(M91FastHallSettingsView));
+            containerRegistry.RegisterForNavigation<M91FastHallMeasurementNodeView>(nameof(M91FastHallMeasurementNodeView));
+            containerRegistry.RegisterForNavigation<M91VariableFieldFastHallMeasurementNodeView>(nameof(M91VariableFieldFastHallMeasurementNodeView));
+            containerRegistry.RegisterForNavigation<M91VoltageVsSettleNodeView>(nameof(M91VoltageVsSettleNodeView));
+        }
+
+        /// <summary>
         /// Keeps the container so DriverFactory can resolve a new driver each time one is requested
         /// after initialization.
         /// </summary>
@@ -52,8 +66,14 @@ namespace PrisaDex
             SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91FourWireMeasurementNode));
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FourWireMeasurementNode));
 
+            SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91FourWireIvCurveNode));
+            SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FourWireIvCurveNode));
+
             SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91VoltageVsSettleTimeNode));
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91VoltageVsSettleTimeNode));
+
+            SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91VoltageVsSettleNode));
+            SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91VoltageVsSettleNode));
 
             SerializerKnownTypes.RegisterType(typeof(ProfileSequence), typeof(M91FastHallMeasurementNode));
             SerializerKnownTypes.RegisterType(typeof(NodeList), typeof(M91FastHallMeasurementNode));
@@ -84,8 +104,7 @@ namespace PrisaDex
 
             icon = ImageResourceLoader.LoadCallingAssemblyImage("4-wireMeasurement.png");
             const string ivDescription = "Perform an M91 FastHall Four-Wire IV Measurement";
-            // The IV-curve node reuses the four-wire icon. It is not added to SerializerKnownTypes
-            // in OnInitialized, unlike the other four node types.
+            // The IV-curve node reuses the four-wire icon.
             nodeInfo = new StepNodeInfo(
                 typeof(M91FourWireIvCurveNode),
                 NodeCategory.Base,
@@ -103,6 +122,18 @@ namespace PrisaDex
                 NodeCategory.Base,
                 "Voltage vs. Settle Time Measurement",
                 settleDescription,
+                "M91 FastHall",
+                icon: icon);
+            nodeRegistry.Register(nodeInfo);
+
+            // Register the FastHall Voltage vs. Settle Time node.
+            icon = ImageResourceLoader.LoadCallingAssemblyImage("HallMeasurement.png");
+            const string fastHallSettleDescription = "Perform M91 FastHall measurements at a list of settle times";
+            nodeInfo = new StepNodeInfo(
+                typeof(M91VoltageVsSettleNode),
+                NodeCategory.Base,
+                "M91 FastHall Voltage Vs. Settle Time",
+                fastHallSettleDescription,
                 "M91 FastHall",
                 icon: icon);
             nodeRegistry.Register(nodeInfo);

@@ -1,6 +1,7 @@
 // Stand-in for the host application's SDK (PrisaDex.MLInfrastructure): where and how a node saves its data.
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 
@@ -56,6 +57,21 @@ namespace PrisaDex.MLInfrastructure
 
         /// <summary>Captions of the save options, shown to the user.</summary>
         public string[] SaveOptions { get; set; }
+
+        /// <summary>
+        /// Saves <paramref name="contents"/> as a text file in <see cref="DataFolderRoot"/>, named
+        /// from <see cref="BaseFileName"/>, <paramref name="name"/> and
+        /// <paramref name="uniqueModifier"/> with the extension <paramref name="extension"/>, and
+        /// returns the file's path.
+        /// </summary>
+        public string Save(string name, string contents, string extension, string uniqueModifier)
+        {
+            var fileName = string.Join(" ", new[] { BaseFileName, name, uniqueModifier }.Where(part => !string.IsNullOrEmpty(part)));
+            var path = Path.Combine(DataFolderRoot, $"{fileName}.{extension}");
+            Directory.CreateDirectory(DataFolderRoot);
+            File.WriteAllText(path, contents);
+            return path;
+        }
 
         /// <summary>A separate writer with the same settings.</summary>
         public DataWriter Copy()

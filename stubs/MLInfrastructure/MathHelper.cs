@@ -23,6 +23,17 @@ namespace PrisaDex.MLInfrastructure
 
             return Math.Abs(a - b) <= RelativeTolerance * Math.Max(Math.Abs(a), Math.Abs(b));
         }
+
+        /// <summary>
+        /// Compares two nullable doubles with a relative tolerance; two nulls are equal.
+        /// </summary>
+        public static bool AreEqual(double? a, double? b)
+        {
+            if (!a.HasValue || !b.HasValue)
+                return a.HasValue == b.HasValue;
+
+            return AreEqual(a.Value, b.Value);
+        }
     }
 
     /// <summary>

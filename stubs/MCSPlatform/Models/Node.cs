@@ -40,6 +40,9 @@ namespace PrisaDex.MCSPlatform.Models
         /// <summary>Icon shown in the sequence (an image resource, passed on as is).</summary>
         public object Icon { get; set; }
 
+        /// <summary>Title shown for the node; its name.</summary>
+        public virtual string Title => Name;
+
         /// <summary>Whether other nodes can be placed inside this one.</summary>
         public bool IsBranchNode { get; set; }
 
@@ -69,6 +72,12 @@ namespace PrisaDex.MCSPlatform.Models
 
         /// <summary>True when the last validation found errors.</summary>
         public bool HasErrors => ValidationResult != null && !ValidationResult.IsValid;
+
+        /// <summary>Status text the node shows next to its title; empty while there is none.</summary>
+        public string StatusData { get; set; }
+
+        /// <summary>How many setup tabs the node's editor shows.</summary>
+        public int SetupTabsCount { get; set; }
 
         /// <summary>Adds the node's code to the script.</summary>
         public abstract void BuildScript(IScriptBuilder scriptBuilder);

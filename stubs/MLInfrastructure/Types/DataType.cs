@@ -17,6 +17,8 @@ namespace PrisaDex.MLInfrastructure.Types
         ChannelV,
         INT,
         ChannelField,
+        Field,
+        FieldQmsaPreference,
         Voltage,
         Current,
         BOOLEAN,

@@ -55,6 +55,9 @@ namespace PrisaDex.MCSPlatform.Sequence.Extensions
                 case DataType.String:
                 case DataType.ChannelString:
                     return "String";
+                case DataType.Field:
+                case DataType.FieldQmsaPreference:
+                    return "Field";
                 default:
                     return "Double";
             }

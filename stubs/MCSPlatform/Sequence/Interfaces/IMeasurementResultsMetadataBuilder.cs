@@ -18,5 +18,11 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
 
         /// <summary>Adds a results table.</summary>
         void AddMetadata(MeasurementResultsMetadata metadata);
+
+        /// <summary>Enters <paramref name="loop"/>: the tables added next are inside it.</summary>
+        void PushLoop(LoopInfo loop);
+
+        /// <summary>Leaves the <paramref name="count"/> innermost loops.</summary>
+        void PopLoop(int count);
     }
 }

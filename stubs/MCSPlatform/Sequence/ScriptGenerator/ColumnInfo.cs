@@ -20,6 +20,19 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
             Units = units;
         }
 
+        /// <summary>
+        /// Creates a column of the node <paramref name="nodeId"/> that holds the values of
+        /// <paramref name="loop"/>.
+        /// </summary>
+        public ColumnInfo(string nodeId, string name, DataType dataType, LoopInfo loop, string caption)
+            : this(nodeId, name, dataType, caption)
+        {
+            Loop = loop;
+        }
+
+        /// <summary>The loop whose values the column holds, or null.</summary>
+        public LoopInfo Loop { get; }
+
         /// <summary>Id of the node the column belongs to.</summary>
         public string NodeId { get; }
 

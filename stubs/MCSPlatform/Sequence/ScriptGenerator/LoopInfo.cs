@@ -19,5 +19,8 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         /// <summary>Script expression that gives the loop's current value as text.</summary>
         public string CodeToFormatVariableForDisplay { get; set; }
+
+        /// <summary>The script variable of the value the loop sets.</summary>
+        public VariableInfo NominalValueVar { get; set; }
     }
 }

@@ -68,6 +68,21 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
             CurrentIndent--;
         }
 
+        /// <inheritdoc />
+        public void PushLoop(LoopInfo loop)
+        {
+            loops.Push(loop);
+        }
+
+        /// <inheritdoc />
+        public void PopLoop(int count)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                loops.Pop();
+            }
+        }
+
         /// <summary>
         /// The whole script: the global variables (each name once), the main routine (start of
         /// main, node code, end of the node block) and then the subroutines.

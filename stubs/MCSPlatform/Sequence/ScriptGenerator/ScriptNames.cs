@@ -8,6 +8,15 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
     {
         /// <summary>Script.ProgressUpdate([percent,] message): updates the progress dialog.</summary>
         public const string ProgressUpdate = nameof(ProgressUpdate);
+
+        /// <summary>Script.ProgressShow(title, message, caption, maximum): opens the progress dialog.</summary>
+        public const string ProgressShow = nameof(ProgressShow);
+
+        /// <summary>Script.SetStepStatus(address, status): shows a status next to the step.</summary>
+        public const string SetStepStatus = nameof(SetStepStatus);
+
+        /// <summary>Script.UpdateStatusBar(message): shows a message in the status bar.</summary>
+        public const string UpdateStatusBar = nameof(UpdateStatusBar);
     }
 
     /// <summary>

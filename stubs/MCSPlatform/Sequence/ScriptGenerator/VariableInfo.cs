@@ -18,11 +18,21 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         /// <param name="isGlobal">Whether the variable is declared at script level.</param>
         /// <param name="byRef">Whether the variable is passed by reference.</param>
         /// <param name="isByRef">Same as <paramref name="byRef"/>.</param>
-        public VariableInfo(string name, string type, string initialValue = null, string description = null, bool isGlobal = false, bool byRef = false, bool isByRef = false)
+        /// <param name="isRequired">Marks a variable the code needs (host bookkeeping; the declaration is the same).</param>
+        /// <param name="isTransient">Marks a working variable (host bookkeeping; the declaration is the same).</param>
+        /// <param name="isNonEditable">Marks a variable the user does not edit (host bookkeeping; the declaration is the same).</param>
+        /// <param name="useVarDeclaration">Declares the variable where it is used (the declaration is the same).</param>
+        /// <param name="isDeclaration">Marks a declared variable (the declaration is the same).</param>
+        /// <param name="isLocalVar">Marks a local variable (the declaration is the same).</param>
+        /// <param name="declareAsWithEvents">Marks a variable whose events the script handles (the declaration is the same).</param>
+        /// <param name="initializationExpression">The initial value, when <paramref name="initialValue"/> is not given.</param>
+        public VariableInfo(string name, string type, string initialValue = null, string description = null, bool isGlobal = false, bool byRef = false, bool isByRef = false,
+            bool isRequired = false, bool isTransient = false, bool isNonEditable = false, bool useVarDeclaration = false, bool isDeclaration = false, bool isLocalVar = false,
+            bool declareAsWithEvents = false, string initializationExpression = null)
         {
             Name = name;
             Type = type;
-            InitialValue = initialValue;
+            InitialValue = initialValue ?? initializationExpression;
             Description = description;
             IsGlobal = isGlobal;
             IsByRef = byRef || isByRef;
@@ -50,11 +60,13 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         /// The declaration line "Dim name As Type[ = initialValue]", indented by
         /// <paramref name="depth"/> levels and ended with a line break. With
         /// <paramref name="declareAsNew"/> false an existing variable is re-declared the same way.
+        /// With <paramref name="declareOnly"/> the initial value is left out; <paramref name="initialize"/>,
+        /// <paramref name="withVal"/> and <paramref name="isDeclaration"/> ask for the default line.
         /// </summary>
-        public string BuildCode(int depth = 0, bool declareAsNew = true)
+        public string BuildCode(int depth = 0, bool declareAsNew = true, bool declareOnly = false, bool initialize = false, bool withVal = false, bool isDeclaration = false)
         {
             var code = $"Dim {Name} As {Type}";
-            if (InitialValue != null)
+            if (InitialValue != null && !declareOnly)
             {
                 code += $" = {InitialValue}";
             }

@@ -4,3 +4,7 @@
 global using PrisaDex.MLInfrastructure;
 global using PrisaDex.MLInfrastructure.Enums;
 global using PrisaDex.MLInfrastructure.Types;
+
+// Several pieces of the variable-field node write host script-generation types as
+// ScriptGenerator.X (for example ScriptGenerator.ScriptHelpers); this alias makes them resolve.
+global using ScriptGenerator = PrisaDex.MCSPlatform.Sequence.ScriptGenerator;

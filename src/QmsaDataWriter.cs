@@ -8,7 +8,6 @@ namespace PrisaDex
 
    using PrisaDex.MLInfrastructure;
    using PrisaDex.MLInfrastructure.Exceptions;
-   using PrisaDex.MLInfrastructure.Services;
 
    using MCSPlatformCommon.Drivers;
    using MCSPlatformCommon.Interfaces;

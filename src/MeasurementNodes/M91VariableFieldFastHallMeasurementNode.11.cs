@@ -69,8 +69,8 @@ namespace PrisaDex.MeasurementNodes
 
             // DC current mode reports the excitation in amps, and every other mode reports it in
             // volts. The column's data type and its header label must stay in step.
-            DataType excitationValueDataType = MeasurementMode == HallMeasurementModes.DCCurrentMeasurement ? DataType.ChannelA : DataType.ChannelV;
-            string excitationValueString = MeasurementMode == HallMeasurementModes.DCCurrentMeasurement ? "A" : "V";
+            DataType excitationValueDataType = MeasurementMode == HallMeasurementMode.StandardResistance ? DataType.ChannelA : DataType.ChannelV;
+            string excitationValueString = MeasurementMode == HallMeasurementMode.StandardResistance ? "A" : "V";
 
             // Resistivity-only layout. If resistivity is enabled but RunResistivityInLoop is
             // false, no branch matches. The table is then still registered, but with an empty
@@ -271,8 +271,8 @@ namespace PrisaDex.MeasurementNodes
 
             // Same amps-or-volts choice as in the single-table method. The two must agree so the
             // column matches across tables.
-            DataType excitationValueDataType = MeasurementMode == HallMeasurementModes.DCCurrentMeasurement ? DataType.ChannelA : DataType.ChannelV;
-            string excitationValueString = MeasurementMode == HallMeasurementModes.DCCurrentMeasurement ? "A" : "V";
+            DataType excitationValueDataType = MeasurementMode == HallMeasurementMode.StandardResistance ? DataType.ChannelA : DataType.ChannelV;
+            string excitationValueString = MeasurementMode == HallMeasurementMode.StandardResistance ? "A" : "V";
             columnInfoList.Add(new ColumnInfo(Id,
                 "CarrierType", DataType.ChannelString, "Carrier Type"));
             columnInfoList.Add(new ColumnInfo(Id,

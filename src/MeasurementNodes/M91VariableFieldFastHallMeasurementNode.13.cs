@@ -1,15 +1,6 @@
-using PrisaDex.MCSPlatform.Logging;
-using PrisaDex.MCSPlatform.MLInfrastructure.Sequence;
 using PrisaDex.MCSPlatform.Sequence;
-using PrisaDex.MCSPlatform.Sequence.BinaryBlob;
-using PrisaDex.MCSPlatform.Sequence.Core.Scripting;
-using PrisaDex.MCSPlatform.Sequence.End;
-using PrisaDex.MCSPlatform.Sequence.FieldSteps;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.Scripting;
-using PrisaDex.MCSPlatform.Sequence.Variables;
-using PrisaDex.MeasurementSteps.M91Module;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

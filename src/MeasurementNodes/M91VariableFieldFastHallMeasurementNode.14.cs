@@ -6,12 +6,9 @@ using MathNet.Numerics;
 
 using Newtonsoft.Json;
 
-using Prism.Mvvm;
 
-using PrisaDex.MCSPlatform.Common.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.FrameworkElements.FieldSteps;
 using PrisaDex.ResultsDisplay;
 
 namespace PrisaDex.MeasurementNodes

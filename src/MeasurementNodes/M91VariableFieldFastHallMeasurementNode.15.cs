@@ -1,26 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ML.Devices.McData.Materials;
-using PrisaDex.M91.Data.Contracts.Instrument;
-using PrisaDex.M91.Data.Contracts.Services;
-using PrisaDex.MCSPlatform.Enums.ExecutionEnums;
-using PrisaDex.MCSPlatform.FieldSteps;
-using PrisaDex.MCSPlatform.FieldSteps.Interfaces;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.Sequence.ExecutionNodes;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.Interfaces.Hall;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MCSPlatform.Utilities;
-using PrisaDex.MLInfrastructure.Attributes;
-using PrisaDex.MLInfrastructure.Services;
 using PrisaDex.MLInfrastructure.Types;
-using M91FastHallDriverModule.Driver.Interface;
-using M91FastHallDriverModule.Driver.ML;
-using M91FastHallDriverModule.Driver.ML.Configs;
-using M91FastHallDriverModule.Driver.Settings;
 
 namespace PrisaDex.MeasurementNodes
 {

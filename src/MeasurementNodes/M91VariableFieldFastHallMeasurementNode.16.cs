@@ -1,19 +1,9 @@
 using FluentValidation;
-using PrisaDex.MCSPlatform.CommonServices.Code;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.Loops.Models;
-using PrisaDex.MCSPlatform.Sequence.Measurements;
-using PrisaDex.MCSPlatform.Sequence.NodeBrowser;
-using PrisaDex.MCSPlatform.Sequence.NodeBrowser.Attributes;
-using PrisaDex.MCSPlatform.Sequence.NodeBrowser.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.NodeBrowser.Validations;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.ScriptGenerator.Interpreter.Models.VariableArray;
 using MCSPlatformCommon.Drivers;
 using System;
 using System.Linq;
-using PrisaDex.MeasurementNodes.Enums;
-using PrisaDex.MeasurementNodes.Interfaces;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -53,25 +43,25 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"{reportText.Name} &= $\"<h2>{{{reportTitle.Name}}} [Field = {{{loopFieldDescription.Name}}}]</h2>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-            string excitationValueStart = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(M91VariableFieldFastHallMeasurementSetup.ExcitationValueStart)}";
+            string excitationValueStart = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.ExcitationValueStart)}";
             // FullOptimization and MeasurementMode are written into the script as literals now, so
             // the generated function keeps the settings from generation time. FormatHighLowChoice
             // chooses between the first and second entries of the label and unit pairs.
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportText.Name} &= $\"     {{ReportHelper.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, HallMeasurementMode.{MeasurementMode}, {excitationValueStart}, {{\"Start source current\",\"Start source voltage\"}}, {{\"amp\", \"volt\"}})}}\"", scriptBuilder.CurrentIndent));
-            string excitationValueEnd = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(M91VariableFieldFastHallMeasurementSetup.ExcitationValueEnd)}";
+            string excitationValueEnd = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.ExcitationValueEnd)}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportText.Name} &= $\"     {{ReportHelper.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, HallMeasurementMode.{MeasurementMode}, {excitationValueEnd}, {{\"End source current\",\"End source voltage\"}}, {{\"amp\", \"volt\"}})}}\"", scriptBuilder.CurrentIndent));
-            string blankingTimeInSeconds = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(M91VariableFieldFastHallMeasurementSetup.BlankingTimeInSeconds)}.Value";
+            string blankingTimeInSeconds = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.BlankingTimeInSeconds)}.Value";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportText.Name} &= $\"     {{ReportHelper.{nameof(ReportHelper.FormatSimpleWithUnits)}({blankingTimeInSeconds}, 0.0, \"sec\", \"Blanking time\")}}\"", scriptBuilder.CurrentIndent));
-            string measurementRange = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(M91VariableFieldFastHallMeasurementSetup.MeasurementRange)}.Value";
+            string measurementRange = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.MeasurementRange)}.Value";
             // The unit pair here is ordered volt then amp, the reverse of the excitation lines,
             // because the measured quantity is the opposite of the sourced one. Keep each label
             // paired with its unit.
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportText.Name} &= $\"     {{ReportHelper.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, HallMeasurementMode.{MeasurementMode}, {measurementRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"", scriptBuilder.CurrentIndent));
-            string numberOfPoints = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(M91VariableFieldFastHallMeasurementSetup.NumberOfPoints)}.Value";
+            string numberOfPoints = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.NumberOfPoints)}.Value";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportText.Name} &= $\"     {{ReportHelper.{nameof(ReportHelper.FormatSimple)}({numberOfPoints}, 0.0, \"Number of points\")}}\"", scriptBuilder.CurrentIndent));
-            string minimumRSquared = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(M91VariableFieldFastHallMeasurementSetup.MinimumRSquared)}.Value";
+            string minimumRSquared = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.MinimumRSquared)}.Value";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportText.Name} &= $\"     {{ReportHelper.{nameof(ReportHelper.FormatSimple)}({minimumRSquared}, 0.0, \"Minimum R²\")}}\"", scriptBuilder.CurrentIndent));
-            string complianceLimit = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(M91VariableFieldFastHallMeasurementSetup.ComplianceLimit)}";
+            string complianceLimit = $"{contactCheckResult.Name}.{nameof(ContactCheckMeasurementResult.Setup)}.{nameof(ContactCheckMeasurementSetup.ComplianceLimit)}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportText.Name} &= $\"     {{ReportHelper.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResult.Name}, {FullOptimization.ToVb()}, HallMeasurementMode.{MeasurementMode}, {complianceLimit}, {{\"Compliance voltage\",\"Compliance current\"}}, {{\"volt\", \"amp\"}})}}\"", scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
 

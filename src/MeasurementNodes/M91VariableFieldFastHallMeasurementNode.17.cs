@@ -1,20 +1,10 @@
-using PrisaDex.MCSPlatform.Sequence.Contracts;
 using PrisaDex.MCSPlatform.Sequence.Enums;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using MCSPlatformCommon.Enums.Instruments;
-using Peak.ProductCommon.CommandSet.Functionality;
-using Peak.ProductCommon.Driver.M91.Functionality.Resistivity;
 using MCSPlatformCommon.Drivers;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Peak.ProductCommon.Driver;
-using Peak.ProductCommon.Driver.M91.Functionality.Ethernet;
-using Peak.ProductCommon.Driver.M91.Functionality.MeasurementAbortCondition.Current;
-using Peak.ProductCommon.Driver.Calculations;
-using Peak.ProductCommon.Driver.ContactCheck;
-using Peak.ProductCommon.Driver.Instrument;
 
 namespace PrisaDex.MeasurementNodes
 {

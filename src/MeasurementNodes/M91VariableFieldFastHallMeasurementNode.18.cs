@@ -1,13 +1,6 @@
-using PrisaDex.FFP;
 using PrisaDex.MCSPlatform.Sequence;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.Serialization;
-using PrisaDex.MCSPlatform.Sequence.Units;
-using PrisaDex.MCSPlatform.SQLiteDataAccess;
-using PrisaDex.MeasurementNodes.Controls;
-using PrisaDex.Utilities;
-using MCSPlatform.Sequence;
 using MCSPlatformCommon.Drivers;
 using Newtonsoft.Json;
 using System;
@@ -20,16 +13,6 @@ namespace PrisaDex.MeasurementNodes
     /// </summary>
     public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasurementBase, IVariableFieldHallMeasurementNode
     {
-        /// <summary>
-        /// Determines if summary reports are shown.
-        /// </summary>
-        public bool ShowSummaryReports { get; set; }
-
-        /// <summary>
-        /// Determines if summary reports are saved.
-        /// </summary>
-        public bool SaveSummaryReports { get; set; }
-
         /// <summary>
         /// Builds the FastHall Summary Report subroutine.
         /// </summary>
@@ -58,7 +41,7 @@ namespace PrisaDex.MeasurementNodes
             // subroutines start at the right indentation.
             scriptBuilder.Indent();
 
-            var reportText = new VariableInfo(nameof(reportText), "String", declareAsWithEvents: true);
+            var reportText = new VariableInfo("reportText", "String", declareAsWithEvents: true);
 
             scriptBuilder.Subroutines.Append(reportText.BuildCode().Indent(scriptBuilder.CurrentIndent));
 

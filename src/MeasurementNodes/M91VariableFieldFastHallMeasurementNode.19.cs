@@ -107,7 +107,7 @@ namespace PrisaDex.MeasurementNodes
             // The setup field is always stored in tesla. It is converted to the preferred field
             // units chosen when the script is generated, not when it runs.
             string s6 = $"setupField = Field.Create({setupUserDefinedFieldReadingInTesla}, FieldUnits.Tesla)";
-            s6 += $".{nameof(FieldExtensions.ConvertTo)}({nameof(FieldUnits)}.{UserPreferences.PreferredFieldUnits})";
+            s6 += $".{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{UserPreferences.PreferredFieldUnits})";
             scriptBuilder.Subroutines.Append(s6.Indent(scriptBuilder.CurrentIndent));
 
             string s7 = $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}(setupField.{nameof(Field.ToString)}(), \"Magnetic field value\")}}<br/>\"";
@@ -273,9 +273,9 @@ namespace PrisaDex.MeasurementNodes
                 return;
             }
 
-            // TablesCsv saves both tables and raw HTML. TablesDatabase saves tables only, and
-            // RawData saves raw HTML only.
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.TablesDatabase)
+            // IndividualAndBulk saves both tables and raw HTML. IndividualFiles saves tables only,
+            // and BulkOnly saves raw HTML only.
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualFiles)
             {
                 if (SaveTables)
                 {
@@ -294,7 +294,7 @@ namespace PrisaDex.MeasurementNodes
                 }
             }
 
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.RawData)
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.BulkOnly)
             {
                 // Returning here is equivalent to skipping the raw save, since it is the last step
                 // of the method.
@@ -326,7 +326,7 @@ namespace PrisaDex.MeasurementNodes
                 return;
             }
 
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.TablesDatabase)
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualFiles)
             {
                 if (SaveTables)
                 {
@@ -342,7 +342,7 @@ namespace PrisaDex.MeasurementNodes
                 }
             }
 
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.RawData)
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.BulkOnly)
             {
                 if (!SaveRawData)
                 {
@@ -371,7 +371,7 @@ namespace PrisaDex.MeasurementNodes
                 return;
             }
 
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.TablesDatabase)
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualFiles)
             {
                 if (SaveTables)
                 {
@@ -402,7 +402,7 @@ namespace PrisaDex.MeasurementNodes
                 }
             }
 
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.RawData)
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.BulkOnly)
             {
                 if (!SaveRawData)
                 {
@@ -450,7 +450,7 @@ namespace PrisaDex.MeasurementNodes
                 return;
             }
 
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.TablesDatabase)
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualFiles)
             {
                 string script = $"{dataWriter.Name}.Save({fieldLoopResults.Name}.DataName, {fieldLoopResults.Name})";
                 // The blank line separates this save from preceding generated code in
@@ -487,7 +487,7 @@ namespace PrisaDex.MeasurementNodes
                 return;
             }
 
-            if (DataWriter.SelectedSaveOption == DataSaveOption.TablesCsv || DataWriter.SelectedSaveOption == DataSaveOption.TablesDatabase)
+            if (DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualAndBulk || DataWriter.SelectedSaveOption == DataSaveList.DataSaveOption.IndividualFiles)
             {
                 // The three tables are saved in order Bp, Bm, then combined, each under its own
                 // DataName.

@@ -4,12 +4,10 @@ using System.Linq;
 using FluentValidation;
 using FluentValidation.Results;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.Sequence.Behaviors;
 using PrisaDex.MCSPlatform.Sequence.Enums;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.Validators;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MeasurementNodes.Validators;
 
@@ -377,7 +375,7 @@ namespace PrisaDex.MeasurementNodes
                     GenerateFastHallSubroutine(scriptBuilder,
                                                loopVarSignature,
                                                loopVarParams,
-                                               zeroFieldResistivity, rawHallReport,
+                                               rawHallReport, zeroFieldResistivity,
                                                hallSampleMeasurementResults,
                                                hallSummaryMeasurementResults);
                     break;
@@ -388,8 +386,8 @@ namespace PrisaDex.MeasurementNodes
                     GenerateDcHallSubroutine(scriptBuilder,
                                              loopVarSignature,
                                              loopVarParams,
-                                             contactCheckResults, 
-                                             zeroFieldResistivity, rawHallReport,
+                                             rawHallReport, contactCheckResults,
+                                             zeroFieldResistivity,
                                              hallSampleMeasurementResults,
                                              hallSummaryMeasurementResults);
                     break;
@@ -486,6 +484,7 @@ namespace PrisaDex.MeasurementNodes
                         break;
                     case HallSampleMode.DcHall:
                     case HallSampleMode.DcHallNoReversal:
+                    case HallSampleMode.DcHallOptimized:
                     case HallSampleMode.AcHall:
                         DcHallMeasurementResult.BuildMeasurementResultsMetadata(metadataBuilder, this);
                         break;

@@ -1,18 +1,10 @@
-using PrisaDex.MCSPlatform.Components.Common.Data;
-using PrisaDex.MCSPlatform.Components.Common.Instrument;
-using PrisaDex.MCSPlatform.Components.Interfaces;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.MCSPlatform.Sequence.InstrumentNodes;
-using PrisaDex.MCSPlatform.Sequence.Instruments.Configuration;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.MeasurementNodes.Validators;
-using MCSPlatformCommon.Enums;
-using MCSPlatformCommon.Enums.ResistivityMeasurements;
 using System;
-using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -67,7 +59,7 @@ namespace PrisaDex.MeasurementNodes
         private ManualLoopInfo GetEmbeddedFieldLoopInfo()
         {
             // Any loop type other than Forward maps to a Backward script loop.
-            var embeddedFieldLoopType = FieldLoopType == FieldLoopType.Forward ? ScriptGenerator.LoopType.Forward : ScriptGenerator.LoopType.Backward;
+            var embeddedFieldLoopType = FieldLoopType == FieldLoopType.Discrete ? ScriptGenerator.LoopType.Forward : ScriptGenerator.LoopType.Backward;
             ManualLoopInfo fieldLoopInfo = new ManualLoopInfo(this, embeddedFieldLoopType, DataType.Field)
             {
                 NominalValueVar = LoopField,
@@ -80,7 +72,7 @@ namespace PrisaDex.MeasurementNodes
 
         private ManualLoopInfo GetEmbeddedQmsaFieldLoopInfo()
         {
-            var embeddedFieldLoopType = FieldLoopType == FieldLoopType.Forward ? ScriptGenerator.LoopType.Forward : ScriptGenerator.LoopType.Backward;
+            var embeddedFieldLoopType = FieldLoopType == FieldLoopType.Discrete ? ScriptGenerator.LoopType.Forward : ScriptGenerator.LoopType.Backward;
             ManualLoopInfo fieldLoopInfo = new ManualLoopInfo(this, embeddedFieldLoopType, DataType.FieldQmsaPreference)
             {
                 NominalValueVar = LoopField,

@@ -1,14 +1,10 @@
 using System;
 using System.Linq;
 using System.Text;
-using PrisaDex.FieldSteps;
 using PrisaDex.MCSPlatform.Sequence;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.Services;
-using PrisaDex.ML.DataStorage;
-using PrisaDex.ML.DataStorage.Interfaces;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Types;
@@ -121,7 +117,7 @@ namespace PrisaDex.MeasurementNodes
                         break;
                     case HallSampleMode.DcHall:
                     case HallSampleMode.DcHallOptimized:
-                    case HallSampleMode.DcHall2:
+                    case HallSampleMode.DcHallNoReversal:
                         scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(dcHallResult.BuildCode(), scriptBuilder.CurrentIndent));
                         break;
                     default:
@@ -139,7 +135,7 @@ namespace PrisaDex.MeasurementNodes
 
             // The progress dialog's maximum is the total from progressCalculator, so every
             // IncrementProgress call must match a point counted there.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Script.{nameof(DataStorageScriptChain.ProgressShow)}(\"M91 Variable Field FastHall Measurement\", \"Initializing measurement...\", \"Measurement Progress\", {progressCalculator.TotalProgressPoints})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Script.{nameof(ScriptFunctions.ProgressShow)}(\"M91 Variable Field FastHall Measurement\", \"Initializing measurement...\", \"Measurement Progress\", {progressCalculator.TotalProgressPoints})", scriptBuilder.CurrentIndent));
 
             if (EnableContactCheck && RunContactCheckZeroField)
             {
@@ -238,8 +234,8 @@ namespace PrisaDex.MeasurementNodes
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.DataWriter)} = {dataWriter.Name}", scriptBuilder.CurrentIndent));
                 // The .Value reads the blanking time from resistivityResult, which is declared in
                 // this Sub only when EnableResistivity is set.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.ResistivityBlankingTimeInSeconds)} = {resistivityResultVariableInfo.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(MeasurementSetup.BlankingTimeInSeconds)}.Value", scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.ResistivityExcitationValue)} = {resistivityResultVariableInfo.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(MeasurementSetup.ExcitationValue)}", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.ResistivityBlankingTimeInSeconds)} = {resistivityResultVariableInfo.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.BlankingTimeInSeconds)}.Value", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.ResistivityExcitationValue)} = {resistivityResultVariableInfo.Name}.{nameof(ResistivityMeasurementResult.Setup)}.{nameof(ResistivityMeasurementSetup.ExcitationValue)}", scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.SheetZeroFieldResistivity)} = {zeroFieldResistivity.Name}", scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.MeasurementMode)} = {nameof(HallMeasurementMode)}.{MeasurementMode}", scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(QmsaDataWriter.FieldLoopSpacing)} = {nameof(FieldLoopSpacing)}.{this.FieldLoopSpacing}", scriptBuilder.CurrentIndent));
@@ -318,7 +314,7 @@ namespace PrisaDex.MeasurementNodes
             // Add set step status command to the sub
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(setStepStatusCommand, scriptBuilder.CurrentIndent));
             // StartGoToField begins the ramp to zero field at the end of the step.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.{nameof(FieldControllerSettingsBase.StartGoToField)}({nameof(Field)}.{UserPreferences.PreferredFieldUnits}(0))", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.{nameof(IFieldController.StartGoToField)}({nameof(Field)}.{UserPreferences.PreferredFieldUnits}(0))", scriptBuilder.CurrentIndent));
 
             // End the subroutine
             scriptBuilder.UnIndent();
@@ -393,7 +389,7 @@ namespace PrisaDex.MeasurementNodes
                         break;
                     case HallSampleMode.DcHall:
                     case HallSampleMode.DcHallOptimized:
-                    case HallSampleMode.DcHall2:
+                    case HallSampleMode.DcHallNoReversal:
                         this.GenerateDcHallSubroutine(scriptBuilder, fieldLoopTypedColumnNames, fieldLoopColumnNames, rawHallReport, contactCheckResult, zeroFieldResistivity, hallMeasurementSampleResults, hallMeasurementSummaryResults);
                         this.GenerateBuildDcHallSummaryReportSubroutine(scriptBuilder);
                         this.BuildHallDataSave(scriptBuilder, dataWriter, $"{this.CurrentAddress} DC Hall raw data", rawHallReport, hallMeasurementSampleResults, hallMeasurementSummaryResults, zeroFieldResistivity);
@@ -414,7 +410,7 @@ namespace PrisaDex.MeasurementNodes
                     {
                         case HallSampleMode.FastHall:
                         case HallSampleMode.DcHall:
-                        case HallSampleMode.DcHall2:
+                        case HallSampleMode.DcHallNoReversal:
                             this.GenerateUpdateFieldLoopResultsSubroutine(scriptBuilder, fieldLoopTypedColumnNames, fieldLoopColumnNames, columnNames, fieldLoopResults, resistivityResultVariableInfo, fastHallResult, dcHallResult);
                             this.GenerateAddFieldLoopResultsChartSubroutine(scriptBuilder, typedColumnNames, fieldLoopResults);
                             this.BuildFieldLoopResultsDataSave(scriptBuilder, dataWriter, fieldLoopResults);
@@ -446,7 +442,7 @@ namespace PrisaDex.MeasurementNodes
             {
                 case HallSampleMode.FastHall:
                 case HallSampleMode.DcHall:
-                case HallSampleMode.DcHall2:
+                case HallSampleMode.DcHallNoReversal:
                     if (this.SaveQmsaInputDataRequirementsMet)
                     {
                         this.GenerateUpdateQmsaLoopResultsSubroutine(scriptBuilder, fieldLoopTypedColumnNames, fieldLoopColumnNames, qmsaLoopResults, resistivityResultVariableInfo, fastHallResult, dcHallResult);

@@ -1,17 +1,11 @@
 using System;
 using System.ComponentModel;
-using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Text;
 
 using PrisaDex.MCSPlatform.Sequence;
 using PrisaDex.MCSPlatform.Sequence.Enums;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.MeasurementSteps.Instruments;
-using PrisaDex.MCSPlatform.Sequence.MeasurementSteps.MeasurementAborts;
-using PrisaDex.MCSPlatform.Sequence.MeasurementSteps.ProgressCalculators;
-using PrisaDex.MCSPlatform.Sequence.MeasurementSteps.Shared;
-using PrisaDex.MCSPlatform.Sequence.MeasurementSteps.Slots;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 
 namespace PrisaDex.MeasurementNodes
@@ -119,24 +113,24 @@ namespace PrisaDex.MeasurementNodes
 
             // Invariant formatting keeps the decimal separator as '.' in the generated script,
             // whatever the culture of the generating machine.
-            var loopFieldPoints = new VariableInfo(Name: "fieldValues", Type: "List(Of Double)",
-                DefaultValue: FormattableString.Invariant($"Script.{loopMethod}({start}, {end}, {pointsPerL10}, {nameof(MCSPlatformCommon.Enums.LoopTravel)}.{travel})"));
+            var loopFieldPoints = new VariableInfo(name: "fieldValues", type: "List(Of Double)",
+                initialValue: FormattableString.Invariant($"Script.{loopMethod}({start}, {end}, {pointsPerL10}, {nameof(MCSPlatformCommon.Enums.LoopTravel)}.{travel})"));
 
             scriptBuilder.Subroutines.AppendLine(loopFieldPoints.BuildCode(scriptBuilder.CurrentIndent));
 
-            var loopCounter = new VariableInfo(Name: "loopCounter", Type: "Integer");
+            var loopCounter = new VariableInfo(name: "loopCounter", type: "Integer");
             scriptBuilder.Subroutines.Append(loopCounter.BuildCode(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.Append(LoopField.BuildCode(scriptBuilder.CurrentIndent));
 
-            var loopFieldDescription = new VariableInfo(Name: "loopFieldDescription", Type: "String");
+            var loopFieldDescription = new VariableInfo(name: "loopFieldDescription", type: "String");
             scriptBuilder.Subroutines.Append(loopFieldDescription.BuildCode(scriptBuilder.CurrentIndent));
 
-            var incrementSeries = new VariableInfo(Name: "incrementSeries", Type: "Boolean");
+            var incrementSeries = new VariableInfo(name: "incrementSeries", type: "Boolean");
             scriptBuilder.Subroutines.Append(incrementSeries.BuildCode(scriptBuilder.CurrentIndent, initialize: true));
             scriptBuilder.Subroutines.AppendLine();
 
-            var loopFieldValue = new VariableInfo(Name: "fieldValue", Type: "Double");
+            var loopFieldValue = new VariableInfo(name: "fieldValue", type: "Double");
             scriptBuilder.Subroutines.Append($"For Each {loopFieldValue.Name} As {loopFieldValue.Type} In {loopFieldPoints.Name}"
                 .Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
@@ -151,12 +145,12 @@ namespace PrisaDex.MeasurementNodes
                 .Indent(scriptBuilder.CurrentIndent));
             // The counter is interpolated when the script runs. ExpectedLoopSteps is fixed at
             // generation time, so it must match the length of the field list.
-            statusUpdate = $"Script.{nameof(IScriptBuilder.SetStepStatus)}(\"{CurrentAddress}\", " +
+            statusUpdate = $"Script.{nameof(ScriptFunctions.SetStepStatus)}(\"{CurrentAddress}\", " +
                     $"$\"[{{{loopCounter.Name}}}/{progressCalculator.ExpectedLoopSteps}]\")";
             scriptBuilder.Subroutines.Append(statusUpdate.Indent(scriptBuilder.CurrentIndent));
-            statusUpdate = $"Script.{nameof(IScriptBuilder.ProgressUpdate)}($\"Ramping to field {{{LoopField.Name}.ToString()}} ({{{loopCounter.Name}}}/{progressCalculator.ExpectedLoopSteps})\")";
+            statusUpdate = $"Script.{nameof(ScriptFunctions.ProgressUpdate)}($\"Ramping to field {{{LoopField.Name}.ToString()}} ({{{loopCounter.Name}}}/{progressCalculator.ExpectedLoopSteps})\")";
             scriptBuilder.Subroutines.Append(statusUpdate.Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append($"Script.{nameof(IScriptBuilder.UpdateStatusBar)}($\"Ramping to field {{{LoopField.Name}.ToString()}}\")"
+            scriptBuilder.Subroutines.Append($"Script.{nameof(ScriptFunctions.UpdateStatusBar)}($\"Ramping to field {{{LoopField.Name}.ToString()}}\")"
                 .Indent(scriptBuilder.CurrentIndent));
 
             string update = $"{FieldControllerInstrumentName}.GoToField({LoopField.Name})";
@@ -237,26 +231,26 @@ namespace PrisaDex.MeasurementNodes
                 ? FieldLoopNumberOfPoints
                 : FieldLoopPointsPerDecade;
 
-            var loopFieldPoints = new VariableInfo(Name: "fieldValues", Type: "List(Of Double)",
-                DefaultValue: FormattableString.Invariant($"Script.{loopMethod}({start}, {end}, {pointsPerL10}, {nameof(MCSPlatformCommon.Enums.LoopTravel)}.{travel})"));
+            var loopFieldPoints = new VariableInfo(name: "fieldValues", type: "List(Of Double)",
+                initialValue: FormattableString.Invariant($"Script.{loopMethod}({start}, {end}, {pointsPerL10}, {nameof(MCSPlatformCommon.Enums.LoopTravel)}.{travel})"));
 
             scriptBuilder.Subroutines.AppendLine(loopFieldPoints.BuildCode(scriptBuilder.CurrentIndent));
 
-            var loopCounter = new VariableInfo(Name: "loopCounter", Type: "Integer");
+            var loopCounter = new VariableInfo(name: "loopCounter", type: "Integer");
             scriptBuilder.Subroutines.Append(loopCounter.BuildCode(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.Append(LoopField.BuildCode(scriptBuilder.CurrentIndent));
 
-            var loopPass = new VariableInfo(Name: "loopPass", Type: "Integer");
+            var loopPass = new VariableInfo(name: "loopPass", type: "Integer");
             scriptBuilder.Subroutines.Append(loopPass.BuildCode(scriptBuilder.CurrentIndent));
 
-            var loopFieldDescription = new VariableInfo(Name: "loopFieldDescription", Type: "String");
+            var loopFieldDescription = new VariableInfo(name: "loopFieldDescription", type: "String");
             scriptBuilder.Subroutines.Append(loopFieldDescription.BuildCode(scriptBuilder.CurrentIndent));
 
-            var incrementSeries = new VariableInfo(Name: "incrementSeries", Type: "Boolean");
+            var incrementSeries = new VariableInfo(name: "incrementSeries", type: "Boolean");
             scriptBuilder.Subroutines.Append(incrementSeries.BuildCode(scriptBuilder.CurrentIndent, initialize: true));
 
-            var loopFieldValue = new VariableInfo(Name: "fieldValue", Type: "Double");
+            var loopFieldValue = new VariableInfo(name: "fieldValue", type: "Double");
             scriptBuilder.Subroutines.Append($"For Each {loopFieldValue.Name} As {loopFieldValue.Type} In {loopFieldPoints.Name}"
                 .Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
@@ -272,12 +266,12 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine(
                 $"{loopFieldDescription.Name} = IIf({loopPass.Name} = 1, $\"{{{LoopField.Name}.ToString}} (B+)\", $\"{{{LoopField.Name}.ToString}} (B-)\")"
                 .Indent(scriptBuilder.CurrentIndent));
-            statusUpdate = $"Script.{nameof(IScriptBuilder.SetStepStatus)}(\"{CurrentAddress}\", " +
+            statusUpdate = $"Script.{nameof(ScriptFunctions.SetStepStatus)}(\"{CurrentAddress}\", " +
                     $"$\"[{{{loopCounter.Name}}}/{progressCalculator.ExpectedLoopSteps}]\")";
             scriptBuilder.Subroutines.Append(statusUpdate.Indent(scriptBuilder.CurrentIndent));
-            statusUpdate = $"Script.{nameof(IScriptBuilder.ProgressUpdate)}($\"Ramping to field {{{LoopField.Name}.ToString()}} ({{{loopCounter.Name}}}/{progressCalculator.ExpectedLoopSteps})\")";
+            statusUpdate = $"Script.{nameof(ScriptFunctions.ProgressUpdate)}($\"Ramping to field {{{LoopField.Name}.ToString()}} ({{{loopCounter.Name}}}/{progressCalculator.ExpectedLoopSteps})\")";
             scriptBuilder.Subroutines.Append(statusUpdate.Indent(scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append($"Script.{nameof(IScriptBuilder.UpdateStatusBar)}($\"Ramping to field {{{LoopField.Name}.ToString()}}\")"
+            scriptBuilder.Subroutines.Append($"Script.{nameof(ScriptFunctions.UpdateStatusBar)}($\"Ramping to field {{{LoopField.Name}.ToString()}}\")"
                 .Indent(scriptBuilder.CurrentIndent));
 
             string update = $"{FieldControllerInstrumentName}.GoToField({LoopField.Name})";

@@ -4,11 +4,7 @@ using System.Linq;
 using System.Text;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.UI.Parameters;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.Utility;
-using PrisaDex.Utility.Extensions;
-using PrisaDex.Utility.OperationResult;
 using M91FastHallDriverModule.Plugin;
 
 namespace PrisaDex.MeasurementNodes
@@ -415,8 +411,8 @@ namespace PrisaDex.MeasurementNodes
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(script.ToString(), scriptBuilder.CurrentIndent));
 
                 scriptBuilder.Subroutines.Append(IsBulk
-                    ? ScriptHelpers.Indent($"{loopResistivity.Name} = {resistivityResult.Name}.{nameof(ResistivityOutput.ResistivityAverageInOhmMeters)}", scriptBuilder.CurrentIndent)
-                    : ScriptHelpers.Indent($"{loopResistivity.Name} = {resistivityResult.Name}.{nameof(ResistivityOutput.SheetResistivityAverageInOhmsPerSquare)}", scriptBuilder.CurrentIndent));
+                    ? ScriptHelpers.Indent($"{loopResistivity.Name} = {resistivityResult.Name}.{nameof(ResistivityMeasurementResult.ResistivityAverageInOhmMeters)}", scriptBuilder.CurrentIndent)
+                    : ScriptHelpers.Indent($"{loopResistivity.Name} = {resistivityResult.Name}.{nameof(ResistivityMeasurementResult.SheetResistivityAverageInOhmsPerSquare)}", scriptBuilder.CurrentIndent));
 
                 if ((ShowSummaryReports || SaveSummaryReports) && summaryReport is not null)
                 {
@@ -463,7 +459,7 @@ namespace PrisaDex.MeasurementNodes
 
                 switch (SelectedHallSampleMode)
                 {
-                    case HallSampleMode.FastHallOnly:
+                    case HallSampleMode.FastHall:
                     {
                         IncrementProgress(scriptBuilder, "Performing FastHall measurement", progressCalculator.HallIncrement);
                         hallType = "FastHall";
@@ -498,10 +494,11 @@ namespace PrisaDex.MeasurementNodes
                         break;
                     }
 
-                    // FastHallAndDC takes the DC Hall path here, so only the DC Hall result is
-                    // produced inside the loop.
-                    case HallSampleMode.FastHallAndDC:
-                    case HallSampleMode.DCHallOnly:
+                    // Every DC Hall mode takes the DC Hall path here, so only the DC Hall result
+                    // is produced inside the loop.
+                    case HallSampleMode.DcHall:
+                    case HallSampleMode.DcHallNoReversal:
+                    case HallSampleMode.DcHallOptimized:
                     {
                         IncrementProgress(scriptBuilder, "Performing DC Hall measurement", progressCalculator.HallIncrement);
                         hallType = "DC Hall";

@@ -124,7 +124,7 @@ namespace PrisaDex.MeasurementNodes
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(
                     $".{nameof(DcHallMeasurementSetup.BlankingTimeInSeconds)} = {contactCheckResults.Name}.Setup.{nameof(ContactCheckMeasurementSetup.BlankingTimeInSeconds)}", scriptBuilder.CurrentIndent));
             }
-            else if (MeasurementMode == M91PSMeasurementMode.HallCurrent)
+            else if (MeasurementMode == HallMeasurementMode.StandardResistance)
             {
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(
                      "." + nameof(DcHallMeasurementSetup.ExcitationType) + " = " + nameof(ExcitationType) + "." + nameof(ExcitationType.Current), scriptBuilder.CurrentIndent));

@@ -79,7 +79,7 @@ namespace PrisaDex.MeasurementNodes
                 var hallVoltageRangeString = !HallVoltageAutoRange ? $"{nameof(SpecialDouble.Create)}({HallVoltageRange.ToString(CultureInfo.InvariantCulture)})" : nameof(SpecialDouble.Auto);
                 var hallCurrentRangeString = !HallCurrentAutoRange ? $"{nameof(SpecialDouble.Create)}({HallCurrentRange.ToString(CultureInfo.InvariantCulture)})" : nameof(SpecialDouble.Auto);
 
-                if (MeasurementMode == HallMeasurementMode.Current)
+                if (MeasurementMode == HallMeasurementMode.StandardResistance)
                 {
                     scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".ExcitationType = ExcitationType.Current", (int)scriptBuilder.CurrentIndent));
                     scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ComplianceLimit)} = {ComplianceLimit}"), (int)scriptBuilder.CurrentIndent)); // Volts
@@ -145,7 +145,7 @@ namespace PrisaDex.MeasurementNodes
 
             // Both branches end here, so the sample limit, NPLC, SNR, resistivity and field
             // reading are written whatever the optimization mode.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.UserDefinedFieldReadingInTesla)} = {fieldValueInTesla.Name}.{nameof(SpecialDouble.Value)}.{nameof(Measurement<double>.Value)}"), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.UserDefinedFieldReadingInTesla)} = {fieldValueInTesla.Name}.{nameof(SpecialDouble.Value)}.{nameof(Nullable<double>.Value)}"), (int)scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End With", (int)scriptBuilder.CurrentIndent));
 

@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using FluentValidation;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.SerializableMeasurements;
-using PrisaDex.MCSPlatform.Infrastructure;
 using MCSPlatformCommon.Drivers;
 
 namespace PrisaDex.MeasurementNodes
@@ -71,8 +69,8 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
 
             // Dealing with displaying data.
-            var rawDataDisplayed = new VariableInfo(nameof(rawDataDisplayed), nameof(Boolean), bool.FalseString, null, true);
-            var tablesDisplayed = new VariableInfo(nameof(tablesDisplayed), nameof(Boolean), bool.FalseString, null, true);
+            var rawDataDisplayed = new VariableInfo("rawDataDisplayed", nameof(Boolean), bool.FalseString, null, true);
+            var tablesDisplayed = new VariableInfo("tablesDisplayed", nameof(Boolean), bool.FalseString, null, true);
             // The flag declarations are emitted under exactly the same conditions as the blocks at
             // the raw data and tables steps that read them. Changing one condition without the
             // other leaves the script referencing an undeclared name or declaring an unused one.
@@ -187,7 +185,7 @@ namespace PrisaDex.MeasurementNodes
                 // voltage range drives the measurement, and the compliance comes from
                 // ComplianceLimit. Voltage bias swaps both ranges and takes its compliance from
                 // CurrentLimit, still written under the ComplianceLimit property name.
-                if (MeasurementMode == ResistivityMeasurementMode.CurrentBias)
+                if (MeasurementMode == HallMeasurementMode.StandardResistance)
                 {
                     scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(".ExcitationType = ExcitationType.Current", scriptBuilder.CurrentIndent));
                     scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(string.Format(CultureInfo.InvariantCulture, ".{0} = {1}", nameof(ComplianceLimit), ComplianceLimit), scriptBuilder.CurrentIndent));
@@ -285,7 +283,7 @@ namespace PrisaDex.MeasurementNodes
             var contactCheckOptimizationSetup = GenerateOptimizationSetup(scriptBuilder);
 
             scriptBuilder.Subroutines.AppendLine();
-            var contactCheckMeasurementResult = new VariableInfo(nameof(contactCheckMeasurementResult), nameof(ContactCheckMeasurementResult), null, null, true);
+            var contactCheckMeasurementResult = new VariableInfo("contactCheckMeasurementResult", nameof(ContactCheckMeasurementResult), null, null, true);
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckMeasurementResult.BuildCode(), scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckMeasurementResult.Name + " = " + HallInstrumentName + ".MeasureContactCheckOptimization(" + contactCheckOptimizationSetup.Name + ")", scriptBuilder.CurrentIndent));
 
@@ -359,7 +357,7 @@ namespace PrisaDex.MeasurementNodes
             var contactCheckOptimizationSetup = GenerateOptimizationSetup(scriptBuilder);
 
             scriptBuilder.Subroutines.AppendLine();
-            var contactCheckMeasurementResult = new VariableInfo(nameof(contactCheckMeasurementResult), nameof(ContactCheckMeasurementResult), null, null, true);
+            var contactCheckMeasurementResult = new VariableInfo("contactCheckMeasurementResult", nameof(ContactCheckMeasurementResult), null, null, true);
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckMeasurementResult.BuildCode(), scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckMeasurementResult.Name + " = " + HallInstrumentName + ".MeasureContactCheckOptimization(" + contactCheckOptimizationSetup.Name + ")", scriptBuilder.CurrentIndent));
 

@@ -8,6 +8,8 @@ using System.Windows;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MLInfrastructure.Types;
+using PrisaDex.ResultsDisplay;
+using PrisaDex.ResultsDisplay.Charts;
 
 namespace PrisaDex.MeasurementNodes
 {
@@ -126,7 +128,7 @@ namespace PrisaDex.MeasurementNodes
 
                 VariableInfo table = new("table", nameof(Table));
                 scriptBuilder.Subroutines.Append(table.BuildCode(0, false).Indent((int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append((table.Name + " = Script." + nameof(ScriptClientExtender.CreateTable) + "(" + measurementResult + ")").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append((table.Name + " = Script." + nameof(ScriptInstruments.ResultViewerFunctions.CreateTable) + "(" + measurementResult + ")").Indent((int)scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append((table.Name + "." + nameof(Table.Title) + " = " + measurementResult + ".DataName").Indent((int)scriptBuilder.CurrentIndent));
 
                 scriptBuilder.Subroutines.Append((tablesArray.Name + ".Add" + "(" + table.Name + ")").Indent((int)scriptBuilder.CurrentIndent));
@@ -134,7 +136,7 @@ namespace PrisaDex.MeasurementNodes
 
                 VariableInfo chart = new("chart", nameof(Chart));
                 scriptBuilder.Subroutines.Append(chart.BuildCode(0, false).Indent((int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append((chart.Name + " = Script." + nameof(ScriptClientExtender.CreateChart) + "()").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append((chart.Name + " = Script." + nameof(ScriptInstruments.ResultViewerFunctions.CreateChart) + "()").Indent((int)scriptBuilder.CurrentIndent));
 
                 VariableInfo isStandardResistance = new("isStandardResistance", nameof(Boolean));
                 VariableInfo xAxisName = new("xAxisName", nameof(String), "IIF(" + isStandardResistance.Name + ", \"Current [A]\", \"Voltage [V]\")");
@@ -160,13 +162,13 @@ namespace PrisaDex.MeasurementNodes
 
                 scriptBuilder.Subroutines.Append(xAxis.BuildCode(0, false).Indent((int)scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append(yAxis.BuildCode(0, false).Indent((int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append((xAxis.Name + " = " + chart.Name + "." + nameof(IChart.AddXAxis) + "(" + xAxisName.Name + ", " + nameof(DataType) + "." + nameof(DataType.Double) + ", " + nameof(XAxisScale) + "." + nameof(XAxisScale.Linear) + ")").Indent((int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append((yAxis.Name + " = " + chart.Name + "." + nameof(IChart.AddYAxis) + "(" + yAxisName.Name + ", " + nameof(DataType) + "." + nameof(DataType.Double) + ", " + nameof(YAxisScale) + "." + nameof(YAxisScale.Linear) + ")").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append((xAxis.Name + " = " + chart.Name + "." + nameof(IChartScript.AddXAxis) + "(" + xAxisName.Name + ", " + nameof(DataType) + "." + nameof(DataType.Double) + ", " + nameof(XAxisScale) + "." + nameof(XAxisScale.Linear) + ")").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append((yAxis.Name + " = " + chart.Name + "." + nameof(IChartScript.AddYAxis) + "(" + yAxisName.Name + ", " + nameof(DataType) + "." + nameof(DataType.Double) + ", " + nameof(YAxisScale) + "." + nameof(YAxisScale.Linear) + ")").Indent((int)scriptBuilder.CurrentIndent));
 
                 scriptBuilder.Subroutines.AppendLine();
 
                 // The fit curve uses the column named "Fit" for Y and xColumn for X.
-                scriptBuilder.Subroutines.Append((chartSeries.Name + " = " + chart.Name + "." + nameof(IChart.AddSeries) + "(" + measurementResult + ", \"Fit\", " + xAxis.Name + ", " + xColumn.Name + ", " + yAxis.Name + ", \"Fit\")").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append((chartSeries.Name + " = " + chart.Name + "." + nameof(IChartScript.AddSeries) + "(" + measurementResult + ", \"Fit\", " + xAxis.Name + ", " + xColumn.Name + ", " + yAxis.Name + ", \"Fit\")").Indent((int)scriptBuilder.CurrentIndent));
                 // The emitted "Fit" series goes into the series list so the closing loop can call
                 // Increment on it each time this subroutine runs; the "Data" series below is never
                 // added to that list.
@@ -205,7 +207,7 @@ namespace PrisaDex.MeasurementNodes
                 
                 VariableInfo tableTab = new("zeroFieldContactCheckTablesTab_" + ScriptFriendlyAddress, nameof(ResultsTab));
                 scriptBuilder.Subroutines.Append(tableTab.BuildCode(0, false).Indent((int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append((tableTab.Name + $" = Script.{nameof(ScriptClientExtender.CreateResultsTab)}(\"Zero-field Contact Check Tables\", {rows}, 2)").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append((tableTab.Name + $" = Script.{nameof(ScriptInstruments.ResultViewerFunctions.CreateResultsTab)}(\"Zero-field Contact Check Tables\", {rows}, 2)").Indent((int)scriptBuilder.CurrentIndent));
                 // Each Add places one table at (row, column) with a 1x1 span. Tables 0 and 1 fill
                 // the first column top to bottom, and tables 2 and 3 fill the second column. The
                 // emitted script assumes the results collection holds at least 4 entries, or 6 for
@@ -227,7 +229,7 @@ namespace PrisaDex.MeasurementNodes
 
                 VariableInfo chartTab = new("zeroFieldContactCheckChartsTab_" + ScriptFriendlyAddress, nameof(ResultsTab));
                 scriptBuilder.Subroutines.Append(chartTab.BuildCode(0, false).Indent((int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append((chartTab.Name + $" = Script.{nameof(ScriptClientExtender.CreateResultsTab)}(\"Zero-field Contact Check Charts\", {rows}, 2)").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append((chartTab.Name + $" = Script.{nameof(ScriptInstruments.ResultViewerFunctions.CreateResultsTab)}(\"Zero-field Contact Check Charts\", {rows}, 2)").Indent((int)scriptBuilder.CurrentIndent));
                 // Charts use the same grid positions as the tables, so the chart for a contact
                 // pair sits in the same cell as its table on the other tab.
                 scriptBuilder.Subroutines.Append((chartTab.Name + ".Add(" + chartsArray.Name + "(0), 0, 0, 1, 1)").Indent((int)scriptBuilder.CurrentIndent));

@@ -1,5 +1,4 @@
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -32,28 +31,28 @@ namespace PrisaDex.MeasurementNodes
 			// In Standard mode the sample is driven with current, so the measured quantity is
 			// voltage and the voltage range applies. In any other mode it is driven with voltage,
 			// so the current range applies, and CurrentLimit replaces ComplianceLimit.
-			if (MeasurementMode == HallMeasurementMode.Standard)
+			if (MeasurementMode == HallMeasurementMode.StandardResistance)
 			{
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ExcitationType)} = ExcitationType.Current", scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ComplianceLimit)} = {ComplianceLimit}"), scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ExcitationValueStart)} = {ContactCheckStartExcitation}"), scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ExcitationValueEnd)} = {ContactCheckEndExcitation}"), scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.MeasurementRange)} = {nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.SpecialDouble)}.{voltageRange}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent($".{nameof(ContactCheckMeasurementSetup.ExcitationType)} = ExcitationType.Current", scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.ComplianceLimit)} = {ComplianceLimit}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.ExcitationValueStart)} = {ContactCheckStartExcitation}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.ExcitationValueEnd)} = {ContactCheckEndExcitation}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{voltageRange}"), scriptBuilder.CurrentIndent));
 			}
 			else
 			{
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ExcitationType)} = ExcitationType.Voltage", scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ComplianceLimit)} = {CurrentLimit}"), scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ExcitationValueStart)} = {ContactCheckStartExcitationVoltage}"), scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ExcitationValueEnd)} = {ContactCheckEndExcitationVoltage}"), scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.MeasurementRange)} = {nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.SpecialDouble)}.{currentRange}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent($".{nameof(ContactCheckMeasurementSetup.ExcitationType)} = ExcitationType.Voltage", scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.ComplianceLimit)} = {CurrentLimit}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.ExcitationValueStart)} = {ContactCheckStartExcitationVoltage}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.ExcitationValueEnd)} = {ContactCheckEndExcitationVoltage}"), scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{currentRange}"), scriptBuilder.CurrentIndent));
 			}
 			// The excitation range is always Auto here, whatever the mode; only the measurement
 			// range follows the user's auto/fixed choice.
-			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.ExcitationRange)} = {nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.SpecialDouble)}.{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.SpecialDouble.Auto)}", scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.BlankingTimeInSeconds)} = {nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.SpecialDouble)}.Create({BlankingTime})"), scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.NumberOfPoints)} = {nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.SpecialInteger)}.Create({ContactCheckNumberOfPoints})"), scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.MinimumRSquared)} = {nameof(MagnetLib.Lib.Script.Task.ResistivityMeasurementTask.SpecialDouble)}.Create({ContactCheckMinimumRSquared})"), scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent($".{nameof(ContactCheckMeasurementSetup.ExcitationRange)} = {nameof(SpecialDouble)}.{nameof(SpecialDouble.Auto)}", scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.BlankingTimeInSeconds)} = {nameof(SpecialDouble)}.Create({BlankingTime})"), scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.NumberOfPoints)} = {nameof(SpecialInteger)}.Create({ContactCheckNumberOfPoints})"), scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(ContactCheckMeasurementSetup.MinimumRSquared)} = {nameof(SpecialDouble)}.Create({ContactCheckMinimumRSquared})"), scriptBuilder.CurrentIndent));
 
 			scriptBuilder.UnIndent();
 			scriptBuilder.Subroutines.Append(MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers.Indent("End With", scriptBuilder.CurrentIndent));
@@ -216,7 +215,7 @@ namespace PrisaDex.MeasurementNodes
 					var metadata = measurementResultsMetadata[j];
 					// Every metadata entry becomes a global MeasurementResults variable and is
 					// declared, even when no list below receives it.
-					var measurementResultsVariable = new MCSPlatform.Sequence.ScriptGenerator.VariableInfo(metadata.VariableName, nameof(MagnetLib.Lib.Script.Task.MeasurementResults), null, null, true);
+					var measurementResultsVariable = new MCSPlatform.Sequence.ScriptGenerator.VariableInfo(metadata.VariableName, nameof(MeasurementResults), null, null, true);
 					scriptBuilder.GlobalVariables.Add(measurementResultsVariable);
 					DeclareMeasurementResult(scriptBuilder, metadata);
 
@@ -284,7 +283,7 @@ namespace PrisaDex.MeasurementNodes
 				for (var j = metadataOffsets[i]; j < metadataOffsets[i + 1]; j++)
 				{
 					var metadata = measurementResultsMetadata[j];
-					var measurementResultsVariable = new MCSPlatform.Sequence.ScriptGenerator.VariableInfo(metadata.VariableName, nameof(MagnetLib.Lib.Script.Task.MeasurementResults), null, null, true);
+					var measurementResultsVariable = new MCSPlatform.Sequence.ScriptGenerator.VariableInfo(metadata.VariableName, nameof(MeasurementResults), null, null, true);
 					scriptBuilder.GlobalVariables.Add(measurementResultsVariable);
 					DeclareMeasurementResult(scriptBuilder, metadata);
 

@@ -1,11 +1,7 @@
 using PrisaDex.MCSPlatform.Sequence;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.ViewModels;
-using PrisaDex.MCSPlatformCommon.BaseClasses;
-using PrisaDex.MCSPlatformCommon.Models;
 using PrisaDex.MeasurementNodes.Validators;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.ScriptContext;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -16,7 +12,8 @@ namespace PrisaDex.MeasurementNodes
     /// <summary>
 	/// This class represents an M91 Variable Field FastHall Measurement Node. This Measurement Node includes a nested tree structure for various different measurements.
 	/// </summary>
-	public class M91VariableFieldFastHallMeasurementNode : M91HallMeasurementBase, IVariableFieldHallMeasurementNode, IHallMeasurementNode
+	[DataContract(Namespace = "")]
+	public partial class M91VariableFieldFastHallMeasurementNode : M91HallMeasurementBase, IVariableFieldHallMeasurementNode, IHallMeasurementNode
     {
         public const string TitleText = "M91 Variable Field FastHall Measurement";
         /// <summary>

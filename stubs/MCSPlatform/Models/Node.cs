@@ -8,6 +8,7 @@ using FluentValidation.Results;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MCSPlatformCommon.Interfaces;
+using Prism.Ioc;
 
 namespace PrisaDex.MCSPlatform.Models
 {
@@ -24,6 +25,7 @@ namespace PrisaDex.MCSPlatform.Models
         protected Node()
         {
             Id = System.Guid.NewGuid().ToString();
+            UserPreferences = ContainerLocator.Container?.Resolve<IUserPreferences>();
         }
 
         /// <inheritdoc />
@@ -58,7 +60,7 @@ namespace PrisaDex.MCSPlatform.Models
         /// <summary>Identity of the script the node belongs to; set by the sequence.</summary>
         public string ScriptGroupId { get; set; }
 
-        /// <summary>The user's preferences; handed to the node by the host.</summary>
+        /// <summary>The user's preferences; the host's, from the container, when the node is created.</summary>
         public IUserPreferences UserPreferences { get; set; }
 
         /// <summary>The instruments the node uses.</summary>

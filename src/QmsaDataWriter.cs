@@ -191,16 +191,15 @@ namespace PrisaDex
          var random = new Random();
          if (rowsToSkip > 0)
          {
-            // Row numbers are drawn as round(rowCount * NextDouble()) + startingRowIndex, which
-            // ranges from startingRowIndex to startingRowIndex + rowCount inclusive. A drawn
-            // number is retried only while it is already in the list and is not zero, so a zero
-            // can appear more than once.
+            // Row numbers (one more than the row index, as compared below) are drawn from
+            // startingRowIndex + 1 to startingRowIndex + rowCount, and a number already drawn is
+            // drawn again, so exactly rowsToSkip rows are left out.
             for (var i = 1; i <= rowsToSkip; i++)
             {
-               var randomValue = (int)Math.Round(rowCount * random.NextDouble()) + startingRowIndex;
-               while (skippedRows.IndexOf(randomValue) != -1 && randomValue != 0)
+               var randomValue = random.Next(rowCount) + startingRowIndex + 1;
+               while (skippedRows.IndexOf(randomValue) != -1)
                {
-                  randomValue = (int)Math.Round(rowCount * random.NextDouble()) + startingRowIndex;
+                  randomValue = random.Next(rowCount) + startingRowIndex + 1;
                }
 
                skippedRows.Add(randomValue);

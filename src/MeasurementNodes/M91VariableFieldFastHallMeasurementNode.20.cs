@@ -58,7 +58,7 @@ namespace PrisaDex.MeasurementNodes
         }
         private ManualLoopInfo GetEmbeddedFieldLoopInfo()
         {
-            // Any loop type other than Forward maps to a Backward script loop.
+            // A discrete loop maps to a Forward script loop, a continuous one to a Backward loop.
             var embeddedFieldLoopType = FieldLoopType == FieldLoopType.Discrete ? ScriptGenerator.LoopType.Forward : ScriptGenerator.LoopType.Backward;
             ManualLoopInfo fieldLoopInfo = new ManualLoopInfo(this, embeddedFieldLoopType, DataType.Field)
             {

@@ -137,6 +137,10 @@ namespace PrisaDex.Tests
             var next = script.IndexOf("    Next", script.IndexOf("For Each fieldValue", StringComparison.Ordinal), StringComparison.Ordinal);
             Assert.True(script.IndexOf("qmsaWriter.WriteQmsaInputFile(\"QMSA File\", qmsaStartingRowIndex)", StringComparison.Ordinal) > next);
 
+            // Optimized DC Hall visits each field value twice and writes one QMSA row per value.
+            node.SelectedHallSampleMode = HallSampleMode.DcHallOptimized;
+            Assert.Contains("qmsaStartingRowIndex += fieldValues.Count / 2", Script(node));
+
             // DC Hall without field reversal gives no QMSA data: no writer is set up.
             node.SelectedHallSampleMode = HallSampleMode.DcHallNoReversal;
             Assert.DoesNotContain("QmsaDataWriter", Script(node));

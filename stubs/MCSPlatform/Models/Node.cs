@@ -8,6 +8,7 @@ using FluentValidation.Results;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MCSPlatformCommon.Interfaces;
+using Prism.Ioc;
 
 namespace PrisaDex.MCSPlatform.Models
 {
@@ -24,6 +25,7 @@ namespace PrisaDex.MCSPlatform.Models
         protected Node()
         {
             Id = System.Guid.NewGuid().ToString();
+            UserPreferences = ContainerLocator.Container?.Resolve<IUserPreferences>();
         }
 
         /// <inheritdoc />
@@ -61,7 +63,7 @@ namespace PrisaDex.MCSPlatform.Models
         /// <summary>Identity of the script the node belongs to; set by the sequence.</summary>
         public string ScriptGroupId { get; set; }
 
-        /// <summary>The user's preferences; handed to the node by the host.</summary>
+        /// <summary>The user's preferences; the host's, from the container, when the node is created.</summary>
         public IUserPreferences UserPreferences { get; set; }
 
         /// <summary>The instruments the node uses.</summary>
@@ -75,6 +77,12 @@ namespace PrisaDex.MCSPlatform.Models
 
         /// <summary>True when the last validation found errors.</summary>
         public bool HasErrors => ValidationResult != null && !ValidationResult.IsValid;
+
+        /// <summary>Status text the node shows next to its title; empty while there is none.</summary>
+        public string StatusData { get; set; }
+
+        /// <summary>How many setup tabs the node's editor shows.</summary>
+        public int SetupTabsCount { get; set; }
 
         /// <summary>Adds the node's code to the script.</summary>
         public abstract void BuildScript(IScriptBuilder scriptBuilder);

@@ -6,6 +6,7 @@ using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MeasurementNodes;
+using PrisaDex.MeasurementNodes.ViewModels;
 using PrisaDex.MeasurementNodes.Views;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
@@ -32,15 +33,15 @@ namespace PrisaDex
 
         /// <summary>
         /// Registers the views the host navigates to by name: the device settings view that
-        /// M91FastHallSettings.ShowProperties requests, and the node views. The container builds
-        /// each view's view model for its constructor.
+        /// M91FastHallSettings.ShowProperties requests, and the node views. Each view is created
+        /// when it is navigated to, with its view model from the container.
         /// </summary>
         public void RegisterTypes(IContainerRegistry containerRegistry)
         {
-            containerRegistry.RegisterForNavigation<M91FastHallSettingsView>(nameof(M91FastHallSettingsView));
-            containerRegistry.RegisterForNavigation<M91FastHallMeasurementNodeView>(nameof(M91FastHallMeasurementNodeView));
-            containerRegistry.RegisterForNavigation<M91VariableFieldFastHallMeasurementNodeView>(nameof(M91VariableFieldFastHallMeasurementNodeView));
-            containerRegistry.RegisterForNavigation<M91VoltageVsSettleNodeView>(nameof(M91VoltageVsSettleNodeView));
+            containerRegistry.Register(typeof(object), c => new M91FastHallSettingsView(c.Resolve<M91FastHallSettingsViewModel>()), nameof(M91FastHallSettingsView));
+            containerRegistry.Register(typeof(object), c => new M91FastHallMeasurementNodeView(c.Resolve<M91FastHallMeasurementNodeViewModel>()), nameof(M91FastHallMeasurementNodeView));
+            containerRegistry.Register(typeof(object), c => new M91VariableFieldFastHallMeasurementNodeView(c.Resolve<M91VariableFieldFastHallMeasurementNodeViewModel>()), nameof(M91VariableFieldFastHallMeasurementNodeView));
+            containerRegistry.Register(typeof(object), c => new M91VoltageVsSettleNodeView(c.Resolve<M91VoltageVsSettleNodeViewModel>()), nameof(M91VoltageVsSettleNodeView));
         }
 
         /// <summary>

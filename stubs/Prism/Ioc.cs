@@ -29,6 +29,9 @@ namespace Prism.Ioc
 
         /// <summary>Registers <paramref name="to"/> as the one instance of <paramref name="from"/>.</summary>
         IContainerRegistry RegisterSingleton(Type from, Type to);
+
+        /// <summary>Registers <paramref name="factoryMethod"/> under <paramref name="name"/> to create each <paramref name="type"/> resolved.</summary>
+        IContainerRegistry Register(Type type, Func<IContainerProvider, object> factoryMethod, string name);
     }
 
     /// <summary>A container that is both registry and provider.</summary>
@@ -65,6 +68,12 @@ namespace Prism.Ioc
         public IContainerRegistry Register(Type from, Type to, string name)
         {
             registrations[(from, name)] = () => Create(to);
+            return this;
+        }
+
+        public IContainerRegistry Register(Type type, Func<IContainerProvider, object> factoryMethod, string name)
+        {
+            registrations[(type, name)] = () => factoryMethod(this);
             return this;
         }
 
@@ -129,11 +138,6 @@ namespace Prism.Ioc
             return registry.RegisterInstance(typeof(T), instance);
         }
 
-        /// <summary>Registers the view <typeparamref name="TView"/> as the navigation target <paramref name="name"/>.</summary>
-        public static IContainerRegistry RegisterForNavigation<TView>(this IContainerRegistry registry, string name)
-        {
-            return registry.Register(typeof(object), typeof(TView), name);
-        }
     }
 
     /// <summary>Holds the application's container.</summary>

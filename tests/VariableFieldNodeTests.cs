@@ -193,6 +193,12 @@ namespace PrisaDex.Tests
             // The loaded node validates again.
             loaded.ValidateModel();
             Assert.Equal(new[] { HallMeasurementResources.DcHallOptimized_RequiresResistivityZeroFieldAndInLoop, HallMeasurementResources.Qmsa_RequiresResistivityZeroFieldAndInLoop }, loaded.ValidationResult.Errors.Select(e => e.ErrorMessage));
+
+            // The loaded node builds the same script (the progress dialog setting is not saved).
+            loaded.CurrentAddress = node.CurrentAddress;
+            loaded.IncludeProgressDialog = node.IncludeProgressDialog;
+            node.FieldLoopResistivityMeasurementBehavior = loaded.FieldLoopResistivityMeasurementBehavior = FieldLoopMeasurementBehavior.MeasureAtZeroFieldAndLoopValues;
+            Assert.Equal(Script(node), Script(loaded));
         }
 
         private static string[] Errors(M91VariableFieldFastHallMeasurementNode node)

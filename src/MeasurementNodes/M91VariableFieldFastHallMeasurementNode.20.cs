@@ -86,7 +86,7 @@ namespace PrisaDex.MeasurementNodes
         }
 
         #region OnDeserialized
-        /// <summary> Restores the validator, the node name and default NPLC values after deserialization.</summary>
+        /// <summary> Restores the validator, the metadata offsets, the loop field variables, the node name and default NPLC values after deserialization.</summary>
         /// <param name="c">The streaming context.</param>
         [OnDeserialized]
         private void OnDeserialized(StreamingContext c)
@@ -95,6 +95,8 @@ namespace PrisaDex.MeasurementNodes
             {
                 validator = new M91VariableFieldFastHallMeasurementNodeValidator();
             }
+            metadataOffsets = new System.Collections.Generic.List<int>();
+            CreateLoopFieldVariables();
             Name = TitleText;
 
             // A stored value of zero is replaced with one, so a loaded sequence never runs with a

@@ -71,7 +71,7 @@ namespace PrisaDex.MeasurementNodes
         /// <summary>
         /// These offsets are kept per node instance and are owned by this node.
         /// </summary>
-        private readonly List<int> metadataOffsets;
+        private List<int> metadataOffsets;
 
         private M91VariableFieldFastHallMeasurementNodeValidator validator;
         private FieldLoopSpacing fieldLoopSpacing;
@@ -109,14 +109,7 @@ namespace PrisaDex.MeasurementNodes
             this.Name = TitleText;
             this.Icon = ImageResourceLoader.LoadCallingAssemblyBitmap("HallMeasurement.png");
 
-            // The loop variable holds the current field inside the loop. Its absolute value is
-            // computed by a script expression that converts to the user's preferred field units,
-            // which lets magnitude-based steps work the same on both sides of zero.
-            this.LoopField = new VariableInfo("loopField", "Field", null, null, true);
-            // The expression refers to LoopField by its Name, so LoopField must be created first,
-            // and renaming it changes this expression too.
-            this.LoopFieldAbsoluteValue = new VariableInfo("loopFieldAbsoluteValue", "Field", 
-                $"Field.{UserPreferences.PreferredFieldUnits}(Abs({this.LoopField.Name}.Value))", null, true);
+            this.CreateLoopFieldVariables();
 
             // Every property goes through its setter here, so each SetProperty change can trigger
             // validation during construction. The validator must therefore be created before these
@@ -695,9 +688,24 @@ namespace PrisaDex.MeasurementNodes
             }
         }
 
-        private VariableInfo LoopField { get; }
+        private VariableInfo LoopField { get; set; }
 
-        private VariableInfo LoopFieldAbsoluteValue { get; }
+        private VariableInfo LoopFieldAbsoluteValue { get; set; }
+
+        /// <summary>
+        /// Creates the loop field variables; the constructor and a loaded node both need them.
+        /// </summary>
+        private void CreateLoopFieldVariables()
+        {
+            // The loop variable holds the current field inside the loop. Its absolute value is
+            // computed by a script expression that converts to the user's preferred field units,
+            // which lets magnitude-based steps work the same on both sides of zero.
+            this.LoopField = new VariableInfo("loopField", "Field", null, null, true);
+            // The expression refers to LoopField by its Name, so LoopField must be created first,
+            // and renaming it changes this expression too.
+            this.LoopFieldAbsoluteValue = new VariableInfo("loopFieldAbsoluteValue", "Field", 
+                $"Field.{UserPreferences.PreferredFieldUnits}(Abs({this.LoopField.Name}.Value))", null, true);
+        }
 
         /// <summary>
         /// MeasureAtZeroFieldAndLoopValues counts as both zero-field and in-loop, so it sets this

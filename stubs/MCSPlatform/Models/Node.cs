@@ -28,6 +28,13 @@ namespace PrisaDex.MCSPlatform.Models
             UserPreferences = ContainerLocator.Container?.Resolve<IUserPreferences>();
         }
 
+        /// <summary>A loaded node takes the user preferences from the container too, before its own callbacks run.</summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            UserPreferences = ContainerLocator.Container?.Resolve<IUserPreferences>();
+        }
+
         /// <inheritdoc />
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -29,7 +29,7 @@ namespace PrisaDex.Examples.Host
 {
     internal static class Program
     {
-        private const string Usage = "usage: M91Host nodes | new <node title> | script <node.xml> | settings | driver <Method> [<args.json>] [--settings <settings.xml>]";
+        private const string Usage = "usage: M91Host nodes | new <node title> | script <node.xml> | settings | driver <Method>[,<Method>...] [<args.json>] [--settings <settings.xml>]";
 
         private static readonly JsonConverter[] Converters = { new SpecialDoubleJsonConverter(), new SpecialIntegerJsonConverter() };
 
@@ -59,8 +59,13 @@ namespace PrisaDex.Examples.Host
                     }
                     return 0;
                 case "new" when args.Length > 1:
-                    var info = Nodes.Nodes.FirstOrDefault(n => n.Name == string.Join(" ", args.Skip(1)))
-                               ?? throw new ArgumentException($"No node is registered as '{string.Join(" ", args.Skip(1))}'.");
+                    var info = Nodes.Nodes.FirstOrDefault(n => n.Name == string.Join(" ", args.Skip(1)));
+                    if (info == null)
+                    {
+                        Console.Error.WriteLine($"No node is registered as '{string.Join(" ", args.Skip(1))}'; see 'nodes'.");
+                        return 2;
+                    }
+
                     var newNode = (Node)Activator.CreateInstance(info.NodeType);
                     Console.WriteLine(Save(typeof(Node), newNode));
                     return 0;
@@ -159,30 +164,34 @@ namespace PrisaDex.Examples.Host
             driver.Connected = true;
             try
             {
-                var method = driver.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                                 .Where(m => m.Name == args[0] && m.GetParameters().Count(p => !p.IsOptional) <= (argumentFile == null ? 0 : 1))
-                                 .OrderByDescending(m => m.GetParameters().Length)
-                                 .FirstOrDefault();
-                var property = driver.GetType().GetProperty(args[0], BindingFlags.Public | BindingFlags.Instance);
-                object result;
-                if (method != null)
+                // Several members run in turn on the same driver, e.g. MeasureDcHall,MeasureDcHallContinue.
+                foreach (var name in args[0].Split(','))
                 {
-                    var parameters = method.GetParameters();
-                    var arguments = parameters.Select((p, i) => i == 0 && argumentFile != null
-                                                                    ? JsonConvert.DeserializeObject(File.ReadAllText(argumentFile), p.ParameterType, Converters)
-                                                                    : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
-                    result = method.Invoke(driver, arguments);
-                }
-                else if (property != null)
-                {
-                    result = property.GetValue(driver);
-                }
-                else
-                {
-                    throw new ArgumentException($"The driver has no public member '{args[0]}' that takes {(argumentFile == null ? "no argument" : "one argument")}.");
-                }
+                    var method = driver.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
+                                     .Where(m => m.Name == name && m.GetParameters().Count(p => !p.IsOptional) <= (argumentFile == null ? 0 : 1))
+                                     .OrderByDescending(m => m.GetParameters().Length)
+                                     .FirstOrDefault();
+                    var property = driver.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+                    object result;
+                    if (method != null)
+                    {
+                        var arguments = method.GetParameters().Select((p, i) => i == 0 && argumentFile != null
+                                                                                    ? JsonConvert.DeserializeObject(File.ReadAllText(argumentFile), p.ParameterType, Converters)
+                                                                                    : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
+                        result = method.Invoke(driver, arguments);
+                    }
+                    else if (property != null)
+                    {
+                        result = property.GetValue(driver);
+                    }
+                    else
+                    {
+                        Console.WriteLine($"The driver has no public member '{name}' that takes {(argumentFile == null ? "no argument" : "one argument")}.");
+                        return 2;
+                    }
 
-                Console.WriteLine(method?.ReturnType == typeof(void) ? "(no result)" : JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented, Converters));
+                    Console.WriteLine(method?.ReturnType == typeof(void) ? $"{name}: (no result)" : JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented, Converters));
+                }
             }
             catch (TargetInvocationException exception)
             {

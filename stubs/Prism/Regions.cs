@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Prism.Ioc;
 
 namespace Prism.Regions
 {
@@ -10,6 +11,50 @@ namespace Prism.Regions
     {
         /// <summary>Navigates <paramref name="regionName"/> to the view named <paramref name="source"/>.</summary>
         void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
+    }
+
+    /// <summary>A view model told when its view is navigated to.</summary>
+    public interface INavigationAware
+    {
+        /// <summary>Called with the navigation parameters when the view is navigated to.</summary>
+        void OnNavigatedTo(NavigationContext navigationContext);
+    }
+
+    /// <summary>
+    /// Navigates a region to the view registered under the requested name: the view is resolved
+    /// from the container, its data context is told through <see cref="INavigationAware"/>, and it
+    /// becomes the region's current view.
+    /// </summary>
+    public class RegionManager : IRegionManager
+    {
+        private readonly IContainerProvider container;
+        private readonly Dictionary<string, object> views = new Dictionary<string, object>();
+
+        /// <summary>Creates a region manager that resolves views from <paramref name="container"/>.</summary>
+        public RegionManager(IContainerProvider container)
+        {
+            this.container = container;
+        }
+
+        /// <summary>The current view of each region navigated so far.</summary>
+        public IReadOnlyDictionary<string, object> Views => views;
+
+        public void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
+        {
+            try
+            {
+                var view = container.Resolve(typeof(object), source);
+                // The view's data context is read by name, so this stand-in needs no WPF type.
+                var dataContext = view.GetType().GetProperty("DataContext")?.GetValue(view);
+                (dataContext as INavigationAware)?.OnNavigatedTo(new NavigationContext(navigationParameters));
+                views[regionName] = view;
+                navigationCallback?.Invoke(new NavigationResult());
+            }
+            catch (Exception exception)
+            {
+                navigationCallback?.Invoke(new NavigationResult(exception));
+            }
+        }
     }
 
     /// <summary>Named values handed to the view navigated to.</summary>

@@ -11,7 +11,7 @@ namespace PrisaDex.MeasurementNodes.ViewModels
     /// <see cref="Node"/>.
     /// </summary>
     /// <typeparam name="TNode">The node type the view edits.</typeparam>
-    public abstract class NodeViewModelBase<TNode> : INotifyPropertyChanged
+    public abstract class NodeViewModelBase<TNode> : INotifyPropertyChanged, INavigationAware
         where TNode : Node
     {
         /// <summary>

@@ -8,7 +8,7 @@ using Prism.Regions;
 namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 {
     /// <summary>A titled tab of the device settings that is navigated to with the settings.</summary>
-    public abstract class DeviceSettingsTabViewModelBase : INotifyPropertyChanged
+    public abstract class DeviceSettingsTabViewModelBase : INotifyPropertyChanged, INavigationAware
     {
         private string title;
 

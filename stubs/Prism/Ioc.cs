@@ -21,37 +21,21 @@ namespace Prism.Ioc
         /// <summary>Registers <paramref name="instance"/> as the service <paramref name="type"/>.</summary>
         IContainerRegistry RegisterInstance(Type type, object instance);
 
-        /// <summary>Registers <paramref name="to"/> as a new instance per resolve of <paramref name="from"/>.</summary>
-        IContainerRegistry Register(Type from, Type to);
-
-        /// <summary>Registers <paramref name="to"/> under <paramref name="name"/> as a new instance per resolve of <paramref name="from"/>.</summary>
-        IContainerRegistry Register(Type from, Type to, string name);
-
-        /// <summary>Registers <paramref name="to"/> as the one instance of <paramref name="from"/>.</summary>
-        IContainerRegistry RegisterSingleton(Type from, Type to);
-
         /// <summary>Registers <paramref name="factoryMethod"/> under <paramref name="name"/> to create each <paramref name="type"/> resolved.</summary>
         IContainerRegistry Register(Type type, Func<IContainerProvider, object> factoryMethod, string name);
     }
 
-    /// <summary>A container that is both registry and provider.</summary>
-    public interface IContainerExtension : IContainerProvider, IContainerRegistry
-    {
-    }
-
     /// <summary>
-    /// A small working container: instances, transient and singleton registrations, named
-    /// registrations, and concrete types built through their public constructor with the most
-    /// parameters, each parameter resolved in turn.
+    /// A small working container: instances, named factories, and concrete types built through
+    /// their public constructor with the most parameters, each parameter resolved in turn.
     /// </summary>
-    public class ContainerExtension : IContainerExtension
+    public class ContainerExtension : IContainerProvider, IContainerRegistry
     {
         private readonly Dictionary<(Type, string), Func<object>> registrations = new Dictionary<(Type, string), Func<object>>();
 
         public ContainerExtension()
         {
             RegisterInstance(typeof(IContainerProvider), this);
-            RegisterInstance(typeof(IContainerExtension), this);
         }
 
         public IContainerRegistry RegisterInstance(Type type, object instance)
@@ -60,27 +44,9 @@ namespace Prism.Ioc
             return this;
         }
 
-        public IContainerRegistry Register(Type from, Type to)
-        {
-            return Register(from, to, null);
-        }
-
-        public IContainerRegistry Register(Type from, Type to, string name)
-        {
-            registrations[(from, name)] = () => Create(to);
-            return this;
-        }
-
         public IContainerRegistry Register(Type type, Func<IContainerProvider, object> factoryMethod, string name)
         {
             registrations[(type, name)] = () => factoryMethod(this);
-            return this;
-        }
-
-        public IContainerRegistry RegisterSingleton(Type from, Type to)
-        {
-            var instance = new Lazy<object>(() => Create(to));
-            registrations[(from, null)] = () => instance.Value;
             return this;
         }
 
@@ -122,16 +88,9 @@ namespace Prism.Ioc
         }
     }
 
-    /// <summary>Generic forms of the <see cref="IContainerRegistry"/> members.</summary>
+    /// <summary>Generic form of <see cref="IContainerRegistry.RegisterInstance(Type, object)"/>.</summary>
     public static class IContainerRegistryExtensions
     {
-        /// <summary>Registers <typeparamref name="TTo"/> for <typeparamref name="TFrom"/>.</summary>
-        public static IContainerRegistry Register<TFrom, TTo>(this IContainerRegistry registry)
-            where TTo : TFrom
-        {
-            return registry.Register(typeof(TFrom), typeof(TTo));
-        }
-
         /// <summary>Registers <paramref name="instance"/> as the service <typeparamref name="T"/>.</summary>
         public static IContainerRegistry RegisterInstance<T>(this IContainerRegistry registry, T instance)
         {

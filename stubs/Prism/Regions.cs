@@ -22,22 +22,17 @@ namespace Prism.Regions
 
     /// <summary>
     /// Navigates a region to the view registered under the requested name: the view is resolved
-    /// from the container, its data context is told through <see cref="INavigationAware"/>, and it
-    /// becomes the region's current view.
+    /// from the container and its data context is told through <see cref="INavigationAware"/>.
     /// </summary>
     public class RegionManager : IRegionManager
     {
         private readonly IContainerProvider container;
-        private readonly Dictionary<string, object> views = new Dictionary<string, object>();
 
         /// <summary>Creates a region manager that resolves views from <paramref name="container"/>.</summary>
         public RegionManager(IContainerProvider container)
         {
             this.container = container;
         }
-
-        /// <summary>The current view of each region navigated so far.</summary>
-        public IReadOnlyDictionary<string, object> Views => views;
 
         public void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
         {
@@ -47,7 +42,6 @@ namespace Prism.Regions
                 // The view's data context is read by name, so this stand-in needs no WPF type.
                 var dataContext = view.GetType().GetProperty("DataContext")?.GetValue(view);
                 (dataContext as INavigationAware)?.OnNavigatedTo(new NavigationContext(navigationParameters));
-                views[regionName] = view;
                 navigationCallback?.Invoke(new NavigationResult());
             }
             catch (Exception exception)

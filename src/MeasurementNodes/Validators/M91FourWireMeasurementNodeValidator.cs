@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using FluentValidation;
 
 namespace PrisaDex.MeasurementNodes.Validators
@@ -43,10 +42,8 @@ namespace PrisaDex.MeasurementNodes.Validators
             // Fixed ranges are the ones the range pickers offer.
             this.When(node => !node.ApplyAutoRange, () =>
             {
-                this.RuleFor(node => node.VoltageRangeInVolts).Must(range => M91DesignResources.VoltageRangeChoices.Values.Any(choice => choice.AreEqual(range)))
-                    .WithMessage("\"Voltage Range\" must be one of the M91 voltage ranges.");
-                this.RuleFor(node => node.CurrentRangeInAmps).Must(range => M91DesignResources.CurrentRangeChoices.Values.Any(choice => choice.AreEqual(range)))
-                    .WithMessage("\"Current Range\" must be one of the M91 current ranges.");
+                this.RuleFor(node => node.VoltageRangeInVolts).MustBeM91VoltageRange();
+                this.RuleFor(node => node.CurrentRangeInAmps).MustBeM91CurrentRange();
             });
 
             // Timing and samples; an NPLC of 0 is not usable (see OnDeserialized).

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using FluentValidation;
 
 namespace PrisaDex.MeasurementNodes.Validators
@@ -39,10 +38,8 @@ namespace PrisaDex.MeasurementNodes.Validators
             // Fixed ranges are the ones the range pickers offer.
             this.When(node => !node.AutoRange, () =>
             {
-                this.RuleFor(node => node.VoltageRangeInVolts).Must(range => M91DesignResources.VoltageRangeChoices.Values.Any(choice => choice.AreEqual(range)))
-                    .WithMessage("\"Voltage Range\" must be one of the M91 voltage ranges.");
-                this.RuleFor(node => node.CurrentRangeInAmps).Must(range => M91DesignResources.CurrentRangeChoices.Values.Any(choice => choice.AreEqual(range)))
-                    .WithMessage("\"Current Range\" must be one of the M91 current ranges.");
+                this.RuleFor(node => node.VoltageRangeInVolts).MustBeM91VoltageRange();
+                this.RuleFor(node => node.CurrentRangeInAmps).MustBeM91CurrentRange();
             });
 
             this.RuleFor(node => node.MaxNumberOfSamples).GreaterThan(0).WithMessage("\"Maximum Number of Samples\" must be at least 1.");

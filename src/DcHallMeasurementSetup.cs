@@ -180,7 +180,7 @@ namespace PrisaDex
             var thickness = SampleThicknessInMeters ?? SpecialDouble.Default;
             // A real thickness is written as a number. Otherwise the special value's parameter
             // text is sent.
-            var thicknessParameter = thickness.HasValue ? String.Format("{0}", thickness.Value) : thickness.ParameterValue;
+            var thicknessParameter = thickness.HasValue ? String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", thickness.Value) : thickness.ParameterValue;
             var versionSpecificParameters = String.Empty;
             if (firmwareVersion >= DetailedSnrFirmwareVersion)
             {
@@ -194,13 +194,13 @@ namespace PrisaDex
                 return HallBarDcHallCommand + " " + ExcitationType.GetParameter() + "," + excitationValueParameter + "," +
                          excitationRangeParameter + "," + excitationMeasurementRangeParameter + "," + currentRangeParameter + "," +
                          complianceLimitParameter + "," + String.Format("{0},", MaxNumberOfSamples) +
-                         String.Format("{0},", UserDefinedFieldReadingInTesla) + String.Format("{0},", WithFieldReversal ? 1 : 0) +
+                         String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},", UserDefinedFieldReadingInTesla) + String.Format("{0},", WithFieldReversal ? 1 : 0) +
                          resistivityParameter + "," + blankingTime + "," + thicknessParameter + versionSpecificParameters;
             }
             return VanDerPauwDcHallCommand + " " + ExcitationType.GetParameter() + "," + excitationValueParameter + "," +
                      excitationRangeParameter + "," + excitationMeasurementRangeParameter + "," + currentRangeParameter + "," +
                      complianceLimitParameter + "," + String.Format("{0},", MaxNumberOfSamples) +
-                     String.Format("{0},", UserDefinedFieldReadingInTesla) + String.Format("{0},", WithFieldReversal ? 1 : 0) +
+                     String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},", UserDefinedFieldReadingInTesla) + String.Format("{0},", WithFieldReversal ? 1 : 0) +
                      resistivityParameter + "," + blankingTime + "," + thicknessParameter + versionSpecificParameters;
         }
     }
@@ -234,14 +234,14 @@ namespace PrisaDex
 
         [DataMember(Order = 1)]
         [Scriptable]
-        public string ContactConfiguration { get; }
+        public string ContactConfiguration { get; private set; }
 
         [DataMember(Order = 2)]
         [Scriptable]
-        public DcHallExcitation PositiveExcitation { get; }
+        public DcHallExcitation PositiveExcitation { get; private set; }
 
         [DataMember(Order = 3, EmitDefaultValue = false)]
         [Scriptable]
-        public DcHallExcitation NegativeExcitation { get; }
+        public DcHallExcitation NegativeExcitation { get; private set; }
     }
 }

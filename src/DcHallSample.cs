@@ -118,7 +118,7 @@ namespace PrisaDex
         [Scriptable]
         public bool HasReverseFieldData
         {
-            get { return GeometryCRawData.NegativeExcitation != null && GeometryDRawData.PositiveExcitation != null; }
+            get { return GeometryCRawData.NegativeExcitation != null && GeometryDRawData.NegativeExcitation != null; }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.MLInfrastructure;
@@ -242,11 +243,11 @@ namespace PrisaDex
             // ignored.
             if (LinkToLastContactCheckAndResistivity)
             {
-                // The field value is formatted with the current culture, so a locale with a
-                // decimal comma would produce an extra separator in this list.
+                // The field value is formatted with the invariant culture, so it always uses a
+                // decimal point and adds no separator to this list.
                 return
                     "FASThall:STARt:LINk " +
-                    $"{UserDefinedFieldReadingInTesla}," +
+                    $"{UserDefinedFieldReadingInTesla.ToString(CultureInfo.InvariantCulture)}," +
                     measurementRange + "," +
                     maxNumberOfSamples + "," +
                     minimumHallVoltageSnr + "," +
@@ -265,7 +266,7 @@ namespace PrisaDex
                 excitationMeasurementRange + "," +
                 measurementRange + "," +
                 complianceLimit + "," +
-                $"{UserDefinedFieldReadingInTesla}," +
+                $"{UserDefinedFieldReadingInTesla.ToString(CultureInfo.InvariantCulture)}," +
                 maxNumberOfSamples + "," +
                 resistivity + "," +
                 blankingTime + "," +

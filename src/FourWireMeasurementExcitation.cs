@@ -4,7 +4,7 @@ using PrisaDex.MLInfrastructure;
 namespace PrisaDex
 {
     /// <summary>
-    /// Immutable reading for one excitation step; getter-only properties are filled by the
+    /// Immutable reading for one excitation step; properties with private setters are filled by the
     /// constructor, and on deserialization by the data contract serializer, which bypasses the
     /// constructor.
     /// </summary>
@@ -27,7 +27,7 @@ namespace PrisaDex
         [DataMember(Order = 1), Scriptable]
         public double VoltageInVolts
         {
-            get;
+            get; private set;
         }
 
         /// <summary>
@@ -37,13 +37,13 @@ namespace PrisaDex
         [DataMember(Order = 2, EmitDefaultValue = false), Scriptable]
         public double? VoltageYInVolts
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 3), Scriptable]
         public double CurrentInAmps
         {
-            get;
+            get; private set;
         }
 
         /// <summary>
@@ -53,25 +53,25 @@ namespace PrisaDex
         [DataMember(Order = 4), Scriptable]
         public double ExcitationSetpoint
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 5), Scriptable]
         public bool InCompliance
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 6), Scriptable]
         public bool CurrentOverload
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 7), Scriptable]
         public bool VoltageOverload
         {
-            get;
+            get; private set;
         }
     }
 }

@@ -633,7 +633,7 @@ namespace PrisaDex
           }
         }
 
-        Write($"{SetAnalogOutputCommand} {value}");
+        Write($"{SetAnalogOutputCommand} {value.ToString(CultureInfo.InvariantCulture)}");
       }
     }
 
@@ -711,7 +711,7 @@ namespace PrisaDex
         return Query<double>(CalibrationCurrentMeasurementReadQuery);
       }
 
-      return Query<double>($"{CalibrationCurrentMeasurementReadQuery} {averagingTime}");
+      return Query<double>($"{CalibrationCurrentMeasurementReadQuery} {averagingTime.ToString(CultureInfo.InvariantCulture)}");
     }
 
     [Scriptable]
@@ -728,7 +728,7 @@ namespace PrisaDex
         return Query<double>(CalibrationVoltageMeasurementReadQuery);
       }
 
-      return Query<double>($"{CalibrationVoltageMeasurementReadQuery} {averagingTime}");
+      return Query<double>($"{CalibrationVoltageMeasurementReadQuery} {averagingTime.ToString(CultureInfo.InvariantCulture)}");
     }
 
     [Scriptable]
@@ -742,7 +742,7 @@ namespace PrisaDex
       // One compound query reads both values. The averaging time, if given, is appended to each
       // part, for example "…READ? 0.5;:…VOLTage…READ? 0.5", and the reply is split on ';' into
       // current, then voltage.
-      var commandSuffix = double.IsNaN(averagingTime) ? string.Empty : $" {averagingTime}";
+      var commandSuffix = double.IsNaN(averagingTime) ? string.Empty : $" {averagingTime.ToString(CultureInfo.InvariantCulture)}";
       var command = $"{CalibrationCurrentMeasurementReadQuery}{commandSuffix};:{CalibrationVoltageMeasurementReadQuery}{commandSuffix}";
       var response = Query(command).Split(';');
       return new[] 
@@ -804,7 +804,7 @@ namespace PrisaDex
       // The enabled flag is inverted before sending, so the instrument receives false to enable
       // the source. The second field is 1 for current, as opposed to 0 for voltage below.
       enabled = !enabled;
-      Write($"{CalibrationSourceCommand} {enabled.ToScpi()},{1},{(int)range},{amplitude},{complianceVoltage}");
+      Write($"{CalibrationSourceCommand} {enabled.ToScpi()},{1},{(int)range},{amplitude.ToString(CultureInfo.InvariantCulture)},{complianceVoltage.ToString(CultureInfo.InvariantCulture)}");
     }
 
     [Scriptable]
@@ -820,7 +820,7 @@ namespace PrisaDex
       }
       // Same inversion as for the current source. The second field 0 selects the voltage source.
       enabled = !enabled;
-      Write($"{CalibrationSourceCommand} {enabled.ToScpi()},{0},{(int)range},{amplitude},{complianceCurrent}");
+      Write($"{CalibrationSourceCommand} {enabled.ToScpi()},{0},{(int)range},{amplitude.ToString(CultureInfo.InvariantCulture)},{complianceCurrent.ToString(CultureInfo.InvariantCulture)}");
     }
 
     #endregion Measurements

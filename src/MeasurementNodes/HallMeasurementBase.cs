@@ -1349,12 +1349,11 @@ namespace PrisaDex.MeasurementNodes
                 ContactCheckStartExcitationVoltage = DefaultContactCheckStartExcitationVoltage;
             }
 
-            // When the end voltage is 0, it is restored to DefaultVoltageExcitation (+5), not to
-            // DefaultContactCheckEndExcitationVoltage (-5). The start and end values then have the
-            // same sign.
+            // When the end voltage is 0, it is restored to DefaultContactCheckEndExcitationVoltage
+            // (-5), so the start and end values keep opposite signs.
             if (ContactCheckEndExcitationVoltage == 0)
             {
-                ContactCheckEndExcitationVoltage = DefaultVoltageExcitation;
+                ContactCheckEndExcitationVoltage = DefaultContactCheckEndExcitationVoltage;
             }
 
             if (ResistivityExcitationVoltage == 0)

@@ -107,7 +107,7 @@ namespace PrisaDex.MeasurementNodes
             var mobility = new VariableInfo("mobility", "Double", "Double.NaN", isRequired: true);
             scriptBuilder.Subroutines.AppendLine(mobility.BuildCode(scriptBuilder.CurrentIndent));
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If {hallVoltageBp.Name} <> Double.NaN And {hallVoltageBm.Name} <> Double.NaN Then", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not Double.IsNaN({hallVoltageBp.Name}) And Not Double.IsNaN({hallVoltageBm.Name}) Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             // The Hall voltage reverses sign with the field, so the half-difference keeps the
             // field-odd part and cancels offsets that don't reverse. For example, +2.1 mV and -1.9

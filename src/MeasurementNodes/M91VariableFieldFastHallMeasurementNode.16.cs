@@ -99,9 +99,9 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(pairResults.BuildCode(0), scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
-			// A row is red only when RSquaredPass, InCompliance and VoltageOverload are all false.
-			// If any one of them is true, the row stays black.
-			scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If (Not ({pairResults.Name}.RSquaredPass Or {pairResults.Name}.InCompliance Or {pairResults.Name}.VoltageOverload)) Then", scriptBuilder.CurrentIndent));
+			// A row is red when RSquaredPass is false, or InCompliance or VoltageOverload is true.
+			// Otherwise the row stays black.
+			scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If ((Not {pairResults.Name}.RSquaredPass) Or {pairResults.Name}.InCompliance Or {pairResults.Name}.VoltageOverload) Then", scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
 			scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{colorString.Name} = \"color:red;\"", scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();

@@ -70,10 +70,10 @@ namespace PrisaDex.MeasurementNodes
             string resistivityResultStandardErrorAPropertyName = IsBulk ? "GeometryAResistivityStandardErrorInOhmMeters" : "GeometryASheetResistivityStandardErrorInOhmsPerSquare";
             string resistivityResultsBPropertyName = IsBulk ? "GeometryBResistivityAverageInOhmMeters" : "GeometryBSheetResistivityAverageInOhmsPerSquare";
             string resistivityResultStandardErrorBPropertyName = IsBulk ? "GeometryBResistivityStandardErrorInOhmMeters" : "GeometryBSheetResistivityStandardErrorInOhmsPerSquare";
-            // Appended to each bulk value and its standard error, so both are scaled the same way.
-            // For example, 0.02 ohm meters becomes 2 in the report. Sheet values are left
-            // unscaled.
-            string bulkResultsConversionSnippet = IsBulk ? " * 100.0" : string.Empty;
+            // Appended to each bulk value and its standard error when CGS units are used, so both
+            // are scaled the same way. For example, 0.02 ohm meters becomes 2 in the report. SI
+            // bulk values and sheet values are left unscaled.
+            string bulkResultsConversionSnippet = IsBulk && !UseSiUnits ? " * 100.0" : string.Empty;
             // The nested conditional binds from the right. Bulk results pick SI or CGS units from
             // UseSiUnits, and sheet results always use the sheet units whatever UseSiUnits is.
             string resistivityUnitsPropertyName = IsBulk ? UseSiUnits ? "ResistivityUnitsSi" : "ResistivityUnitsCgs" : "ResistivitySheetUnits";

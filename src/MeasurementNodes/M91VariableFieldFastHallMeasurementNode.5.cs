@@ -216,7 +216,8 @@ namespace PrisaDex.MeasurementNodes
                 case FieldLoopIntervalType.Field:
                 {
                     // Calculate the next field.
-                    scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent(FormattableString.Invariant($"{nextField.Name} = IIF({direction.Name} = \"Ascending\", {LoopField.Name}.{nameof(Field.Value)} + {FieldLoopFieldInterval.Value}, {LoopField.Name}.{nameof(Field.Value)} - {FieldLoopFieldInterval.Value})"), scriptBuilder.CurrentIndent));
+                    var fieldIntervalValue = FieldLoopFieldInterval.ConvertTo(UserPreferences.PreferredFieldUnits)!.Value;
+                    scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent(FormattableString.Invariant($"{nextField.Name} = IIF({direction.Name} = \"Ascending\", {LoopField.Name}.{nameof(Field.Value)} + {fieldIntervalValue}, {LoopField.Name}.{nameof(Field.Value)} - {fieldIntervalValue})"), scriptBuilder.CurrentIndent));
 
                     // Get the current field.
                     script = $"{LoopField.Name} = {FieldControllerInstrumentName}.{M91FastHallSourceBuilder.StandardTypeNames.Field}.{nameof(Field.ConvertTo)}({M91FastHallSourceBuilder.CommonVariableNames.FieldUnits}.{UserPreferences.PreferredFieldUnits})";

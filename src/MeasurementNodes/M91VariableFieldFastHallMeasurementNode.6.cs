@@ -237,7 +237,7 @@ namespace PrisaDex.MeasurementNodes
 
             // The wait is emitted only for a nonzero setting; a zero value adds no Wait call and
             // no progress messages.
-            if (AdditionalHallFieldWaitTime != 0)
+            if (AdditionalHallFieldWaitTime != null && AdditionalHallFieldWaitTime != 0)
             {
                 UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, Invariant($"Waiting for field settle {AdditionalHallFieldWaitTime} s"));
 

@@ -186,14 +186,14 @@ namespace PrisaDex.MeasurementNodes
 
             if (IsBulk)
             {
-                // Here the non-SI factor is DefaultFieldLoopDataCollectionNumberOfPoints rather
-                // than the 100 used in the other subroutine.
-                var factor = UseSiUnits ? 1 : DefaultFieldLoopDataCollectionNumberOfPoints;
+                // Here the non-SI factor is 100, as in the other subroutine, converting metres
+                // to centimetres.
+                var factor = UseSiUnits ? 1 : 100;
                 // In bulk mode the sheet quantities are turned into volume quantities using the
                 // sample thickness. The product is computed here in C# and written as a literal,
                 // formatted with the invariant culture so the decimal separator is always a point
                 // whatever the machine locale.
-                scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{sheetResistivityAverage.Name} = {sheetResistivityAverage.Name} / {SampleThickness * factor}").Indent(scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{sheetResistivityAverage.Name} = {sheetResistivityAverage.Name} * {SampleThickness * factor}").Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{hallCoefficient.Name} = {hallCoefficient.Name} * {SampleThickness * factor}").Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine(FormattableString.Invariant($"{carrierConcentration.Name} = {carrierConcentration.Name} / {SampleThickness * factor}").Indent(scriptBuilder.CurrentIndent));
             }

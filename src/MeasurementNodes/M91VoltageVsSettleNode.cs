@@ -495,8 +495,8 @@ namespace PrisaDex.MeasurementNodes
             // Clear removes the three default settle times that the constructor added. Without it,
             // the copy would hold the defaults plus the source values.
             node.SettleTimes.Clear();
-            // The same SettleTimeValue instances are added, not new ones.
-            node.SettleTimes.AddRange(SettleTimes);
+            // New SettleTimeValue instances with the same values are added.
+            node.SettleTimes.AddRange(SettleTimes.Select(s => new SettleTimeValue { Value = s.Value }));
 
             CopyHelper(node);
             // Setters validate only when a value changes. Properties that equal their defaults
@@ -882,6 +882,15 @@ namespace PrisaDex.MeasurementNodes
             if (validator == null)
             {
                 validator = new M91VoltageVsSettleNodeValidator();
+            }
+
+            if (SettleTimes != null)
+            {
+                MLInfrastructure.Utilities.AddWeakCollectionChangedHandler(SettleTimes, SettleTimes_CollectionChanged);
+                foreach (SettleTimeValue target in SettleTimes)
+                {
+                    MLInfrastructure.Utilities.AddWeakPropertyChangedHandler(target, SettleTimeValue_PropertyChanged);
+                }
             }
 
             // The stored name is always replaced with the fixed title.

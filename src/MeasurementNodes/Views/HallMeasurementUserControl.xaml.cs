@@ -12,11 +12,11 @@ namespace PrisaDex.MeasurementNodes.Views
     public partial class HallMeasurementUserControl : UserControl
     {
         /// <summary>
-        /// Registered with EmpDcHallSettingsUserControl as owner type, so it is not a property of
+        /// Registered with HallMeasurementUserControl as owner type, so it is a property of
         /// this class in the property system.
         /// </summary>
         public static readonly DependencyProperty ShowHallMeasurementExcitationFieldProperty = DependencyProperty.Register(nameof(ShowHallMeasurementExcitationField), 
-            typeof(bool), typeof(EmpDcHallSettingsUserControl), new PropertyMetadata(true));
+            typeof(bool), typeof(HallMeasurementUserControl), new PropertyMetadata(true));
 
         /// <summary>
         /// Callbacks fire only when the value changes, so the constructor also applies the default

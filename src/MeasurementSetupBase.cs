@@ -1,6 +1,7 @@
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Types;
 using System;
+using System.Globalization;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters;
 
@@ -33,10 +34,10 @@ namespace PrisaDex
         /// <returns>The value in correct format.</returns>
         protected string FormatValueForScpi(bool formatAsVoltage, double value)
         {
-            // Values formatted as voltage use the default ToString, which follows the current
-            // culture, so a comma decimal separator is possible there. Note that the # pattern
+            // Values are formatted with the invariant culture, so the decimal separator is
+            // always a period. Note that the # pattern
             // prints zero as "e0", with no leading digits.
-            return formatAsVoltage ? $"{value}" : $"{value:#.####e-0}";
+            return formatAsVoltage ? value.ToString(CultureInfo.InvariantCulture) : value.ToString("#.####e-0", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

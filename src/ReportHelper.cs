@@ -20,7 +20,7 @@ namespace PrisaDex
          // A NaN or zero error prints only the value. Unlike FormatSimple, a NaN value here is
          // still formatted rather than turned into an empty line.
          return double.IsNaN(standardError) || standardError == 0.0
-            ? $"{label,-30} {FormatEngineeringHelper.FormatEngineeringWithFullUnits(value, standardError, units),-15}<br/>"
+            ? $"{label,-30} {FormatEngineeringHelper.FormatEngineeringWithFullUnits(value, 0.001, units),-15}<br/>"
             : $"{label,-30} {FormatEngineeringHelper.FormatEngineeringWithFullUnits(value, normalizedError, units)} ± {FormatEngineeringHelper.FormatEngineeringWithFullUnits(standardError, 0.01, units),-15}<br/>";
       }
 

@@ -101,7 +101,7 @@ namespace PrisaDex.Tests
                 "Current                        1.2 milliamp ± 20 microamp    <br/>",
                 ReportHelper.FormatSimpleWithUnits(0.001234, 0.00002, "amp", "Current"));
             Assert.Equal(
-                "Blanking time                  2.000 millisec <br/>",
+                "Blanking time                  2.00 millisec  <br/>",
                 ReportHelper.FormatSimpleWithUnits(0.002, 0, "sec", "Blanking time"));
             Assert.Equal(
                 "Sheet carrier concentration    2.5E6 ± 50E3 cm^-2<br/>",

@@ -39,8 +39,8 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// IsHallBarSample has only a getter, so it can be set only here or in the copy
-        /// constructor; it selects the Hall bar command over the van der Pauw ones.
+        /// IsHallBarSample has only a private setter, so it can be set only here, in the copy
+        /// constructor or by deserialization; it selects the Hall bar command over the van der Pauw ones.
         /// </summary>
         public ResistivityMeasurementSetup(bool isHallBarSample) : this()
         {
@@ -140,7 +140,7 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool IsHallBarSample { get; }
+        public bool IsHallBarSample { get; private set; }
 
         // ReSharper disable once InconsistentNaming
         /// <summary>

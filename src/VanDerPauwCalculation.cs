@@ -152,8 +152,8 @@ namespace PrisaDex
                 dxold = Math.Abs(largeF - smallF);
                 dx = dxold;
                 f = VanDerPauwEquation(rts, this.q);
-                // The derivative is evaluated once at the midpoint and never refreshed, so the
-                // Newton steps use a fixed slope.
+                // The derivative is first evaluated at the midpoint and refreshed at each new
+                // estimate, so the Newton steps use the current slope.
                 df = DerivativeOfVanDerPauw(rts);
             }
 
@@ -176,7 +176,7 @@ namespace PrisaDex
             }
 
             private readonly double q;
-            private readonly double df;
+            private double df;
             private double xh;
             private double xl;
             private double rts;
@@ -238,6 +238,7 @@ namespace PrisaDex
                 }
 
                 f = VanDerPauwEquation(rts, q);
+                df = DerivativeOfVanDerPauw(rts);
 
                 if (f < 0)
                 {

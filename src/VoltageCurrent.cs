@@ -28,7 +28,7 @@ namespace PrisaDex
 
         [DataMember(Order = 1)]
         [Scriptable]
-        public double VoltageInVolts { get; }
+        public double VoltageInVolts { get; private set; }
 
         /// <summary>
         /// VoltageYInVolts is omitted from output when null, so readings without a second voltage
@@ -36,22 +36,22 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 2, EmitDefaultValue = false)]
         [Scriptable]
-        public double? VoltageYInVolts { get; }
+        public double? VoltageYInVolts { get; private set; }
 
         [DataMember(Order = 3)]
         [Scriptable]
-        public double CurrentInAmps { get; }
+        public double CurrentInAmps { get; private set; }
 
         [DataMember(Order = 4)]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [DataMember(Order = 5)]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [DataMember(Order = 6)]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

@@ -28,26 +28,26 @@ namespace PrisaDex
 
         [DataMember]
         [Scriptable]
-        public double Voltage { get; }
+        public double Voltage { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double Current { get; }
+        public double Current { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double Resistance { get; }
+        public double Resistance { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

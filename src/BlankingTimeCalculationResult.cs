@@ -38,13 +38,13 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public SpecialDouble BlankingTimeInSeconds { get; }
+        public SpecialDouble BlankingTimeInSeconds { get; private set; }
 
         /// <summary>
         /// The measurement and blanking time data.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public List<VoltageCurrentBlankingTimeData> VoltageCurrentBlankingTimeData { get; }
+        public List<VoltageCurrentBlankingTimeData> VoltageCurrentBlankingTimeData { get; private set; }
     }
 }

@@ -35,27 +35,27 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public ContactCheckMeasurementSetup OptimizedSetup { get; }
+        public ContactCheckMeasurementSetup OptimizedSetup { get; private set; }
 
         /// <summary>
         /// The results of the blanking time calculation portion of the optimization.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public BlankingTimeCalculationResult BlankingTimeCalculationResult { get; }
+        public BlankingTimeCalculationResult BlankingTimeCalculationResult { get; private set; }
 
         /// <summary>
         /// Per-channel optimization results
         /// </summary>
         [DataMember]
         [Scriptable]
-        public List<ContactCheckOptimizationSetupGenerationResult> ContactPairOptimizationResults { get; }
+        public List<ContactCheckOptimizationSetupGenerationResult> ContactPairOptimizationResults { get; private set; }
 
         /// <summary>
         /// Indicates if the diagnostic succeeded or failed.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool Success { get; }
+        public bool Success { get; private set; }
     }
 }

@@ -37,34 +37,34 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public ContactCheckMeasurementSetup Setup { get; }
+        public ContactCheckMeasurementSetup Setup { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public ContactCheckOptimizationMeasurementSetup OptimizationSetup { get; }
+        public ContactCheckOptimizationMeasurementSetup OptimizationSetup { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public ContactCheckDiagnosticResults OptimizationDiagnostics { get; }
+        public ContactCheckDiagnosticResults OptimizationDiagnostics { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public List<ContactPairData> ContactPairIvResults { get; }
+        public List<ContactPairData> ContactPairIvResults { get; private set; }
 
         /// <summary>
         /// Whether the IV curve measurement was limited by the excitation array (i.e. compliance).
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
 
         public static IReadOnlyCollection<string> BuildContactList(SampleType sampleType)
         {

@@ -53,69 +53,69 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public ContactCheckMeasurementSetup OptimizedSetup { get; }
+        public ContactCheckMeasurementSetup OptimizedSetup { get; private set; }
 
         /// <summary>
         /// The contact pair.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public ContactPair ContactPair { get; }
+        public ContactPair ContactPair { get; private set; }
 
         /// <summary>
         /// Gets a value indicating whether this <see cref="ContactCheckOptimizationSetupGenerationResult" /> is in compliance.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>
         /// Gets the calculated r squared.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double CalculatedRSquared { get; }
+        public double CalculatedRSquared { get; private set; }
 
         /// <summary>
         /// Gets the offset X0.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double Offset { get; }
+        public double Offset { get; private set; }
 
         /// <summary>
         /// Gets the slope.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double Slope { get; }
+        public double Slope { get; private set; }
 
         /// <summary>
         /// Gets the last IV curve.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public IReadOnlyCollection<IvCurvePoint> LastIvCurve { get; }
+        public IReadOnlyCollection<IvCurvePoint> LastIvCurve { get; private set; }
 
         /// <summary>
         /// The number of IV curves attempted.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public int IvCurvesAttempted { get; }
+        public int IvCurvesAttempted { get; private set; }
 
         /// <summary>
         /// Gets a value indicating whether this <see cref="ContactCheckOptimizationSetupGenerationResult" /> is R^2 pass.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool RSquaredPass { get; }
+        public bool RSquaredPass { get; private set; }
 
         /// <summary>
         /// Gets a value indicating whether this <see cref="ContactCheckOptimizationSetupGenerationResult" /> is success.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool Success { get; }
+        public bool Success { get; private set; }
     }
 }

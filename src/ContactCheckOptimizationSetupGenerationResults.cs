@@ -33,20 +33,20 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public ContactCheckMeasurementSetup OptimizedSetup { get; }
+        public ContactCheckMeasurementSetup OptimizedSetup { get; private set; }
 
         /// <summary>
         /// The derived setup for all channels.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public IList<ContactCheckOptimizationSetupGenerationResult> ContactPairOptimizationResults { get; }
+        public IList<ContactCheckOptimizationSetupGenerationResult> ContactPairOptimizationResults { get; private set; }
 
         /// <summary>
         /// Indicates if the overall optimization succeeded or failed.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool Success { get; }
+        public bool Success { get; private set; }
     }
 }

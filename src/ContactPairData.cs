@@ -63,35 +63,35 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public ContactPair ContactPair { get; }
+        public ContactPair ContactPair { get; private set; }
 
         /// <summary>
         /// Returns the offset
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double Offset { get; }
+        public double Offset { get; private set; }
 
         /// <summary>
         /// Returns the slope
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double Slope { get; }
+        public double Slope { get; private set; }
 
         /// <summary>
         /// Returns the R squared
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double RSquared { get; }
+        public double RSquared { get; private set; }
 
         /// <summary>
         /// Returns the R squared pass flag
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool RSquaredPass { get; }
+        public bool RSquaredPass { get; private set; }
 
         /// <summary>
         /// Returns the in compliance flag
@@ -116,6 +116,6 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public ICollection<IvCurvePoint> IvCurvePoints { get; }
+        public ICollection<IvCurvePoint> IvCurvePoints { get; private set; }
     }
 }

@@ -56,48 +56,48 @@ namespace PrisaDex
         [DataMember(Order = 1)]
         [JsonProperty("VoltageXInVolts")]
         [Scriptable]
-        public double VoltageInVolts { get; }
+        public double VoltageInVolts { get; private set; }
 
         /// <summary>
         /// The measured Hall voltage (Y-Channel)
         /// </summary>
         [DataMember(Order = 2, EmitDefaultValue = false)]
         [Scriptable]
-        public double? VoltageYInVolts { get; }
+        public double? VoltageYInVolts { get; private set; }
 
         /// <summary>
         /// The calculated current in amperes.
         /// </summary>
         [DataMember(Order = 3)]
         [Scriptable]
-        public double CurrentInAmps { get; }
+        public double CurrentInAmps { get; private set; }
 
         /// <summary>
         /// The excitation setpoint used in percentage.
         /// </summary>
         [DataMember(Order = 4)]
         [Scriptable]
-        public double ExcitationSetpoint { get; }
+        public double ExcitationSetpoint { get; private set; }
 
         /// <summary>
         /// Indicates whether the instrument was in compliance
         /// </summary>
         [DataMember(Order = 5)]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>
         /// Indicates whether the Hall voltage channel was overloaded
         /// </summary>
         [DataMember(Order = 6)]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>
         /// Indicates whether the excitation current was overloaded
         /// </summary>
         [DataMember(Order = 7)]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

@@ -71,42 +71,42 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 1)]
         [Scriptable]
-        public double PositiveExcitationHallVoltageAverageInVolts { get; }
+        public double PositiveExcitationHallVoltageAverageInVolts { get; private set; }
 
         /// <summary>
         /// The standard error of the Hall voltage (Y-Channel) measured at the positive excitation setpoint in volts.
         /// </summary>
         [DataMember(Order = 2)]
         [Scriptable]
-        public double PositiveExcitationHallVoltageStandardErrorInVolts { get; }
+        public double PositiveExcitationHallVoltageStandardErrorInVolts { get; private set; }
 
         /// <summary>
         /// The averaged calculated current in amperes at the positive excitation setpoint.
         /// </summary>
         [DataMember(Order = 3)]
         [Scriptable]
-        public double PositiveExcitationCurrentAverageInAmps { get; }
+        public double PositiveExcitationCurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// Indicates whether the instrument was in compliance during all positive excitation measurements.
         /// </summary>
         [DataMember(Order = 4)]
         [Scriptable]
-        public bool PositiveExcitationInCompliance { get; }
+        public bool PositiveExcitationInCompliance { get; private set; }
 
         /// <summary>
         /// Indicates whether the Hall voltage channel was overloaded during at least one positive excitation measurement.
         /// </summary>
         [DataMember(Order = 5)]
         [Scriptable]
-        public bool PositiveExcitationVoltageOverload { get; }
+        public bool PositiveExcitationVoltageOverload { get; private set; }
 
         /// <summary>
         /// Indicates whether the excitation current was overloaded during at least one positive excitation measurement.
         /// </summary>
         [DataMember(Order = 6)]
         [Scriptable]
-        public bool PositiveExcitationCurrentOverload { get; }
+        public bool PositiveExcitationCurrentOverload { get; private set; }
 
         /// <summary>
         /// The averaged Hall voltage (Y-Channel) measured at the negative excitation setpoint (AC Hall ONLY) in volts.
@@ -114,7 +114,7 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 7, EmitDefaultValue = false)]
         [Scriptable]
-        public double? NegativeExcitationHallVoltageAverageInVolts { get; }
+        public double? NegativeExcitationHallVoltageAverageInVolts { get; private set; }
 
         /// <summary>
         /// The standard error of the Hall voltage (Y-Channel) measured at the negative excitation setpoint (AC Hall ONLY) in volts.
@@ -122,7 +122,7 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 8, EmitDefaultValue = false)]
         [Scriptable]
-        public double? NegativeExcitationHallVoltageStandardErrorInVolts { get; }
+        public double? NegativeExcitationHallVoltageStandardErrorInVolts { get; private set; }
 
         /// <summary>
         /// The averaged calculated current in amperes at the negative excitation setpoint (AC Hall ONLY).
@@ -130,7 +130,7 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 9, EmitDefaultValue = false)]
         [Scriptable]
-        public double? NegativeExcitationCurrentAverageInAmps { get; }
+        public double? NegativeExcitationCurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// Indicates whether the instrument was in compliance during all negative excitation measurements (AC Hall ONLY).
@@ -138,7 +138,7 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 10, EmitDefaultValue = false)]
         [Scriptable]
-        public bool? NegativeExcitationInCompliance { get; }
+        public bool? NegativeExcitationInCompliance { get; private set; }
 
         /// <summary>
         /// Indicates whether the Hall voltage channel was overloaded during at least one negative excitation measurement (AC Hall ONLY).
@@ -146,7 +146,7 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 11, EmitDefaultValue = false)]
         [Scriptable]
-        public bool? NegativeExcitationVoltageOverload { get; }
+        public bool? NegativeExcitationVoltageOverload { get; private set; }
 
         /// <summary>
         /// Indicates whether the excitation current was overloaded during at least one negative excitation measurement (AC Hall ONLY).
@@ -154,6 +154,6 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 12, EmitDefaultValue = false)]
         [Scriptable]
-        public bool? NegativeExcitationCurrentOverload { get; }
+        public bool? NegativeExcitationCurrentOverload { get; private set; }
     }
 }

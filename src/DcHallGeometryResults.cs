@@ -85,77 +85,77 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double HallVoltageAverageInVolts { get; }
+        public double HallVoltageAverageInVolts { get; private set; }
 
         /// <summary>
         /// The average current in amperes.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double CurrentAverageInAmps { get; }
+        public double CurrentAverageInAmps { get; private set; }
 
         /// <summary>
         /// The Hall voltage standard error in volts.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double HallVoltageStandardErrorInVolts { get; }
+        public double HallVoltageStandardErrorInVolts { get; private set; }
 
         /// <summary>
         /// The Hall coefficient calculated using average values in meters^3/coulomb.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double HallCoefficientAverageInMetersCubedPerCoulomb { get; }
+        public double HallCoefficientAverageInMetersCubedPerCoulomb { get; private set; }
 
         /// <summary>
         /// The sheet Hall coefficient calculated using average values  in meters^2/coulomb.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double SheetHallCoefficientAverageInMetersSquaredPerCoulomb { get; }
+        public double SheetHallCoefficientAverageInMetersSquaredPerCoulomb { get; private set; }
 
         /// <summary>
         /// The Hall coefficient standard error in meters^3/coulomb.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double HallCoefficientStandardErrorInMetersCubedPerCoulomb { get; }
+        public double HallCoefficientStandardErrorInMetersCubedPerCoulomb { get; private set; }
 
         /// <summary>
         /// The sheet Hall coefficient standard error in meters^2/coulomb.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb { get; }
+        public double SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb { get; private set; }
 
         /// <summary>
         /// The average carrier concentration in #/meters^3.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double CarrierConcentrationAveragePerMetersCubed { get; }
+        public double CarrierConcentrationAveragePerMetersCubed { get; private set; }
 
         /// <summary>
         /// The average sheet carrier concentration in #/meters^2.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double SheetCarrierConcentrationAveragePerMetersSquared { get; }
+        public double SheetCarrierConcentrationAveragePerMetersSquared { get; private set; }
 
         /// <summary>
         /// The carrier concentration standard error in #/meters^3.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double CarrierConcentrationStandardErrorPerMetersCubed { get; }
+        public double CarrierConcentrationStandardErrorPerMetersCubed { get; private set; }
 
         /// <summary>
         /// The sheet carrier concentration standard error in #/meters^2.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double SheetCarrierConcentrationStandardErrorPerMetersSquared { get; }
+        public double SheetCarrierConcentrationStandardErrorPerMetersSquared { get; private set; }
 
         /// <summary>
         /// The results of all measurements taken at the positive magnetic field setpoint.
@@ -176,41 +176,41 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public CarrierType CarrierType { get; }
+        public CarrierType CarrierType { get; private set; }
 
         /// <summary>
         /// The number of hall coefficients measured as positive.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public int PTypeCount { get; }
+        public int PTypeCount { get; private set; }
 
         /// <summary>
         /// The number of hall coefficients measured as negative.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public int NTypeCount { get; }
+        public int NTypeCount { get; private set; }
 
         /// <summary>
         /// Indicates whether the instrument was in compliance during all measurements.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>
         /// Indicates whether the Hall voltage channel was overloaded during at least one measurement.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>
         /// Indicates whether the excitation current was overloaded during at least one measurement.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

@@ -266,7 +266,7 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 1)]
         [Scriptable]
-        public DcHallMeasurementSetup Setup { get; }
+        public DcHallMeasurementSetup Setup { get; private set; }
 
         /// <summary>
         ///     Gets the number of DC Hall samples taken
@@ -287,14 +287,14 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 4)]
         [Scriptable]
-        public double HallVoltageAverageInVolts { get; }
+        public double HallVoltageAverageInVolts { get; private set; }
 
         /// <summary>
         ///     Gets the standard error of the hall voltage value over NumberOfSamples
         /// </summary>
         [DataMember(Order = 5)]
         [Scriptable]
-        public double HallVoltageStandardErrorInVolts { get; }
+        public double HallVoltageStandardErrorInVolts { get; private set; }
 
         /// <summary>
         ///     HallVoltageXAverageInVolts average, in Volts Low resratnce mode only
@@ -330,140 +330,140 @@ namespace PrisaDex
         /// </summary>
         [DataMember(Order = 10)]
         [Scriptable]
-        public double CurrentAverageInAmps { get; }
+        public double CurrentAverageInAmps { get; private set; }
 
         /// <summary>
         ///     Gets the carrier mobility average, in Meters^2/Volt-Sec
         /// </summary>
         [DataMember(Order = 11)]
         [Scriptable]
-        public double MobilityAverageInMetersSquaredPerVoltSecond { get; }
+        public double MobilityAverageInMetersSquaredPerVoltSecond { get; private set; }
 
         /// <summary>
         ///     Gets the carrier mobility standard error over sample readings, in Meters^2/Volt-Sec
         /// </summary>
         [DataMember(Order = 12)]
         [Scriptable]
-        public double MobilityStandardErrorInMetersSquaredPerVoltSecond { get; }
+        public double MobilityStandardErrorInMetersSquaredPerVoltSecond { get; private set; }
 
         /// <summary>
         ///     Gets the carrier concentration, in 1/Meters^3
         /// </summary>
         [DataMember(Order = 13)]
         [Scriptable]
-        public double CarrierConcentrationAveragePerMetersCubed { get; }
+        public double CarrierConcentrationAveragePerMetersCubed { get; private set; }
 
         /// <summary>
         ///     Gets the sheet carrier concentration, in 1/Meters^2
         /// </summary>
         [DataMember(Order = 14)]
         [Scriptable]
-        public double SheetCarrierConcentrationAveragePerMetersSquared { get; }
+        public double SheetCarrierConcentrationAveragePerMetersSquared { get; private set; }
 
         /// <summary>
         ///     Gets the carrier concentration standard error over sample readings, in 1/Meters^3
         /// </summary>
         [DataMember(Order = 15)]
         [Scriptable]
-        public double CarrierConcentrationStandardErrorPerMetersCubed { get; }
+        public double CarrierConcentrationStandardErrorPerMetersCubed { get; private set; }
 
         /// <summary>
         ///     Gets the sheet carrier concentration standard error over sample readings, in 1/Meters^2
         /// </summary>
         [DataMember(Order = 16)]
         [Scriptable]
-        public double SheetCarrierConcentrationStandardErrorPerMetersSquared { get; }
+        public double SheetCarrierConcentrationStandardErrorPerMetersSquared { get; private set; }
 
         /// <summary>
         ///     Gets the Hall Coefficient in Meter^3 / Coulomb
         /// </summary>
         [DataMember(Order = 17)]
         [Scriptable]
-        public double HallCoefficientAverageInMetersCubedPerCoulomb { get; }
+        public double HallCoefficientAverageInMetersCubedPerCoulomb { get; private set; }
 
         /// <summary>
         ///     Gets Hall Coefficient per unit area in Meter^2/Coulomb
         /// </summary>
         [DataMember(Order = 18)]
         [Scriptable]
-        public double SheetHallCoefficientAverageInMetersSquaredPerCoulomb { get; }
+        public double SheetHallCoefficientAverageInMetersSquaredPerCoulomb { get; private set; }
 
         /// <summary>
         ///     Gets the Hall Coefficient Standard Error in Meter^3 / Coulomb
         /// </summary>
         [DataMember(Order = 19)]
         [Scriptable]
-        public double HallCoefficientStandardErrorInMetersCubedPerCoulomb { get; }
+        public double HallCoefficientStandardErrorInMetersCubedPerCoulomb { get; private set; }
 
         /// <summary>
         ///     Gets the Hall Coefficient per unit area Standard Error in Meter^2/Coulomb
         /// </summary>
         [DataMember(Order = 20)]
         [Scriptable]
-        public double SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb { get; }
+        public double SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb { get; private set; }
 
         /// <summary>
         ///     Gets the DcHall sample type (carrier type)
         /// </summary>
         [DataMember(Order = 21)]
         [Scriptable]
-        public CarrierType CarrierType { get; }
+        public CarrierType CarrierType { get; private set; }
 
         /// <summary>
         ///     Gets the weight of the P carrier type (positive)
         /// </summary>
         [DataMember(Order = 22)]
         [Scriptable]
-        public int PTypeCount { get; }
+        public int PTypeCount { get; private set; }
 
         /// <summary>
         ///     Gets the weight of the N carrier type (Negative)
         /// </summary>
         [DataMember(Order = 23)]
         [Scriptable]
-        public int NTypeCount { get; }
+        public int NTypeCount { get; private set; }
 
         /// <summary>
         /// Gets the Geometry C measurement Results Summary
         /// </summary>
         [DataMember(Order = 24)]
         [Scriptable]
-        public DcHallGeometryResults GeometryCSummaryResults { get; }
+        public DcHallGeometryResults GeometryCSummaryResults { get; private set; }
 
         /// <summary>
         /// Gets the Geometry D measurement Results Summary
         /// </summary>
         [DataMember(Order = 25)]
         [Scriptable]
-        public DcHallGeometryResults GeometryDSummaryResults { get; }
+        public DcHallGeometryResults GeometryDSummaryResults { get; private set; }
 
         /// <summary>
         ///     Gets a value indicating whether one or more of the result measurements has gone into compliance
         /// </summary>
         [DataMember(Order = 26)]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>
         ///     Gets a value indicating whether one or more of the result measurements encountered a voltage overload
         /// </summary>
         [DataMember(Order = 27)]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>
         ///     Gets a value indicating whether one or more of the result measurements encountered a current overload
         /// </summary>
         [DataMember(Order = 28)]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
 
         /// <summary>
         /// A list of raw DC samples collected during the Hall Measurement
         /// </summary>
         [DataMember(Order = 29)]
         [Scriptable]
-        public List<DcHallResultSample> DcHallSamples { get; }
+        public List<DcHallResultSample> DcHallSamples { get; private set; }
 
         /// <summary>
         ///     A method to build up the metadata required by the measurement result conversion.  This method

@@ -45,7 +45,7 @@ namespace PrisaDex
 
         [DataMember(Order = 1)]
         [Scriptable]
-        public double HallVoltageInVolts { get; }
+        public double HallVoltageInVolts { get; private set; }
 
         /// <summary>
         /// The serialization order numbers put the optional averages right after the overall Hall
@@ -61,55 +61,55 @@ namespace PrisaDex
 
         [DataMember(Order = 4)]
         [Scriptable]
-        public double GeometryCHallVoltageInVolts { get; }
+        public double GeometryCHallVoltageInVolts { get; private set; }
 
         [DataMember(Order = 5)]
         [Scriptable]
-        public double GeometryDHallVoltageInVolts { get; }
+        public double GeometryDHallVoltageInVolts { get; private set; }
 
         [DataMember(Order = 6)]
         [Scriptable]
-        public double CurrentAverageInAmps { get; }
+        public double CurrentAverageInAmps { get; private set; }
 
         [DataMember(Order = 7)]
         [Scriptable]
-        public double GeometryCCurrentAverageInAmps { get; }
+        public double GeometryCCurrentAverageInAmps { get; private set; }
 
         [DataMember(Order = 8)]
         [Scriptable]
-        public double GeometryDCurrentAverageInAmps { get; }
+        public double GeometryDCurrentAverageInAmps { get; private set; }
 
         [DataMember(Order = 9)]
         [Scriptable]
-        public CarrierType CarrierType { get; }
+        public CarrierType CarrierType { get; private set; }
 
         [DataMember(Order = 10)]
         [Scriptable]
-        public DcHallRawData GeometryCRawData { get; }
+        public DcHallRawData GeometryCRawData { get; private set; }
 
         [DataMember(Order = 11)]
         [Scriptable]
-        public DcHallRawData GeometryDRawData { get; }
+        public DcHallRawData GeometryDRawData { get; private set; }
 
         [DataMember(Order = 12)]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [DataMember(Order = 13)]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [DataMember(Order = 14)]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
 
         [DataMember(Order = 15)]
         [Scriptable]
-        public CarrierType GeometryCCarrierType { get; }
+        public CarrierType GeometryCCarrierType { get; private set; }
 
         [DataMember(Order = 16)]
         [Scriptable]
-        public CarrierType GeometryDCarrierType { get; }
+        public CarrierType GeometryDCarrierType { get; private set; }
 
         /// <summary>
         /// Not serialized; it is worked out from the raw data. It throws if GeometryCRawData or

@@ -27,11 +27,11 @@ namespace PrisaDex
 
         [DataMember]
         [Scriptable]
-        public double VoltageInVolts { get; }
+        public double VoltageInVolts { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double CurrentInAmps { get; }
+        public double CurrentInAmps { get; private set; }
 
         /// <summary>
         /// This is the requested value, as opposed to the measured VoltageInVolts and
@@ -39,18 +39,18 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double ExcitationSetpoint { get; }
+        public double ExcitationSetpoint { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

@@ -132,122 +132,122 @@ namespace PrisaDex
         /// <summary>Gets the measurement setup used to obtain these results.</summary>
         [DataMember]
         [Scriptable]
-        public FastHallMeasurementSetup Setup { get; }
+        public FastHallMeasurementSetup Setup { get; private set; }
 
         /// <summary>Gets the Hall voltage average, in Volts.</summary>
         [DataMember]
         [Scriptable]
-        public double HallVoltageAverageInVolts { get; }
+        public double HallVoltageAverageInVolts { get; private set; }
 
         /// <summary>Gets the standard error of the Hall voltage, in Volts.</summary>
         [DataMember]
         [Scriptable]
-        public double HallVoltageStandardErrorInVolts { get; }
+        public double HallVoltageStandardErrorInVolts { get; private set; }
 
         /// <summary>Gets the signal-to-noise ratio of the Hall voltage.</summary>
         [DataMember]
         [Scriptable]
-        public double HallVoltageSnr { get; }
+        public double HallVoltageSnr { get; private set; }
 
         /// <summary>Gets the Hall resistance average (Hall voltage over current), in Ohms.</summary>
         [DataMember]
         [Scriptable]
-        public double HallResistanceAverageInOhms { get; }
+        public double HallResistanceAverageInOhms { get; private set; }
 
         /// <summary>Gets the current average, in Amps.</summary>
         [DataMember]
         [Scriptable]
-        public double CurrentAverageInAmps { get; }
+        public double CurrentAverageInAmps { get; private set; }
 
         /// <summary>Gets the carrier mobility average, in Meters^2/Volt-Sec.</summary>
         [DataMember]
         [Scriptable]
-        public double MobilityAverageInMetersSquaredPerVoltSecond { get; }
+        public double MobilityAverageInMetersSquaredPerVoltSecond { get; private set; }
 
         /// <summary>Gets the carrier mobility standard error, in Meters^2/Volt-Sec.</summary>
         [DataMember]
         [Scriptable]
-        public double MobilityStandardErrorInMetersSquaredPerVoltSecond { get; }
+        public double MobilityStandardErrorInMetersSquaredPerVoltSecond { get; private set; }
 
         /// <summary>Gets the carrier concentration average, in 1/Meters^3.</summary>
         [DataMember]
         [Scriptable]
-        public double CarrierConcentrationAveragePerMetersCubed { get; }
+        public double CarrierConcentrationAveragePerMetersCubed { get; private set; }
 
         /// <summary>Gets the carrier concentration standard error, in 1/Meters^3.</summary>
         [DataMember]
         [Scriptable]
-        public double CarrierConcentrationStandardErrorPerMetersCubed { get; }
+        public double CarrierConcentrationStandardErrorPerMetersCubed { get; private set; }
 
         /// <summary>Gets the sheet carrier concentration average, in 1/Meters^2.</summary>
         [DataMember]
         [Scriptable]
-        public double SheetCarrierConcentrationAveragePerMetersSquared { get; }
+        public double SheetCarrierConcentrationAveragePerMetersSquared { get; private set; }
 
         /// <summary>Gets the sheet carrier concentration standard error, in 1/Meters^2.</summary>
         [DataMember]
         [Scriptable]
-        public double SheetCarrierConcentrationStandardErrorPerMetersSquared { get; }
+        public double SheetCarrierConcentrationStandardErrorPerMetersSquared { get; private set; }
 
         /// <summary>Gets the Hall coefficient average, in Meter^3/Coulomb.</summary>
         [DataMember]
         [Scriptable]
-        public double HallCoefficientAverageInMetersCubedPerCoulomb { get; }
+        public double HallCoefficientAverageInMetersCubedPerCoulomb { get; private set; }
 
         /// <summary>Gets the Hall coefficient standard error, in Meter^3/Coulomb.</summary>
         [DataMember]
         [Scriptable]
-        public double HallCoefficientStandardErrorInMetersCubedPerCoulomb { get; }
+        public double HallCoefficientStandardErrorInMetersCubedPerCoulomb { get; private set; }
 
         /// <summary>Gets the sheet Hall coefficient average, in Meter^2/Coulomb.</summary>
         [DataMember]
         [Scriptable]
-        public double SheetHallCoefficientAverageInMetersSquaredPerCoulomb { get; }
+        public double SheetHallCoefficientAverageInMetersSquaredPerCoulomb { get; private set; }
 
         /// <summary>Gets the sheet Hall coefficient standard error, in Meter^2/Coulomb.</summary>
         [DataMember]
         [Scriptable]
-        public double SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb { get; }
+        public double SheetHallCoefficientStandardErrorInMetersSquaredPerCoulomb { get; private set; }
 
         /// <summary>Gets the carrier type found most often over the samples.</summary>
         [DataMember]
         [Scriptable]
-        public CarrierType CarrierType { get; }
+        public CarrierType CarrierType { get; private set; }
 
         /// <summary>Gets the number of samples that found P type carriers.</summary>
         [DataMember]
         [Scriptable]
-        public int PTypeCount { get; }
+        public int PTypeCount { get; private set; }
 
         /// <summary>Gets the number of samples that found N type carriers.</summary>
         [DataMember]
         [Scriptable]
-        public int NTypeCount { get; }
+        public int NTypeCount { get; private set; }
 
         /// <summary>Gets whether any sample was in compliance.</summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>Gets whether any sample had a voltage overload.</summary>
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>Gets whether any sample had a current overload.</summary>
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
 
         /// <summary>Gets whether the two field configurations disagree beyond the instrument's tolerance.</summary>
         [DataMember]
         [Scriptable]
-        public bool InconsistentGeometries { get; }
+        public bool InconsistentGeometries { get; private set; }
 
         /// <summary>Gets the FastHall samples.</summary>
         [DataMember]
         [Scriptable]
-        public List<FastHallSample> FastHallSamples { get; }
+        public List<FastHallSample> FastHallSamples { get; private set; }
 
         /// <summary>
         /// Adds the sample table and the summary table of a FastHall measurement to the metadata.

@@ -27,10 +27,10 @@ namespace PrisaDex
 
         [DataMember]
         [Scriptable]
-        public FastHallExcitation PositiveExcitation { get; }
+        public FastHallExcitation PositiveExcitation { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public FastHallExcitation NegativeExcitation { get; }
+        public FastHallExcitation NegativeExcitation { get; private set; }
     }
 }

@@ -51,35 +51,35 @@ namespace PrisaDex
 
         [DataMember]
         [Scriptable]
-        public double HallVoltageInVolts { get; }
+        public double HallVoltageInVolts { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double HallCoefficientInMetersCubedPerCoulomb { get; }
+        public double HallCoefficientInMetersCubedPerCoulomb { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double SheetHallCoefficientInMetersSquaredPerCoulomb { get; }
+        public double SheetHallCoefficientInMetersSquaredPerCoulomb { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public CarrierType CarrierType { get; }
+        public CarrierType CarrierType { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double CarrierConcentrationPerMetersCubed { get; }
+        public double CarrierConcentrationPerMetersCubed { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double SheetCarrierConcentrationPerMetersSquared { get; }
+        public double SheetCarrierConcentrationPerMetersSquared { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double MobilityInMetersSquaredPerVoltSecond { get; }
+        public double MobilityInMetersSquaredPerVoltSecond { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public double FieldReadingInTesla { get; }
+        public double FieldReadingInTesla { get; private set; }
 
         /// <summary>
         /// Derived and not serialized; for example 2 mV over 1 mA gives 2 ohms. A zero current
@@ -89,29 +89,29 @@ namespace PrisaDex
 
         [DataMember]
         [Scriptable]
-        public double CurrentAverageInAmps { get; }
+        public double CurrentAverageInAmps { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
 
         /// <summary>
         /// Raw readings at positive field, each carrying positive and negative excitation results.
         /// </summary>
         [DataMember]
         [Scriptable]
-        public FastHallRawData PositiveFieldConfiguration { get; }
+        public FastHallRawData PositiveFieldConfiguration { get; private set; }
 
         [DataMember]
         [Scriptable]
-        public FastHallRawData NegativeFieldConfiguration { get; }
+        public FastHallRawData NegativeFieldConfiguration { get; private set; }
     }
 }

@@ -32,13 +32,13 @@ namespace PrisaDex
         [DataMember(Order = 1), Scriptable]
         public List<FourWireMeasurementExcitation> Excitations
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 2), Scriptable]
         public double VoltageInVolts
         {
-            get;
+            get; private set;
         }
 
         /// <summary>
@@ -47,25 +47,25 @@ namespace PrisaDex
         [DataMember(Order = 3, EmitDefaultValue = false), Scriptable]
         public double? VoltageYInVolts
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 4), Scriptable]
         public double CurrentInAmps
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 5), Scriptable]
         public double ResistanceInOhms
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 6), Scriptable]
         public bool InCompliance
         {
-            get;
+            get; private set;
         }
 
         /// <summary>
@@ -75,13 +75,13 @@ namespace PrisaDex
         [DataMember(Order = 7), Scriptable]
         public bool VoltageOverload
         {
-            get;
+            get; private set;
         }
 
         [DataMember(Order = 8), Scriptable]
         public bool CurrentOverload
         {
-            get;
+            get; private set;
         }
     }
 }

@@ -48,7 +48,7 @@ namespace PrisaDex
         [DataMember, Scriptable]
         public SampleType SampleType 
         { 
-            get; 
+            get; private set; 
         }
 
         [DataMember, Scriptable]

@@ -31,48 +31,48 @@ namespace PrisaDex
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double Source { get; }
+        public double Source { get; private set; }
 
         /// <summary>
         /// Returns the resistance number
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double ResistanceInOhms { get; }
+        public double ResistanceInOhms { get; private set; }
 
         /// <summary>
         /// Returns the voltage number
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double VoltageInVolts { get; }
+        public double VoltageInVolts { get; private set; }
 
         /// <summary>
         /// Returns the current number
         /// </summary>
         [DataMember]
         [Scriptable]
-        public double CurrentInAmps { get; }
+        public double CurrentInAmps { get; private set; }
 
         /// <summary>
         /// Indicates that the device was in compliance
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>
         /// Indicates that voltage overload occurred
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>
         /// Indicates that current overload occurred
         /// </summary>
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
     }
 }

@@ -98,127 +98,127 @@ namespace PrisaDex
         /// <summary>Gets the measurement setup used to obtain these results.</summary>
         [DataMember]
         [Scriptable]
-        public ResistivityMeasurementSetup Setup { get; }
+        public ResistivityMeasurementSetup Setup { get; private set; }
 
         /// <summary>Gets the number of samples taken.</summary>
         [DataMember]
         [Scriptable]
-        public int NumberOfSamples { get; }
+        public int NumberOfSamples { get; private set; }
 
         /// <summary>Gets the signal-to-noise ratio of the resistivity.</summary>
         [DataMember]
         [Scriptable]
-        public double ResistivitySnr { get; }
+        public double ResistivitySnr { get; private set; }
 
         /// <summary>Gets the average measured current, in Amps.</summary>
         [DataMember]
         [Scriptable]
-        public double AverageMeasuredCurrent { get; }
+        public double AverageMeasuredCurrent { get; private set; }
 
         /// <summary>Gets the resistivity average, in Ohm meters.</summary>
         [DataMember]
         [Scriptable]
-        public double ResistivityAverageInOhmMeters { get; }
+        public double ResistivityAverageInOhmMeters { get; private set; }
 
         /// <summary>Gets the resistivity standard error, in Ohm meters.</summary>
         [DataMember]
         [Scriptable]
-        public double ResistivityStandardErrorInOhmMeters { get; }
+        public double ResistivityStandardErrorInOhmMeters { get; private set; }
 
         /// <summary>Gets the sheet resistivity average, in Ohms per square.</summary>
         [DataMember]
         [Scriptable]
-        public double SheetResistivityAverageInOhmsPerSquare { get; }
+        public double SheetResistivityAverageInOhmsPerSquare { get; private set; }
 
         /// <summary>Gets the sheet resistivity standard error, in Ohms per square.</summary>
         [DataMember]
         [Scriptable]
-        public double SheetResistivityStandardErrorInOhmsPerSquare { get; }
+        public double SheetResistivityStandardErrorInOhmsPerSquare { get; private set; }
 
         /// <summary>Gets the geometry A resistivity average, in Ohm meters.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryAResistivityAverageInOhmMeters { get; }
+        public double GeometryAResistivityAverageInOhmMeters { get; private set; }
 
         /// <summary>Gets the geometry A resistivity standard error, in Ohm meters.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryAResistivityStandardErrorInOhmMeters { get; }
+        public double GeometryAResistivityStandardErrorInOhmMeters { get; private set; }
 
         /// <summary>Gets the geometry A sheet resistivity average, in Ohms per square.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryASheetResistivityAverageInOhmsPerSquare { get; }
+        public double GeometryASheetResistivityAverageInOhmsPerSquare { get; private set; }
 
         /// <summary>Gets the geometry A sheet resistivity standard error, in Ohms per square.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryASheetResistivityStandardErrorInOhmsPerSquare { get; }
+        public double GeometryASheetResistivityStandardErrorInOhmsPerSquare { get; private set; }
 
         /// <summary>Gets the geometry B resistivity average, in Ohm meters.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryBResistivityAverageInOhmMeters { get; }
+        public double GeometryBResistivityAverageInOhmMeters { get; private set; }
 
         /// <summary>Gets the geometry B resistivity standard error, in Ohm meters.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryBResistivityStandardErrorInOhmMeters { get; }
+        public double GeometryBResistivityStandardErrorInOhmMeters { get; private set; }
 
         /// <summary>Gets the geometry B sheet resistivity average, in Ohms per square.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryBSheetResistivityAverageInOhmsPerSquare { get; }
+        public double GeometryBSheetResistivityAverageInOhmsPerSquare { get; private set; }
 
         /// <summary>Gets the geometry B sheet resistivity standard error, in Ohms per square.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryBSheetResistivityStandardErrorInOhmsPerSquare { get; }
+        public double GeometryBSheetResistivityStandardErrorInOhmsPerSquare { get; private set; }
 
         /// <summary>Gets the average van der Pauw factor of geometry A.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryAFValueAverage { get; }
+        public double GeometryAFValueAverage { get; private set; }
 
         /// <summary>Gets the average van der Pauw factor of geometry B.</summary>
         [DataMember]
         [Scriptable]
-        public double GeometryBFValueAverage { get; }
+        public double GeometryBFValueAverage { get; private set; }
 
         /// <summary>Gets whether a van der Pauw factor is below 0.95 (an asymmetric sample).</summary>
         [DataMember]
         [Scriptable]
-        public bool FValueLessThanPoint95 { get; }
+        public bool FValueLessThanPoint95 { get; private set; }
 
         /// <summary>Gets whether the two geometries disagree beyond the instrument's tolerance.</summary>
         [DataMember]
         [Scriptable]
-        public bool InconsistentGeometries { get; }
+        public bool InconsistentGeometries { get; private set; }
 
         /// <summary>Gets whether a negative resistivity was measured.</summary>
         [DataMember]
         [Scriptable]
-        public bool NegativeResistivity { get; }
+        public bool NegativeResistivity { get; private set; }
 
         /// <summary>Gets whether any sample was in compliance.</summary>
         [DataMember]
         [Scriptable]
-        public bool InCompliance { get; }
+        public bool InCompliance { get; private set; }
 
         /// <summary>Gets whether any sample had a voltage overload.</summary>
         [DataMember]
         [Scriptable]
-        public bool VoltageOverload { get; }
+        public bool VoltageOverload { get; private set; }
 
         /// <summary>Gets whether any sample had a current overload.</summary>
         [DataMember]
         [Scriptable]
-        public bool CurrentOverload { get; }
+        public bool CurrentOverload { get; private set; }
 
         /// <summary>Gets the resistivity samples.</summary>
         [DataMember]
         [Scriptable]
-        public List<ResistivitySample> ResistivitySamples { get; }
+        public List<ResistivitySample> ResistivitySamples { get; private set; }
 
         /// <summary>
         /// Adds the geometry A and geometry B sample tables of a resistivity measurement to the

@@ -30,6 +30,11 @@ namespace PrisaDex.Tests
             Assert.Equal(1.0, Math.Exp(-Math.PI * ra / rs) + Math.Exp(-Math.PI * rb / rs), 4);
             Assert.Equal(f, VanDerPauwCalculation.CalculateFactor(ResistivityCalculator.CalculateQValue(rb, ra)), 12);
             Assert.True(double.IsNaN(ResistivityCalculator.CalculateQValue(0, rb)));
+
+            // A large ratio, where the slope changes much between the Newton steps.
+            f = VanDerPauwCalculation.CalculateFactor(ResistivityCalculator.CalculateQValue(1, 1000));
+            rs = ResistivityCalculator.Calculate2DResistivity(f, 1, 1000);
+            Assert.Equal(1.0, Math.Exp(-Math.PI / rs) + Math.Exp(-Math.PI * 1000 / rs), 9);
         }
 
         [Fact]

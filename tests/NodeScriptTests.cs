@@ -188,6 +188,11 @@ namespace PrisaDex.Tests
             Assert.False(fourWire.Equals(new M91FourWireMeasurementNode()));
             Assert.True(ivCurve.Equals(SavedAndLoaded(ivCurve)));
             Assert.True(settle.Equals(SavedAndLoaded(settle)));
+            var loadedSettle = SavedAndLoaded(settle);
+            loadedSettle.SettleTimes[0].Value = -1;
+            Assert.True(loadedSettle.HasErrors);
+            settle.Copy().SettleTimes[0].Value = 9;
+            Assert.Equal(1.0, settle.SettleTimes[0].Value);
             var loaded = SavedAndLoaded(settleTime);
             Assert.True(settleTime.Equals(loaded));
             Assert.False(settleTime.Equals(new M91VoltageVsSettleTimeNode()));

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Newtonsoft.Json;
 using PrisaDex.MLInfrastructure.Types;
 using Xunit;
@@ -54,6 +55,36 @@ namespace PrisaDex.Tests
         }
 
         [Fact]
+        public void StartCommandsWriteNumbersWithADecimalPointWhateverTheCulture()
+        {
+            var fastHall = FastHallMeasurementSetup.Create();
+            fastHall.ExcitationType = ExcitationType.Voltage;
+            fastHall.ExcitationValue = 0.5;
+            fastHall.UserDefinedFieldReadingInTesla = 0.25;
+            var dcHall = DcHallMeasurementSetup.Create();
+            dcHall.UserDefinedFieldReadingInTesla = 0.25;
+            dcHall.SampleThicknessInMeters = SpecialDouble.Create(1.5e-6);
+            string[] Commands() => new[] { fastHall.GenerateStartMeasurementCommand(0), dcHall.GenerateStartMeasurementCommand(0) };
+            var expected = Commands();
+
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(expected, Commands());
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.StartsWith("FASThall:STARt VOLTage,0.5,AUTO,", expected[0]);
+            Assert.Contains(",0.25,", expected[0]);
+            Assert.Contains(",0.25,", expected[1]);
+            Assert.Contains(",1.5E-06", expected[1]);
+        }
+
+        [Fact]
         public void DcHallCommandHeaderFollowsTheSampleType()
         {
             var vanDerPauw = DcHallMeasurementSetup.Create();
@@ -76,8 +107,10 @@ namespace PrisaDex.Tests
 
             var positiveOnly = Sample(new DcHallRawData(excitation, "C"), new DcHallRawData(excitation, "D"));
             var both = Sample(new DcHallRawData(excitation, excitation, "C"), new DcHallRawData(excitation, excitation, "D"));
+            var reversedOnlyInC = Sample(new DcHallRawData(excitation, excitation, "C"), new DcHallRawData(excitation, "D"));
 
             Assert.False(positiveOnly.HasReverseFieldData);
+            Assert.False(reversedOnlyInC.HasReverseFieldData);
             Assert.True(both.HasReverseFieldData);
             Assert.Equal(CarrierType.N, new DcHallResultSample(both, both.GeometryCRawData, both.GeometryDRawData).CarrierType);
         }

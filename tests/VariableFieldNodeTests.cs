@@ -137,6 +137,9 @@ namespace PrisaDex.Tests
             // Optimized DC Hall visits each field value twice and writes one QMSA row per value.
             node.SelectedHallSampleMode = HallSampleMode.DcHallOptimized;
             Assert.Contains("qmsaStartingRowIndex += fieldValues.Count / 2", Script(node));
+            node.SpecifySampleThickness = true;
+            node.SampleThickness = 2e-6;
+            Assert.Contains("sheetResistivityAverage = sheetResistivityAverage * 0.0002", Script(node));
 
             // DC Hall without field reversal gives no QMSA data: no writer is set up.
             node.SelectedHallSampleMode = HallSampleMode.DcHallNoReversal;

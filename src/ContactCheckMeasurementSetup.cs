@@ -171,7 +171,7 @@ namespace PrisaDex
             string samplingTimeString = string.Empty;
             // Firmware versions from 2020061800 on accept an extra trailing sampling-time
             // parameter. Older firmware gets the command without it.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTime = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);
                 samplingTimeString = $",{samplingTime}";

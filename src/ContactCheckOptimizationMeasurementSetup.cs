@@ -137,7 +137,7 @@ namespace PrisaDex
             var samplingTimeFormat = string.Empty;
             // Firmware older than this number gets a four-argument command. This number or newer
             // gets a fifth, sampling-time argument.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTime = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);
                 // The leading comma is part of the fragment, so older firmware gets no trailing

@@ -228,7 +228,7 @@ namespace PrisaDex
             string samplingTimeInSeconds = String.Empty;
             // The version is compared as a plain integer, so any version number at or above the
             // threshold sends the sampling time.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 string samplingTimeInSecondsInput =
                 FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);

@@ -240,7 +240,7 @@ namespace PrisaDex
             string samplingTimeCmdPart = string.Empty;
             // Firmware at or above this version number takes an extra trailing sampling-time
             // argument, and older firmware gets the command without it.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTimeInSeconds = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);
                 samplingTimeCmdPart = $",{samplingTimeInSeconds}";

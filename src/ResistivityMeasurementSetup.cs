@@ -401,7 +401,7 @@ namespace PrisaDex
             // Firmware versions compare as plain integers, so 2020061800 and above append the
             // sampling time as one more trailing argument and older firmware gets the command
             // without it.
-            if (firmwareVersion >= 2020061800)
+            if (firmwareVersion >= M91FastHallDriver.ScpiFirmwareVersionChange)
             {
                 var samplingTimeInSeconds = FormatValueForScpi(SamplingTimeInSeconds, SpecialDouble.Default);
                 samplingTime = $",{samplingTimeInSeconds}";

@@ -616,8 +616,7 @@ namespace PrisaDex
       get
       {
         ThrowIfNotConnected();
-        var temp = Query<double>(AnalogOutputQuery);
-        return temp;
+        return Query<double>(AnalogOutputQuery);
       }
       set
       {
@@ -1075,7 +1074,7 @@ namespace PrisaDex
 
         // Read only for its side effect: MeasurementRunning moves the monitor-pane status back to
         // Idle or Waiting once the instrument stops.
-        var temp = this.MeasurementRunning;
+        _ = this.MeasurementRunning;
       }
 
       return GetResistivityMeasurementResultsJson();
@@ -1190,7 +1189,7 @@ namespace PrisaDex
 
         // Read only for its side effect, which updates the monitor-pane status after the
         // measurement ends.
-        var temp = MeasurementRunning;
+        _ = MeasurementRunning;
       }
 
       return GetContactCheckMeasurementResultsJson();
@@ -1280,7 +1279,7 @@ namespace PrisaDex
 
         // Read only for its side effect, which updates the monitor-pane status after the
         // measurement ends.
-        var temp = this.MeasurementRunning;
+        _ = this.MeasurementRunning;
       }
 
       return GetContactCheckMeasurementResultsJson();
@@ -1452,7 +1451,7 @@ namespace PrisaDex
 
         // Read only for its side effect, which updates the monitor-pane status after the
         // measurement ends.
-        var temp = this.MeasurementRunning;
+        _ = this.MeasurementRunning;
       }
 
       return GetFastHallMeasurementResultsJson();
@@ -1533,7 +1532,7 @@ namespace PrisaDex
         {
           // Read only for its side effect, as on the instrument path: a run that waits for field
           // reversal marks the waiting state, so later polls keep the Waiting status set above.
-          var temp = this.IsDcHallMeasurementWaiting;
+          _ = this.IsDcHallMeasurementWaiting;
           this.cancellationTokenSource.Dispose();
           this.cancellationTokenSource = null;
         }
@@ -1577,7 +1576,7 @@ namespace PrisaDex
         // Read only for its side effect, which refreshes the status. It runs after
         // SetStatusWaiting, so MeasurementRunning may replace Waiting with Idle unless
         // measurementWaiting is already set.
-        var temp = MeasurementRunning;
+        _ = MeasurementRunning;
       }
     }
 
@@ -1633,7 +1632,7 @@ namespace PrisaDex
 
         // Read only for its side effect, which updates the monitor-pane status after the
         // measurement ends.
-        var temp = this.MeasurementRunning;
+        _ = this.MeasurementRunning;
       }
 
       return GetDcHallMeasurementResultsJson();

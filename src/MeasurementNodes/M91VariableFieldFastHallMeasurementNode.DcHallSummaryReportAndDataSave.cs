@@ -79,8 +79,8 @@ namespace PrisaDex.MeasurementNodes
             // Doubled braces produce single braces in the emitted VB interpolated string, so the
             // ReportHelper call runs in the script rather than at generation time. The two label
             // arrays give the current-source and voltage-source wording and units.
-            string s3 = $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResultsName}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {setupExcitationValue}, {{\"Excitation source current\",\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"";
-            scriptBuilder.Subroutines.Append(s3.Indent(scriptBuilder.CurrentIndent));
+            string excitationReportLine = $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckResultsName}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {setupExcitationValue}, {{\"Excitation source current\",\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"";
+            scriptBuilder.Subroutines.Append(excitationReportLine.Indent(scriptBuilder.CurrentIndent));
 
             string setupBlankingTimeInSeconds = resultParameter.Name + ".Setup.BlankingTimeInSeconds.Value";
             scriptBuilder.Subroutines.Append(($"{reportText.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({setupBlankingTimeInSeconds}, 0.0, \"sec\", \"Blanking time\")}}\"").Indent(scriptBuilder.CurrentIndent));
@@ -101,17 +101,17 @@ namespace PrisaDex.MeasurementNodes
             // Magnetic field section
             string setupUserDefinedFieldReadingInTesla = resultParameter.Name + ".Setup.UserDefinedFieldReadingInTesla";
 
-            string s5 = $"Dim setupField As Field";
-            scriptBuilder.Subroutines.Append(s5.Indent(scriptBuilder.CurrentIndent));
+            string setupFieldDeclaration = $"Dim setupField As Field";
+            scriptBuilder.Subroutines.Append(setupFieldDeclaration.Indent(scriptBuilder.CurrentIndent));
 
             // The setup field is always stored in tesla. It is converted to the preferred field
             // units chosen when the script is generated, not when it runs.
-            string s6 = $"setupField = Field.Create({setupUserDefinedFieldReadingInTesla}, FieldUnits.Tesla)";
-            s6 += $".{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{UserPreferences.PreferredFieldUnits})";
-            scriptBuilder.Subroutines.Append(s6.Indent(scriptBuilder.CurrentIndent));
+            string setupFieldAssignment = $"setupField = Field.Create({setupUserDefinedFieldReadingInTesla}, FieldUnits.Tesla)";
+            setupFieldAssignment += $".{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{UserPreferences.PreferredFieldUnits})";
+            scriptBuilder.Subroutines.Append(setupFieldAssignment.Indent(scriptBuilder.CurrentIndent));
 
-            string s7 = $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}(setupField.{nameof(Field.ToString)}(), \"Magnetic field value\")}}<br/>\"";
-            scriptBuilder.Subroutines.Append(s7.Indent(scriptBuilder.CurrentIndent));
+            string reportLine = $"{reportText.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}(setupField.{nameof(Field.ToString)}(), \"Magnetic field value\")}}<br/>\"";
+            scriptBuilder.Subroutines.Append(reportLine.Indent(scriptBuilder.CurrentIndent));
 
             // Start of results
             scriptBuilder.Subroutines.Append(("" + reportText.Name + " &= $\"<strong>Hall Results </strong><br/><br/>\"").Indent(scriptBuilder.CurrentIndent));
@@ -126,15 +126,15 @@ namespace PrisaDex.MeasurementNodes
             {
                 string resultsMobilityAverageInMetersSquaredPerVoltSecond = resultParameter.Name + ".MobilityAverageInMetersSquaredPerVoltSecond";
                 string resultsMobilityStandardErrorInMetersSquaredPerVoltSecond = resultParameter.Name + ".MobilityStandardErrorInMetersSquaredPerVoltSecond";
-                s7 = $"{reportText.Name} &= $\"     {{ReportHelper.FormatUnits({resultsMobilityAverageInMetersSquaredPerVoltSecond}{resultsMobilityConversionFactor}, {resultsMobilityStandardErrorInMetersSquaredPerVoltSecond}{resultsMobilityConversionFactor}, {resultParameter.Name}.{resultsMobilityUnits}, \"Mobility\")}}\"";
-                scriptBuilder.Subroutines.Append(s7.Indent(scriptBuilder.CurrentIndent));
+                reportLine = $"{reportText.Name} &= $\"     {{ReportHelper.FormatUnits({resultsMobilityAverageInMetersSquaredPerVoltSecond}{resultsMobilityConversionFactor}, {resultsMobilityStandardErrorInMetersSquaredPerVoltSecond}{resultsMobilityConversionFactor}, {resultParameter.Name}.{resultsMobilityUnits}, \"Mobility\")}}\"";
+                scriptBuilder.Subroutines.Append(reportLine.Indent(scriptBuilder.CurrentIndent));
             }
 
-            s7 = $"{reportText.Name} &= $\"     {{ReportHelper.FormatUnits({resultParameter.Name}.{resultsCarrierConcentrationAveragePerMetersCubed}{resultsCarrierConcentrationConversionFactor}, {resultParameter.Name}.{resultsCarrierConcentrationStandardErrorPerMetersCubed}{resultsCarrierConcentrationConversionFactor}, {resultParameter.Name}.{resultsCarrierConcentrationUnits}, \"Carrier concentration\")}}\"";
-            scriptBuilder.Subroutines.Append(s7.Indent(scriptBuilder.CurrentIndent));
+            reportLine = $"{reportText.Name} &= $\"     {{ReportHelper.FormatUnits({resultParameter.Name}.{resultsCarrierConcentrationAveragePerMetersCubed}{resultsCarrierConcentrationConversionFactor}, {resultParameter.Name}.{resultsCarrierConcentrationStandardErrorPerMetersCubed}{resultsCarrierConcentrationConversionFactor}, {resultParameter.Name}.{resultsCarrierConcentrationUnits}, \"Carrier concentration\")}}\"";
+            scriptBuilder.Subroutines.Append(reportLine.Indent(scriptBuilder.CurrentIndent));
 
-            s7 = $"{reportText.Name} &= $\"     {{ReportHelper.FormatUnits({resultParameter.Name}.{resultsHallCoefficientAverageInMetersCubedPerCoulomb}{resultsHallCoefficientConversionFactor}, {resultParameter.Name}.{resultsHallCoefficientStandardErrorInMetersCubedPerCoulomb}{resultsHallCoefficientConversionFactor}, {resultParameter.Name}.{resultsHallCoefficientUnits}, \"Hall coefficient\")}}\"";
-            scriptBuilder.Subroutines.Append(s7.Indent(scriptBuilder.CurrentIndent));
+            reportLine = $"{reportText.Name} &= $\"     {{ReportHelper.FormatUnits({resultParameter.Name}.{resultsHallCoefficientAverageInMetersCubedPerCoulomb}{resultsHallCoefficientConversionFactor}, {resultParameter.Name}.{resultsHallCoefficientStandardErrorInMetersCubedPerCoulomb}{resultsHallCoefficientConversionFactor}, {resultParameter.Name}.{resultsHallCoefficientUnits}, \"Hall coefficient\")}}\"";
+            scriptBuilder.Subroutines.Append(reportLine.Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append(("End If").Indent(scriptBuilder.CurrentIndent));
 

@@ -175,11 +175,11 @@ namespace PrisaDex.MeasurementNodes
 
             // The progress messages mark the start and end of the function so the run shows which
             // stage is active.
-            hallNode.UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, "Performing resistivity measurement");
+            hallNode.UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Performing resistivity measurement");
 
             // The setup is declared first, then created and filled inside the With block.
             var setup = new VariableInfo("setup", "ResistivityMeasurementSetup", null, null, true);
-            scriptBuilder.Subroutines.Append(setup.BuildCode((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(setup.BuildCode(scriptBuilder.CurrentIndent));
 
             SampleType sampleType = hallNode.SampleGeometry;
             // The Create argument is True only for Hall bar geometry. Every other sample type
@@ -350,7 +350,7 @@ namespace PrisaDex.MeasurementNodes
                 .Indent(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
-            hallNode.UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, "Resistivity measurement complete");
+            hallNode.UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Resistivity measurement complete");
             // The result is returned after the progress update, so callers receive it only after
             // the report has been written.
             scriptBuilder.Subroutines.Append(("return " + resistivityResultVar.Name).Indent(scriptBuilder.CurrentIndent));

@@ -46,14 +46,14 @@ namespace PrisaDex.MeasurementNodes
                 byRef: true
             );
 
-            scriptBuilder.Subroutines.Append(textReportVar.BuildCode().Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(textReportVar.BuildCode().Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // The heading records whether field reversal was used, so readers can tell which kind
             // of result they are looking at.
             scriptBuilder.Subroutines.Append(hallNode.UseFieldReversal
-                ? $"{textReportVar.Name} &= $\"<h2>DC Hall Results</h2>\"".Indent((int)scriptBuilder.CurrentIndent)
-                : $"{textReportVar.Name} &= $\"<h2>DC Hall Results (no field reversal)</h2>\"".Indent((int)scriptBuilder.CurrentIndent));
+                ? $"{textReportVar.Name} &= $\"<h2>DC Hall Results</h2>\"".Indent(scriptBuilder.CurrentIndent)
+                : $"{textReportVar.Name} &= $\"<h2>DC Hall Results (no field reversal)</h2>\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // The result properties are stored in SI. For CGS the Hall coefficient is scaled by
@@ -88,7 +88,7 @@ namespace PrisaDex.MeasurementNodes
             var mobilityUnitsProperty = hallNode.UseSiUnits ? "MobilityUnitsSi" : "MobilityUnitsCgs";
 
             // Hall Setup Section
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<strong>Hall Setup </strong><br/><br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<strong>Hall Setup </strong><br/><br/>\"".Indent(scriptBuilder.CurrentIndent));
 
             var excitationValueProperty = $"{resultVar.Name}.Setup.ExcitationValue";
             var contactCheckResultsVariable = scriptBuilder.GlobalVariables.FirstOrDefault(gv => gv.Name == $"contactCheckResults_{hallNode.ScriptFriendlyAddress}");
@@ -98,47 +98,47 @@ namespace PrisaDex.MeasurementNodes
             // are in the same order. With no contact-check global for this node's
             // ScriptFriendlyAddress, the generated code passes Nothing instead of a variable.
             var tempCodeLine = $"{textReportVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({hallCheckVariableName}, {hallNode.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{hallNode.MeasurementMode}, {excitationValueProperty}, {{{excitationLabel},\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"";
-            scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
 
             var blankingTimeProperty = $"{resultVar.Name}.Setup.BlankingTimeInSeconds.Value";
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({blankingTimeProperty}, 0.0, \"sec\", \"Blanking time\")}}\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({blankingTimeProperty}, 0.0, \"sec\", \"Blanking time\")}}\"".Indent(scriptBuilder.CurrentIndent));
 
             if (hallNode.IsBulk)
             {
                 // The thickness is embedded as a literal at generation time, not read from the
                 // result. Invariant formatting keeps the decimal point a period, so the VB stays
                 // valid under locales that use a comma.
-                scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{textReportVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallNode.SampleThickness}, 0.0, \"meter\", \"Sample thickness\")}}\"").Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{textReportVar.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallNode.SampleThickness}, 0.0, \"meter\", \"Sample thickness\")}}\"").Indent(scriptBuilder.CurrentIndent));
             }
 
             var maxNumberOfSamplesProperty = $"{resultVar.Name}.Setup.MaxNumberOfSamples";
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= ReportHelper.FormatSimpleInt({maxNumberOfSamplesProperty}, \"Maximum number of samples\")".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= ReportHelper.FormatSimpleInt({maxNumberOfSamplesProperty}, \"Maximum number of samples\")".Indent(scriptBuilder.CurrentIndent));
 
             var nplcProperty = $"{resultVar.Name}.Setup.Nplc";
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimple({nplcProperty}, 0.0, \"NPLC averaging\")}}\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimple({nplcProperty}, 0.0, \"NPLC averaging\")}}\"".Indent(scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
             var fieldReadingInTeslaProperty = $"{resultVar.Name}.Setup.UserDefinedFieldReadingInTesla";
             tempCodeLine = $"Dim setupField As Field";
-            scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
 
             // The field is recorded in tesla and converted to the user's preferred units when the
             // script runs. The unit name is fixed when the script is generated.
             tempCodeLine = $"setupField = Field.Create({fieldReadingInTeslaProperty}, FieldUnits.Tesla)";
             tempCodeLine += $".{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{hallNode.UserPreferences.PreferredFieldUnits})";
-            scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
 
             tempCodeLine = $"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimple(setupField.ToString(), \"Magnetic field value\")}}<br/>\"";
-            scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
 
             // Hall Results Section
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<strong>Hall Results </strong><br/><br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<strong>Hall Results </strong><br/><br/>\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Mobility, carrier concentration and Hall coefficient are left out when the recorded
             // field is zero. Those values come from the field, so they have no meaning when it is
             // zero.
-            scriptBuilder.Subroutines.Append($"If Not {fieldReadingInTeslaProperty} = 0 Then".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"If Not {fieldReadingInTeslaProperty} = 0 Then".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             if (hallNode.EnableResistivity)
             {
@@ -149,15 +149,15 @@ namespace PrisaDex.MeasurementNodes
                 // infinite. The generated VB uses the non-short-circuit And, so both checks always
                 // run.
                 tempCodeLine = $"If Not Double.IsInfinity({hallMobilityAverageInMetersSquaredPerVoltSecondProperty}) And Not Double.IsInfinity({hallMobilityStandardErrorInMetersSquaredPerVoltSecondProperty}) Then";
-                scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
 
                 // The scale suffix is appended inside the argument, so the multiplication happens
                 // in VB. It must stay a valid VB expression fragment; it is an empty string in SI.
                 tempCodeLine = $"{textReportVar.Name} &= $\"     {{ReportHelper.FormatUnits({hallMobilityAverageInMetersSquaredPerVoltSecondProperty}{hallMultiplierMobilityMultiplier}, {hallMobilityStandardErrorInMetersSquaredPerVoltSecondProperty}{hallMultiplierMobilityMultiplier}, {resultVar.Name}.{mobilityUnitsProperty}, \"Mobility\")}}\"";
-                scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
-                scriptBuilder.Subroutines.Append("End If".Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append("End If".Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
             }
 
@@ -168,22 +168,22 @@ namespace PrisaDex.MeasurementNodes
                 var currentAverageInAmpsProperty = $"{resultVar.Name}.CurrentAverageInAmps";
                 tempCodeLine = $"{textReportVar.Name} &= $\"     {{ReportHelper.FormatUnits({currentAverageInAmpsProperty}, 0, \"A\", \"Average measured current\")}}\"";
 
-                scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
             }
 
             tempCodeLine = $"{textReportVar.Name} &= $\"     {{ReportHelper.FormatUnits({resultVar.Name}.{carrierConcentrationAverageProperty}{hallMultiplierNegative}, {resultVar.Name}.{carrierConcentrationStandardErrorProperty}{hallMultiplierNegative}, {resultVar.Name}.{carrierConcentrationUnitsProperty}, \"Carrier concentration\")}}\"";
-            scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
 
             tempCodeLine = $"{textReportVar.Name} &= $\"     {{ReportHelper.FormatUnits({resultVar.Name}.{hallMeasurementAverageProperty}{hallMultiplier}, {resultVar.Name}.{hallMeasurementStandardErrorProperty}{hallMultiplier}, {resultVar.Name}.{hallMeasurementUnitsProperty}, \"Hall coefficient\")}}\"";
-            scriptBuilder.Subroutines.Append(tempCodeLine.Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(tempCodeLine.Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append("End If".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append("End If".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Hall Voltage average and stderr
             var hallVoltageAverageInVoltsProperty = $"{resultVar.Name}.HallVoltageAverageInVolts";
             var hallVoltageStandardErrorInVoltsProperty = $"{resultVar.Name}.HallVoltageStandardErrorInVolts";
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageAverageInVoltsProperty}, {hallVoltageStandardErrorInVoltsProperty}, \"volts\", \"Hall Voltage\")}}\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageAverageInVoltsProperty}, {hallVoltageStandardErrorInVoltsProperty}, \"volts\", \"Hall Voltage\")}}\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Low-resistance mode also reports the X and Y Hall voltage components separately.
@@ -192,25 +192,25 @@ namespace PrisaDex.MeasurementNodes
                 // Results are two fold, Hall Voltage X average and stderr, and Hall Voltage Y average and stderr
                 var hallVoltageXAverageInVoltsProperty = $"{resultVar.Name}.HallVoltageXAverageInVolts";
                 var hallVoltageXStandardErrorInVoltsProperty = $"{resultVar.Name}.HallVoltageXStandardErrorInVolts";
-                scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageXAverageInVoltsProperty}, {hallVoltageXStandardErrorInVoltsProperty}, \"volts\", \"Average X Voltage\")}}\"".Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageXAverageInVoltsProperty}, {hallVoltageXStandardErrorInVoltsProperty}, \"volts\", \"Average X Voltage\")}}\"".Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
 
                 // Hall Voltage Y average and stderr
                 var hallVoltageYAverageInVoltsProperty = $"{resultVar.Name}.HallVoltageYAverageInVolts";
                 var hallVoltageYStandardErrorInVoltsProperty = $"{resultVar.Name}.HallVoltageYStandardErrorInVolts";
-                scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageYAverageInVoltsProperty}, {hallVoltageYStandardErrorInVoltsProperty}, \"volts\", \"Average Y Voltage\")}}\"".Indent((int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{ReportHelper.FormatSimpleWithUnits({hallVoltageYAverageInVoltsProperty}, {hallVoltageYStandardErrorInVoltsProperty}, \"volts\", \"Average Y Voltage\")}}\"".Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
             }
 
             // Additional Results Section
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<br/>\"".Indent(scriptBuilder.CurrentIndent));
 
             // N and P type information
             var nTypeCount = $"{resultVar.Name}.NTypeCount";
             // The label is padded to 30 characters to line up with the other rows.
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"n-type count\".PadRight(30)}} {{{nTypeCount}.ToString}}</span><br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"n-type count\".PadRight(30)}} {{{nTypeCount}.ToString}}</span><br/>\"".Indent(scriptBuilder.CurrentIndent));
             var pTypeCount = $"{resultVar.Name}.PTypeCount";
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"p-type count\".PadRight(30)}} {{{pTypeCount}.ToString}}</span><br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"p-type count\".PadRight(30)}} {{{pTypeCount}.ToString}}</span><br/>\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Voltage Overload
@@ -231,32 +231,32 @@ namespace PrisaDex.MeasurementNodes
             scriptBuilder.Subroutines.AppendLine();
 
             // Timing Results Section
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<br/><br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"<br/><br/>\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             var startTime = $"{resultVar.Name}.StartTime";
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"Start\".PadRight(30)}} {{{startTime}}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"Start\".PadRight(30)}} {{{startTime}}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
             var endTime = $"{resultVar.Name}.EndTime";
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"End\".PadRight(30)}} {{{endTime}}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"End\".PadRight(30)}} {{{endTime}}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
             var duration = $"{resultVar.Name}.DurationInSeconds";
             // Durations over an hour add an hours field. The hh format still wraps at 24 hours,
             // because TimeSpan custom formats show the hours component, not total hours.
-            scriptBuilder.Subroutines.Append($"If {duration} > 3600 Then".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"If {duration} > 3600 Then".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({duration}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({duration}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append("Else".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append("Else".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({duration}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"{textReportVar.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({duration}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append("End If".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append("End If".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Return statement
-            scriptBuilder.Subroutines.Append($"return {textReportVar.Name}".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append($"return {textReportVar.Name}".Indent(scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append("End Function".Indent((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append("End Function".Indent(scriptBuilder.CurrentIndent));
         }
     }
 }

@@ -371,19 +371,19 @@ namespace PrisaDex.MeasurementNodes
             // control on, the setpoint value is written into the setup instead.
             if (!this.EnableFieldControl)
             {
-                scriptBuilder.Subroutines.Append(fieldVariable.BuildCode((int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fieldVariable.Name} = {FieldControllerInstrumentName}.Field.ConvertTo(FieldUnits.Tesla)", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(fieldVariable.BuildCode(scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fieldVariable.Name} = {FieldControllerInstrumentName}.Field.ConvertTo(FieldUnits.Tesla)", scriptBuilder.CurrentIndent));
             }
 
             // HallMeasurementSetup object creation.
             var setupVariable = new VariableInfo(
                 "setup", typeof(FastHallMeasurementSetup).Name);
             scriptBuilder.Subroutines.Append(setupVariable.BuildCode(
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{setupVariable.Name} = {setupVariable.Type}.Create()", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{setupVariable.Name} = {setupVariable.Type}.Create()", scriptBuilder.CurrentIndent));
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"With {setupVariable.Name}", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"With {setupVariable.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
             // Full optimization links to the last contact check and resistivity and leaves
@@ -391,7 +391,7 @@ namespace PrisaDex.MeasurementNodes
             // averaging are written in this branch.
             if (this.FullOptimization)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(".LinkToLastContactCheckAndResistivity = True", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(".LinkToLastContactCheckAndResistivity = True", scriptBuilder.CurrentIndent));
 
                 // Thickness is only written here when resistivity is off and the value is zero or
                 // more; with resistivity enabled the zero-field resistivity passed in is used
@@ -400,10 +400,10 @@ namespace PrisaDex.MeasurementNodes
                     (!this.EnableResistivity) &&
                     (this.SampleThickness >= 0))
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.SampleThicknessInMeters)} = {nameof(SpecialDouble)}.{"Create"}({this.SampleThickness})"), (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.SampleThicknessInMeters)} = {nameof(SpecialDouble)}.{"Create"}({this.SampleThickness})"), scriptBuilder.CurrentIndent));
                 }
 
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.NumberOfVoltageCompensationSamplesToAverage)} = {nameof(SpecialInteger)}.{"Default"}", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.NumberOfVoltageCompensationSamplesToAverage)} = {nameof(SpecialInteger)}.{"Default"}", scriptBuilder.CurrentIndent));
             }
             else //!this.FullOptimization
             {
@@ -417,42 +417,42 @@ namespace PrisaDex.MeasurementNodes
                 // excitation range; the other branch swaps both roles.
                 if (this.MeasurementMode == HallMeasurementMode.HighResistance)
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationType)} = {nameof(ExcitationType)}.{ExcitationType.Current.ToString()}", (int)scriptBuilder.CurrentIndent));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ComplianceLimit)} = {this.ComplianceLimit}"), (int)scriptBuilder.CurrentIndent));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ExcitationValue)} = {this.HallExcitationValue}"), (int)scriptBuilder.CurrentIndent));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{hallVoltageRange}", (int)scriptBuilder.CurrentIndent));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{hallCurrentRange}", (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationType)} = {nameof(ExcitationType)}.{ExcitationType.Current.ToString()}", scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ComplianceLimit)} = {this.ComplianceLimit}"), scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ExcitationValue)} = {this.HallExcitationValue}"), scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{hallVoltageRange}", scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{hallCurrentRange}", scriptBuilder.CurrentIndent));
                 }
                 else // low, or normal resistivity
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationType)} = {nameof(ExcitationType)}.{ExcitationType.Voltage.ToString()}", (int)scriptBuilder.CurrentIndent));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ComplianceLimit)} = {this.CurrentLimit}"), (int)scriptBuilder.CurrentIndent));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ExcitationValue)} = {this.HallExcitationValueVoltage}"), (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationType)} = {nameof(ExcitationType)}.{ExcitationType.Voltage.ToString()}", scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ComplianceLimit)} = {this.CurrentLimit}"), scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.ExcitationValue)} = {this.HallExcitationValueVoltage}"), scriptBuilder.CurrentIndent));
                     // Under voltage excitation the measured quantity is current, which is why the
                     // current range feeds MeasurementRange here and the voltage range feeds
                     // ExcitationMeasurementRange.
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{hallCurrentRange}", (int)scriptBuilder.CurrentIndent));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{hallVoltageRange}", (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MeasurementRange)} = {nameof(SpecialDouble)}.{hallCurrentRange}", scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationMeasurementRange)} = {nameof(SpecialDouble)}.{hallVoltageRange}", scriptBuilder.CurrentIndent));
                 }
 
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.BlankingTimeInSeconds)} = {nameof(SpecialDouble)}.{"Create"}({this.BlankingTime})"), (int)scriptBuilder.CurrentIndent));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationRange)} = {nameof(SpecialDouble)}.Auto", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.BlankingTimeInSeconds)} = {nameof(SpecialDouble)}.{"Create"}({this.BlankingTime})"), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.ExcitationRange)} = {nameof(SpecialDouble)}.Auto", scriptBuilder.CurrentIndent));
                 // Outside full optimization the compensation average is fixed at two samples; the
                 // optimized branch leaves it at SpecialInteger.Default.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.NumberOfVoltageCompensationSamplesToAverage)} = {nameof(SpecialInteger)}.{"Create"}(2)", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.NumberOfVoltageCompensationSamplesToAverage)} = {nameof(SpecialInteger)}.{"Create"}(2)", scriptBuilder.CurrentIndent));
 
                 if (this.SpecifySampleThickness &&
                     (this.SampleThickness >= 0))
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.SampleThicknessInMeters)} = {nameof(SpecialDouble)}.{"Create"}({this.SampleThickness})"), (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.SampleThicknessInMeters)} = {nameof(SpecialDouble)}.{"Create"}({this.SampleThickness})"), scriptBuilder.CurrentIndent));
                 }
             }
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MaxNumberOfSamples)} = {nameof(SpecialInteger)}.{"Create"}({this.HallMaxNumberOfSamples})", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MaxNumberOfSamples)} = {nameof(SpecialInteger)}.{"Create"}({this.HallMaxNumberOfSamples})", scriptBuilder.CurrentIndent));
 
             if (this.UseNplc)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.Nplc)} = {this.HallNplc}"), (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.Nplc)} = {this.HallNplc}"), scriptBuilder.CurrentIndent));
             }
 
             if (this.UseCustomHallSnrValue)
@@ -461,20 +461,20 @@ namespace PrisaDex.MeasurementNodes
                 // is written as "30.0" rather than "30"; values that already contain '.' in
                 // invariant form are written unchanged.
                 scriptBuilder.Subroutines.Append(this.HallSnrValue.ToString(System.Globalization.CultureInfo.InvariantCulture).Contains('.')
-                    ? ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{"Create"}({this.HallSnrValue})"), (int)scriptBuilder.CurrentIndent)
-                    : ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{"Create"}({this.HallSnrValue}.0)"), (int)scriptBuilder.CurrentIndent));
+                    ? ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{"Create"}({this.HallSnrValue})"), scriptBuilder.CurrentIndent)
+                    : ScriptHelpers.Indent(FormattableString.Invariant($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.{"Create"}({this.HallSnrValue}.0)"), scriptBuilder.CurrentIndent));
             }
             else
             {
                 // Without a custom value the setup gets SpecialDouble.Infinity, which the report's
                 // Select Case below matches as "Infinity" and prints no SNR row for.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.Infinity", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)} = {nameof(SpecialDouble)}.Infinity", scriptBuilder.CurrentIndent));
             }
 
             // With resistivity off the setup receives 0, because the function signature then has
             // no zeroFieldResistivity parameter to reference.
             var resistivityValueString = this.EnableResistivity ? zeroFieldResistivity.Name : "0";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.Resistivity)} = {nameof(SpecialDouble)}.{"Create"}({resistivityValueString})", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".{nameof(FastHallMeasurementSetup.Resistivity)} = {nameof(SpecialDouble)}.{"Create"}({resistivityValueString})", scriptBuilder.CurrentIndent));
 
             if (this.EnableFieldControl)
             {
@@ -483,20 +483,20 @@ namespace PrisaDex.MeasurementNodes
                 var doubleValue = this.HallField.ConvertTo(MLInfrastructure.Enums.FieldUnits.Tesla).Value;
                 if (doubleValue.HasValue)
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".UserDefinedFieldReadingInTesla = {doubleValue.Value}"), (int)scriptBuilder.CurrentIndent)); 
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($".UserDefinedFieldReadingInTesla = {doubleValue.Value}"), scriptBuilder.CurrentIndent)); 
                 }
             }
             else
             {
                 // This refers to the fieldReading variable declared above, so that declaration
                 // must stay under the same EnableFieldControl condition.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".UserDefinedFieldReadingInTesla = {fieldVariable.Name}.Value.Value", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($".UserDefinedFieldReadingInTesla = {fieldVariable.Name}.Value.Value", scriptBuilder.CurrentIndent));
             }
 
             // This closes the With block; the indent must be undone before "End With" is written
             // so it lines up with the opening "With".
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End With", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End With", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -519,16 +519,16 @@ namespace PrisaDex.MeasurementNodes
 
             if (this.IncludeProgressDialog)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Script.ProgressUpdate(65, \"Performing FastHall measurement...\")", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Script.ProgressUpdate(65, \"Performing FastHall measurement...\")", scriptBuilder.CurrentIndent));
             }
 
             // Take the Hall measurement
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(fastHallResult.BuildCode(), (int)scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"{fastHallResult.Name} = {this.HallInstrumentName}.MeasureFastHall({setupVariable.Name})", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(fastHallResult.BuildCode(), scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent($"{fastHallResult.Name} = {this.HallInstrumentName}.MeasureFastHall({setupVariable.Name})", scriptBuilder.CurrentIndent));
 
             // The raw report and its two result tables are created only on the first call, when
             // the global report variable is still Nothing; later calls append to the same report.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If {rawHallReport.Name} Is Nothing Then", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If {rawHallReport.Name} Is Nothing Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             AddTable(
                 scriptBuilder.Subroutines,
@@ -545,19 +545,19 @@ namespace PrisaDex.MeasurementNodes
                 "fastHallSampleResultsTable",
                 "fastHallSampleTab",
                 "FastHall Samples");
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name} = Script.ShowReport(\"Fast Hall Raw Data\")", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name} = Script.ShowReport(\"Fast Hall Raw Data\")", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Dim rawHeader As String = ", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Dim rawHeader As String = ", scriptBuilder.CurrentIndent));
             // The header expression is indented one level further so it reads as the continuation
             // of the "Dim rawHeader As String =" line.
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(this.BuildRawDataHeaderString(scriptBuilder, "FastHall"), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(this.BuildRawDataHeaderString(scriptBuilder, "FastHall"), scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name}.AppendHtml(rawHeader)", (int)scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name}.AppendText(Script.FormatJson({this.HallInstrumentName}.GetFastHallMeasurementResultsJson))", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name}.AppendHtml(rawHeader)", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawHallReport.Name}.AppendText(Script.FormatJson({this.HallInstrumentName}.GetFastHallMeasurementResultsJson))", scriptBuilder.CurrentIndent));
 
             // Loop parameters are appended after the units flag only when present, e.g. ", i, j";
             // otherwise the call ends right after the flag.
@@ -567,12 +567,12 @@ namespace PrisaDex.MeasurementNodes
                 additionalParams = $", {loopVarParams}";
             }
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fastHallResult.Name}.ConvertToSampleMeasurementResults({fastHallSampleMeasurementResults.Name}, {this.UseSiUnits.ToVb()}{additionalParams})", (int)scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fastHallResult.Name}.ConvertToSummaryMeasurementResults({fastHallSummaryMeasurementResults.Name}, {this.UseSiUnits.ToVb()}{additionalParams})", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fastHallResult.Name}.ConvertToSampleMeasurementResults({fastHallSampleMeasurementResults.Name}, {this.UseSiUnits.ToVb()}{additionalParams})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fastHallResult.Name}.ConvertToSummaryMeasurementResults({fastHallSummaryMeasurementResults.Name}, {this.UseSiUnits.ToVb()}{additionalParams})", scriptBuilder.CurrentIndent));
 
-            this.UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, "Hall measurement complete");
+            this.UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Hall measurement complete");
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {fastHallResult.Name}", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {fastHallResult.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.AppendLine("End Function");
         }
@@ -592,13 +592,13 @@ namespace PrisaDex.MeasurementNodes
 
             // Create reportText string
             var reportStringVariable = new VariableInfo("reportText", nameof(String));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportStringVariable.BuildCode(), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(reportStringVariable.BuildCode(), scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Add header name.
             scriptBuilder.Subroutines.Append(this.FullOptimization
-                ? ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<h2>FastHall Results (Optimized)</h2>\"", (int)scriptBuilder.CurrentIndent)
-                : ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<h2>FastHall Results</h2>\"", (int)scriptBuilder.CurrentIndent));
+                ? ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<h2>FastHall Results (Optimized)</h2>\"", scriptBuilder.CurrentIndent)
+                : ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<h2>FastHall Results</h2>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Some convenience variables for result names
@@ -653,7 +653,7 @@ namespace PrisaDex.MeasurementNodes
                 : "* 10^4";
 
             // Create some measurement setup rows
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<strong>Hall Setup </strong><br/><br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<strong>Hall Setup </strong><br/><br/>\"", scriptBuilder.CurrentIndent));
 
             // - Excitation
             var excitationString =
@@ -666,70 +666,70 @@ namespace PrisaDex.MeasurementNodes
                 ? contactCheckVariableInfo.Name
                 : "Nothing";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(
-                $"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({command}, {this.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{this.MeasurementMode.ToString()}, {excitationString}, {{\"Excitation source current\",\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"", (int)scriptBuilder.CurrentIndent));
+                $"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({command}, {this.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{this.MeasurementMode.ToString()}, {excitationString}, {{\"Excitation source current\",\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"", scriptBuilder.CurrentIndent));
 
             // - Blanking time
             var blankingTime =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.BlankingTimeInSeconds)}.{nameof(SpecialDouble.Value)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({blankingTime}, 0.0, \"sec\", \"Blanking time\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({blankingTime}, 0.0, \"sec\", \"Blanking time\")}}\"", scriptBuilder.CurrentIndent));
 
             // - Thickness (if a bulk sample)
             if (this.IsBulk)
             {
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({this.SampleThickness}, 0.0, \"meter\", \"Sample thickness\")}}\""), (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({this.SampleThickness}, 0.0, \"meter\", \"Sample thickness\")}}\""), scriptBuilder.CurrentIndent));
             }
 
             // - Max samples
             var maxSamples =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.MaxNumberOfSamples)}.{nameof(SpecialInteger.Value)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= ReportHelper.FormatSimpleInt({maxSamples}, \"Maximum number of samples\")", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= ReportHelper.FormatSimpleInt({maxSamples}, \"Maximum number of samples\")", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Show NPLC value
             var nplcValue =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.Nplc)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({nplcValue}, 0.0, \"NPLC averaging\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({nplcValue}, 0.0, \"NPLC averaging\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - AutoSNR
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Select Case {resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)}.{nameof(SpecialDouble.ToString)}", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Select Case {resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)}.{nameof(SpecialDouble.ToString)}", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
             // A "Default" SNR is reported as 30, which this code assumes to be the instrument
             // default; "Infinity" has no body and adds no row.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Case Is = \"Default\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Case Is = \"Default\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}(30, 0, \"Minimum SNR (default)\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}(30, 0, \"Minimum SNR (default)\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Case Is = \"Infinity\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Case Is = \"Infinity\"", scriptBuilder.CurrentIndent));
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Case Else", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Case Else", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
             var hallSnrValue =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.MinimumHallVoltageSnr)}.{nameof(SpecialDouble.Value)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({hallSnrValue}, 0, \"Minimum SNR\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({hallSnrValue}, 0, \"Minimum SNR\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
 
             scriptBuilder.UnIndent();
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Select", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Select", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
             var userDefinedFieldInTesla = $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.UserDefinedFieldReadingInTesla)}";
             var fieldVariableName = "setupField";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {fieldVariableName} As {nameof(Field)}", (int)scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fieldVariableName} = {nameof(Field)}.{nameof(Field.Create)}({userDefinedFieldInTesla}, {nameof(FieldUnits)}.Tesla).{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{this.UserPreferences.PreferredFieldUnits})", (int)scriptBuilder.CurrentIndent));
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({fieldVariableName}.ToString(), \"Magnetic field value\")}}<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {fieldVariableName} As {nameof(Field)}", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{fieldVariableName} = {nameof(Field)}.{nameof(Field.Create)}({userDefinedFieldInTesla}, {nameof(FieldUnits)}.Tesla).{nameof(Field.ConvertTo)}({nameof(FieldUnits)}.{this.UserPreferences.PreferredFieldUnits})", scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({fieldVariableName}.ToString(), \"Magnetic field value\")}}<br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Create some measurement results rows
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<strong>Hall Results </strong><br/><br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<strong>Hall Results </strong><br/><br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Only add the field-dependent parameters if a field was applied
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {userDefinedFieldInTesla} = 0 Then", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {userDefinedFieldInTesla} = 0 Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
             // - Mobility
@@ -739,23 +739,23 @@ namespace PrisaDex.MeasurementNodes
                     $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.MobilityAverageInMetersSquaredPerVoltSecond)}";
                 var mobilitySd =
                     $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.MobilityStandardErrorInMetersSquaredPerVoltSecond)}";
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({mobilityAvg}{mobilityConversionString}, {mobilitySd}{mobilityConversionString}, {resultVariable.Name}.{mobilityUnitsVariableName}, \"Mobility\")}}\"", (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({mobilityAvg}{mobilityConversionString}, {mobilitySd}{mobilityConversionString}, {resultVariable.Name}.{mobilityUnitsVariableName}, \"Mobility\")}}\"", scriptBuilder.CurrentIndent));
             }
 
             // - Carrier concentration
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resultVariable.Name}.{carrierConcentrationVariableName}{carrierConcentrationConversionString}, {resultVariable.Name}.{carrierConcentrationSdVariableName}{carrierConcentrationConversionString}, {resultVariable.Name}.{carrierConcentrationUnitsVariableName}, \"Carrier concentration\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resultVariable.Name}.{carrierConcentrationVariableName}{carrierConcentrationConversionString}, {resultVariable.Name}.{carrierConcentrationSdVariableName}{carrierConcentrationConversionString}, {resultVariable.Name}.{carrierConcentrationUnitsVariableName}, \"Carrier concentration\")}}\"", scriptBuilder.CurrentIndent));
 
             // - Hall coefficient
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resultVariable.Name}.{coefficientVariableName}{hallCoefficientConversionString}, {resultVariable.Name}.{coefficientSdVariableName}{hallCoefficientConversionString}, {resultVariable.Name}.{hallCoefficientUnitsVariableName}, \"Hall coefficient\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({resultVariable.Name}.{coefficientVariableName}{hallCoefficientConversionString}, {resultVariable.Name}.{coefficientSdVariableName}{hallCoefficientConversionString}, {resultVariable.Name}.{hallCoefficientUnitsVariableName}, \"Hall coefficient\")}}\"", scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Hall Resistance
             var hallResistanceValue =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.HallResistanceAverageInOhms)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallResistanceValue}, 0, \"Ohms\", \"Hall Resistance\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallResistanceValue}, 0, \"Ohms\", \"Hall Resistance\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Hall Excitation
@@ -773,7 +773,7 @@ namespace PrisaDex.MeasurementNodes
 
             var hallCurrentValue =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.CurrentAverageInAmps)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallCurrentValue}, 0, \"amps\", \"{currentCaption}\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallCurrentValue}, 0, \"amps\", \"{currentCaption}\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Hall Voltage
@@ -781,38 +781,38 @@ namespace PrisaDex.MeasurementNodes
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.HallVoltageAverageInVolts)}";
             var hallVoltageSdValue =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.HallVoltageStandardErrorInVolts)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallVoltageAverageValue}, {hallVoltageSdValue}, \"volts\", \"Hall Voltage\")}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({hallVoltageAverageValue}, {hallVoltageSdValue}, \"volts\", \"Hall Voltage\")}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Hall Voltage SNR
             var hallVoltageSnrValue =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.HallVoltageSnr)}";
             // A NaN SNR produces no row, so runs without an SNR value leave the report shorter.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not Double.IsNaN({hallVoltageSnrValue}) Then", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not Double.IsNaN({hallVoltageSnrValue}) Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({hallVoltageSnrValue}, 0, \"Hall voltage SNR\")}}</br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({hallVoltageSnrValue}, 0, \"Hall voltage SNR\")}}</br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Measurement ranges for the voltage or current parameters
             var voltageRange =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.MeasurementRange)}.{nameof(SpecialDouble.Value)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({command}, {this.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{this.MeasurementMode.ToString()}, {voltageRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({command}, {this.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{this.MeasurementMode.ToString()}, {voltageRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"", scriptBuilder.CurrentIndent));
 
             var currentRange =
                 $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.Setup)}.{nameof(FastHallMeasurementSetup.ExcitationMeasurementRange)}.{nameof(SpecialDouble.Value)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({command}, {this.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{this.MeasurementMode.ToString()}, {currentRange}, {{\"Excitation current range\",\"Excitation voltage range\"}}, {{\"amp\", \"volt\"}})}}\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({command}, {this.FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{this.MeasurementMode.ToString()}, {currentRange}, {{\"Excitation current range\",\"Excitation voltage range\"}}, {{\"amp\", \"volt\"}})}}\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Create measurement result warning rows
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<br/>\"", scriptBuilder.CurrentIndent));
 
             // - Carrier type
             var nTypeCount = $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.NTypeCount)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"n-type count\".PadRight(30)}} {{{nTypeCount}.ToString}}</span><br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"n-type count\".PadRight(30)}} {{{nTypeCount}.ToString}}</span><br/>\"", scriptBuilder.CurrentIndent));
             var pTypeCount = $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.PTypeCount)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"p-type count\".PadRight(30)}} {{{pTypeCount}.ToString}}</span><br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"p-type count\".PadRight(30)}} {{{pTypeCount}.ToString}}</span><br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // - Voltage overload
@@ -844,34 +844,34 @@ namespace PrisaDex.MeasurementNodes
             AddResultStatus(scriptBuilder, reportStringVariable, complianceOverloadValue, "Compliance");
             scriptBuilder.Subroutines.AppendLine();
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<br/><br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"<br/><br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             // Timing info
             var startTimeValue = $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.StartTime)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"Start\".PadRight(30)}} {{{startTimeValue}}}<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"Start\".PadRight(30)}} {{{startTimeValue}}}<br/>\"", scriptBuilder.CurrentIndent));
             var endTimeValue = $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.EndTime)}";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"End\".PadRight(30)}} {{{endTimeValue}}}<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"End\".PadRight(30)}} {{{endTimeValue}}}<br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             var durationValue = $"{resultVariable.Name}.{nameof(FastHallMeasurementResult.DurationInSeconds)}";
             // Durations over an hour include hours in the format; shorter runs show only minutes,
             // seconds and milliseconds, e.g. 75.5 s as "01:15.500".
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If {durationValue} > 3600 Then", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If {durationValue} > 3600 Then", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({durationValue}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({durationValue}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Else", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Else", scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({durationValue}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{reportStringVariable.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({durationValue}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {reportStringVariable.Name}", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {reportStringVariable.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", scriptBuilder.CurrentIndent));
         }
 
         [OnDeserialized]

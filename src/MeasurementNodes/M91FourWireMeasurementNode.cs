@@ -603,10 +603,10 @@ namespace PrisaDex.MeasurementNodes
 			scriptBuilder.Subroutines.AppendLine();
 
 			//Create the subroutine
-			scriptBuilder.Subroutines.Append($"Sub {subroutineName}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Sub {subroutineName}".Indent(scriptBuilder.CurrentIndent));
 
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append($"Script.SetRunningStep(\"{base.CurrentAddress}\")".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Script.SetRunningStep(\"{base.CurrentAddress}\")".Indent(scriptBuilder.CurrentIndent));
 
 			// Only init global variable if we are not nested within some Join
 			var isInJoin = this.IsInJoin(scriptBuilder);
@@ -620,7 +620,7 @@ namespace PrisaDex.MeasurementNodes
 			}
 			scriptBuilder.UnIndent();
 
-			scriptBuilder.Subroutines.Append("End Sub".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append("End Sub".Indent(scriptBuilder.CurrentIndent));
 			return subroutineName;
 		}
 
@@ -670,7 +670,7 @@ namespace PrisaDex.MeasurementNodes
 			var builderTemp = new StringBuilder();
 			var builderFinal = scriptBuilder.NodeCode;
 			// Start AddRow command
-			builderFinal.Append($"{measurementResults.Name}.AddRow(".Indent((int)scriptBuilder.CurrentIndent));
+			builderFinal.Append($"{measurementResults.Name}.AddRow(".Indent(scriptBuilder.CurrentIndent));
 
 			// Increase the indent again since the parameters of AddRow continue onto multiple lines, indent needs to match
 			// the tail end of the AddRow command
@@ -701,7 +701,7 @@ namespace PrisaDex.MeasurementNodes
 				// property. Delimiter is reset so the first property does not get a second comma.
 				builderTemp.Append(delimiter);
 				delimiter = string.Empty;
-				builderFinal.Append(builderTemp.ToString().Indent((int)scriptBuilder.CurrentIndent));
+				builderFinal.Append(builderTemp.ToString().Indent(scriptBuilder.CurrentIndent));
 				builderTemp.Clear();
 			}
 
@@ -718,7 +718,7 @@ namespace PrisaDex.MeasurementNodes
 					// line.
 					if (counter == 3)
 					{
-						builderFinal.Append(builderTemp.ToString().Indent((int)scriptBuilder.CurrentIndent));
+						builderFinal.Append(builderTemp.ToString().Indent(scriptBuilder.CurrentIndent));
 						builderTemp.Clear();
 						counter = 0;
 					}
@@ -730,7 +730,7 @@ namespace PrisaDex.MeasurementNodes
 
 			// Close out the AddRow Command
 			builderTemp.Append(")");
-			builderFinal.Append(builderTemp.ToString().Indent((int)scriptBuilder.CurrentIndent));
+			builderFinal.Append(builderTemp.ToString().Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
 		}
 
@@ -842,10 +842,10 @@ namespace PrisaDex.MeasurementNodes
 			var measurementSubroutineName = GenerateRunFourWireFunction(scriptBuilder);
 			var measurementSubCall = AssembleSubCall(measurementSubroutineName);
 			var fourWireResult = new VariableInfo($"fourWireResult_{ScriptFriendlyAddress}", "FourWireMeasurementResult", null, null, true);
-			scriptBuilder.NodeCode.Append(fourWireResult.BuildCode((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.NodeCode.Append(fourWireResult.BuildCode(scriptBuilder.CurrentIndent));
 			// The function call runs the measurement. Everything after this line only records and
 			// reports the result.
-			scriptBuilder.NodeCode.Append(($"{fourWireResult.Name} = {measurementSubCall}").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.NodeCode.Append(($"{fourWireResult.Name} = {measurementSubCall}").Indent(scriptBuilder.CurrentIndent));
 
 			if (this.IsInJoin(scriptBuilder))
 			{
@@ -865,13 +865,13 @@ namespace PrisaDex.MeasurementNodes
 			// arguments.
 			var showFourWireRawDataSubroutineCall = this.AssembleSubCall(scriptBuilder.Loops, showFourWireRawDataSubroutine);
 
-			scriptBuilder.NodeCode.Append($"{rawDataReport.Name}.AppendText({showFourWireRawDataSubroutineCall})".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.NodeCode.Append($"{rawDataReport.Name}.AppendText({showFourWireRawDataSubroutineCall})".Indent(scriptBuilder.CurrentIndent));
 
 			//Generate Summary Report Subroutine
 			var summaryReportSubroutine = this.GenerateSummaryReportSubroutine(scriptBuilder);
 			var summaryReportSummaryCall = this.AssembleSubCall(scriptBuilder.Loops, summaryReportSubroutine, fourWireResult);
 
-			scriptBuilder.NodeCode.Append($"{summaryReport.Name}.AppendText({summaryReportSummaryCall})".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.NodeCode.Append($"{summaryReport.Name}.AppendText({summaryReportSummaryCall})".Indent(scriptBuilder.CurrentIndent));
 		}
 
 		private string GenerateRunFourWireFunction(IScriptBuilder scriptBuilder)
@@ -884,14 +884,14 @@ namespace PrisaDex.MeasurementNodes
 			scriptBuilder.Indent();
 
 			var setup = new VariableInfo("setup", "FourWireMeasurementSetup", null, null, true);
-			scriptBuilder.Subroutines.Append(setup.BuildCode((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{setup.Name} = {setup.Type}.Create".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"With {setup.Name}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(setup.BuildCode(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{setup.Name} = {setup.Type}.Create".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"With {setup.Name}".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
 
 			// Write the Four wire directives to the instrument
-			scriptBuilder.Subroutines.Append($".{"ContactPairExcitation"} = {"ContactPair"}.{"Create"}({this.ExcitationContact1}, {this.ExcitationContact2})".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($".{"ContactPairSense"} = {"ContactPair"}.{"Create"}({this.SenseContact1}, {this.SenseContact2})".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($".{"ContactPairExcitation"} = {"ContactPair"}.{"Create"}({this.ExcitationContact1}, {this.ExcitationContact2})".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($".{"ContactPairSense"} = {"ContactPair"}.{"Create"}({this.SenseContact1}, {this.SenseContact2})".Indent(scriptBuilder.CurrentIndent));
 
 			// InvariantCulture keeps a decimal point in the script on machines that use a comma as
 			// decimal separator.
@@ -909,54 +909,54 @@ namespace PrisaDex.MeasurementNodes
 			// ExcitationMeasurementRange gets the current range.
 			if (IsInStandardResistanceMode())
 			{
-				scriptBuilder.Subroutines.Append($".ExcitationType = ExcitationType.Current".Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append($".ExcitationType = ExcitationType.Current".Indent(scriptBuilder.CurrentIndent));
 				// FormattableString.Invariant is needed because a double interpolated in the
 				// current culture could produce a comma that the script would misread.
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ComplianceLimit"} = {this.ComplianceVoltage}").Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ComplianceLimit"} = {this.ComplianceVoltage}").Indent(scriptBuilder.CurrentIndent));
 				// Converts milliamps to amps. The default 10 mA is written as 0.01.
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ExcitationValue"} = {this.CurrentInMilliamps / 1000}").Indent((int)scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append($".{"MeasurementRange"} = {"SpecialDouble"}.{"Create"}({measurementRange})".Indent((int)scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append($".{"ExcitationMeasurementRange"} = {"SpecialDouble"}.{"Create"}({excitationMeasurementRange})".Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ExcitationValue"} = {this.CurrentInMilliamps / 1000}").Indent(scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append($".{"MeasurementRange"} = {"SpecialDouble"}.{"Create"}({measurementRange})".Indent(scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append($".{"ExcitationMeasurementRange"} = {"SpecialDouble"}.{"Create"}({excitationMeasurementRange})".Indent(scriptBuilder.CurrentIndent));
 			}
 			else
 			{
-				scriptBuilder.Subroutines.Append($".ExcitationType = ExcitationType.Voltage".Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append($".ExcitationType = ExcitationType.Voltage".Indent(scriptBuilder.CurrentIndent));
 				// Converts milliamps to amps. The default 100 mA compliance is written as 0.1.
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ComplianceLimit"} = {this.ComplianceCurrentInMilliamps / 1000}").Indent((int)scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ExcitationValue"} = {this.VoltageInVolts}").Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ComplianceLimit"} = {this.ComplianceCurrentInMilliamps / 1000}").Indent(scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"ExcitationValue"} = {this.VoltageInVolts}").Indent(scriptBuilder.CurrentIndent));
 				// Voltage excitation measures current, so the two ranges swap places compared with
 				// the current-source branch.
-				scriptBuilder.Subroutines.Append($".{"MeasurementRange"} = {"SpecialDouble"}.{"Create"}({excitationMeasurementRange})".Indent((int)scriptBuilder.CurrentIndent));
-				scriptBuilder.Subroutines.Append($".{"ExcitationMeasurementRange"} = {"SpecialDouble"}.{"Create"}({measurementRange})".Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append($".{"MeasurementRange"} = {"SpecialDouble"}.{"Create"}({excitationMeasurementRange})".Indent(scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append($".{"ExcitationMeasurementRange"} = {"SpecialDouble"}.{"Create"}({measurementRange})".Indent(scriptBuilder.CurrentIndent));
 			}
 
 			// Converts milliseconds to seconds. The default 2 ms is written as 0.002.
-			scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"BlankingTimeInSeconds"} = {"SpecialDouble"}.{"Create"}({this.BlankingTimeInMilliseconds / 1000})").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"BlankingTimeInSeconds"} = {"SpecialDouble"}.{"Create"}({this.BlankingTimeInMilliseconds / 1000})").Indent(scriptBuilder.CurrentIndent));
 			// The excitation range is always automatic, whatever ApplyAutoRange says.
-			scriptBuilder.Subroutines.Append($".{"ExcitationRange"} = {"SpecialDouble"}.{"Auto"}".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"MaximumNumberOfSamples"} = {"SpecialInteger"}.{"Create"}({this.MaxSamples})").Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"Nplc"} = {this.Nplc}").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($".{"ExcitationRange"} = {"SpecialDouble"}.{"Auto"}".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"MaximumNumberOfSamples"} = {"SpecialInteger"}.{"Create"}({this.MaxSamples})").Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"Nplc"} = {this.Nplc}").Indent(scriptBuilder.CurrentIndent));
 
 
 			// TurnOffSnr takes priority over both UseDefaultSnr and SnrValue.
 			if (this.TurnOffSnr)
 			{
-				scriptBuilder.Subroutines.Append($".{"MinimumResistanceSnr"} = {"SpecialDouble"}.{"Infinity"}".Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append($".{"MinimumResistanceSnr"} = {"SpecialDouble"}.{"Infinity"}".Indent(scriptBuilder.CurrentIndent));
 			}
 			else
 			{
 				// if Default SNR is selected or the user picked a specific value
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"MinimumResistanceSnr"} = {"SpecialDouble"}.{"Create"}({this.SnrValue})").Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($".{"MinimumResistanceSnr"} = {"SpecialDouble"}.{"Create"}({this.SnrValue})").Indent(scriptBuilder.CurrentIndent));
 			}
 			// The bool is written as True or False, which the script language reads as a literal.
-			scriptBuilder.Subroutines.Append($".{"UseExcitationReversal"} = {UseReversal}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($".{"UseExcitationReversal"} = {UseReversal}".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
 
-			scriptBuilder.Subroutines.Append("End With".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append("End With".Indent(scriptBuilder.CurrentIndent));
 			// Indent 0 is passed first, and the whole line is then indented to the current level.
-			scriptBuilder.Subroutines.Append(resultObj.BuildCode(0).Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{resultObj.Name} = {InstrumentName}.{"MeasureFourWire"}({setup.Name})".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"Return {resultObj.Name}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(resultObj.BuildCode(0).Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{resultObj.Name} = {InstrumentName}.{"MeasureFourWire"}({setup.Name})".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Return {resultObj.Name}".Indent(scriptBuilder.CurrentIndent));
 
 			scriptBuilder.UnIndent();
 			scriptBuilder.Subroutines.AppendLine("End Function");
@@ -978,137 +978,137 @@ namespace PrisaDex.MeasurementNodes
 			scriptBuilder.Subroutines.AppendLine($"Function {reportSubroutineName}({loopParameters}{fourWireResult.Name} As {fourWireResult.Type}) As {reportContents.Type}");
 			scriptBuilder.Indent();
 
-			scriptBuilder.Subroutines.AppendLine(reportContents.BuildCode((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(runInfo.BuildCode((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine(reportContents.BuildCode(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(runInfo.BuildCode(scriptBuilder.CurrentIndent));
 			var runInfoLoop = this.AssembleLoopIdentificationString(scriptBuilder.Loops);
-			scriptBuilder.Subroutines.AppendLine($"{runInfo.Name} = \"Run\"{runInfoLoop}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine($"{runInfo.Name} = \"Run\"{runInfoLoop}".Indent(scriptBuilder.CurrentIndent));
 
 			// The doubled braces produce literal braces in the script's interpolated string. The
 			// script itself fills in runInfo.
-			scriptBuilder.Subroutines.AppendLine($"{reportContents.Name} = $\"<h2>Four-wire Results: {{{runInfo.Name}}}</h2>\"".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= \"<br/><strong>Four-wire Setup</strong> <br/><br/>\"".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Excitation Contact Pair\".{"PadRight"}(30)}} {{{this.ExcitationContact1}}}, {{{this.ExcitationContact2}}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Sense Contact Pair\".{"PadRight"}(30)}} {{{this.SenseContact1}}}, {{{this.SenseContact2}}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine($"{reportContents.Name} = $\"<h2>Four-wire Results: {{{runInfo.Name}}}</h2>\"".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= \"<br/><strong>Four-wire Setup</strong> <br/><br/>\"".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Excitation Contact Pair\".{"PadRight"}(30)}} {{{this.ExcitationContact1}}}, {{{this.ExcitationContact2}}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Sense Contact Pair\".{"PadRight"}(30)}} {{{this.SenseContact1}}}, {{{this.SenseContact2}}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
 
 			if (IsInStandardResistanceMode())
 			{
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Excitation Source Current\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.CurrentInMilliamps / 1000}, 0.001, \"amp\").{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Excitation Source Current\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.CurrentInMilliamps / 1000}, 0.001, \"amp\").{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
 			}
 			else
 			{
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Excitation Source Voltage\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.VoltageInVolts}, 0.001, \"volt\").{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Excitation Source Voltage\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.VoltageInVolts}, 0.001, \"volt\").{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
 			}
 
-			scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Blanking Time\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.BlankingTimeInMilliseconds / 1000}, 0.001, \"sec\").{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Maximum Number of Samples\".{"PadRight"}(30)}} {{\"{this.MaxSamples}\".{"PadRight"}(15)}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Number of Samples\".PadRight(30)}} {{{fourWireResult.Name}.FourWireMeasurementSamples.Count.ToString.PadRight(15)}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Blanking Time\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.BlankingTimeInMilliseconds / 1000}, 0.001, \"sec\").{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Maximum Number of Samples\".{"PadRight"}(30)}} {{\"{this.MaxSamples}\".{"PadRight"}(15)}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Number of Samples\".PadRight(30)}} {{{fourWireResult.Name}.FourWireMeasurementSamples.Count.ToString.PadRight(15)}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
 
 			if (this.UseDefaultSnr)
 			{
 				// Only the label differs between the branches. Both print SnrValue, even when
 				// TurnOffSnr is set.
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Minimum SNR (default)\".{"PadRight"}(30)}} {{\"{this.SnrValue}\".{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Minimum SNR (default)\".{"PadRight"}(30)}} {{\"{this.SnrValue}\".{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
 			}
 			else
 			{
-				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Minimum SNR\".{"PadRight"}(30)}} {{\"{this.SnrValue}\".{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+				scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"Minimum SNR\".{"PadRight"}(30)}} {{\"{this.SnrValue}\".{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
 			}
 
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"{"Use excitation reversal"}\".{"PadRight"}(30)}} {{{this.UseReversal}}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"{"Use excitation reversal"}\".{"PadRight"}(30)}} {{{this.UseReversal}}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
 			// Prints the configured ranges even when auto-range is active.
-			scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"{"Voltage Measurement Range"}\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.VoltageRangeInVolts}, 0.001, \"volt\").{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"{"Current Measurement Range"}\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.CurrentRangeInAmps}, 0.001, \"amp\").{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"{"Voltage Measurement Range"}\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.VoltageRangeInVolts}, 0.001, \"volt\").{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(FormattableString.Invariant($"{reportContents.Name} &= $\"     {{\"{"Current Measurement Range"}\".{"PadRight"}(30)}} {{{"Script"}.{"FormatEngineeringWithFullUnits"}({this.CurrentRangeInAmps}, 0.001, \"amp\").{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
 
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= \"<br/><strong>Four-wire Results</strong> <br/><br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= \"<br/><strong>Four-wire Results</strong> <br/><br/>\"".Indent(scriptBuilder.CurrentIndent));
 
 			var resistanceRelativeError = new VariableInfo("resistanceRelativeError", "Double", null, null, true);
-			scriptBuilder.Subroutines.Append(resistanceRelativeError.BuildCode((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(resistanceRelativeError.BuildCode(scriptBuilder.CurrentIndent));
 			// The relative error is passed to the formatter as the precision, so the printed
 			// digits follow the measurement's uncertainty.
-			scriptBuilder.Subroutines.Append($"{resistanceRelativeError.Name} = Script.{nameof(ScriptHelpers.RelativeError)}({fourWireResult.Name}.ResistanceAverageInOhms, {fourWireResult.Name}.ResistanceStandardErrorInOhms)".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append("Dim averageValue as String".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValue = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.ResistanceAverageInOhms, {resistanceRelativeError.Name}, \"ohm\")".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append("Dim averageValueStdErr as String".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValueStdErr = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.ResistanceStandardErrorInOhms, {resistanceRelativeError.Name}, \"ohm\")".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValue = averageValue & \" ± \" & averageValueStdErr".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Average resistance\".{"PadRight"}(30)}} {{averageValue.{"PadRight"}(15)}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{resistanceRelativeError.Name} = Script.{nameof(ScriptHelpers.RelativeError)}({fourWireResult.Name}.ResistanceAverageInOhms, {fourWireResult.Name}.ResistanceStandardErrorInOhms)".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append("Dim averageValue as String".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValue = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.ResistanceAverageInOhms, {resistanceRelativeError.Name}, \"ohm\")".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append("Dim averageValueStdErr as String".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValueStdErr = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.ResistanceStandardErrorInOhms, {resistanceRelativeError.Name}, \"ohm\")".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValue = averageValue & \" ± \" & averageValueStdErr".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Average resistance\".{"PadRight"}(30)}} {{averageValue.{"PadRight"}(15)}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
 
 			// When the SNR is NaN its line is left out of the report.
-			scriptBuilder.Subroutines.Append($"If Not {"Double"}.{"IsNaN"}({fourWireResult.Name}.ResistanceSnr) Then".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"If Not {"Double"}.{"IsNaN"}({fourWireResult.Name}.ResistanceSnr) Then".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Resistance SNR\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"ResistanceSnr"}.{"ToString"}.{"PadRight"}(15)}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Resistance SNR\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"ResistanceSnr"}.{"ToString"}.{"PadRight"}(15)}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.Subroutines.Append($"End If".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"End If".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
 
 
 			var currentRelativeError = new VariableInfo("currentRelativeError", "Double", null, null, true);
-			scriptBuilder.Subroutines.Append(currentRelativeError.BuildCode((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{currentRelativeError.Name} = Script.{nameof(ScriptHelpers.RelativeError)}({fourWireResult.Name}.CurrentAverageInAmps, {fourWireResult.Name}.CurrentStandardErrorInAmps)".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(currentRelativeError.BuildCode(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{currentRelativeError.Name} = Script.{nameof(ScriptHelpers.RelativeError)}({fourWireResult.Name}.CurrentAverageInAmps, {fourWireResult.Name}.CurrentStandardErrorInAmps)".Indent(scriptBuilder.CurrentIndent));
 			var voltageRelativeError = new VariableInfo("voltageRelativeError", "Double", null, null, true);
-			scriptBuilder.Subroutines.Append(voltageRelativeError.BuildCode((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{voltageRelativeError.Name} = Script.{nameof(ScriptHelpers.RelativeError)}({fourWireResult.Name}.VoltageAverageInVolts, {fourWireResult.Name}.VoltageStandardErrorInVolts)".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValue = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.VoltageAverageInVolts, {voltageRelativeError.Name}, \"volt\")".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValueStdErr = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.VoltageStandardErrorInVolts, {voltageRelativeError.Name}, \"volt\")".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValue = averageValue & \" ± \" & averageValueStdErr".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Average voltage\".{"PadRight"}(30)}} {{averageValue.{"PadRight"}(15)}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValue = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.CurrentAverageInAmps, {currentRelativeError.Name}, \"amp\")".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValueStdErr = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.CurrentStandardErrorInAmps, {currentRelativeError.Name}, \"amp\")".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"averageValue = averageValue & \" ± \" & averageValueStdErr".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Average current\".{"PadRight"}(30)}} {{averageValue.{"PadRight"}(15)}}<br/>\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(voltageRelativeError.BuildCode(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{voltageRelativeError.Name} = Script.{nameof(ScriptHelpers.RelativeError)}({fourWireResult.Name}.VoltageAverageInVolts, {fourWireResult.Name}.VoltageStandardErrorInVolts)".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValue = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.VoltageAverageInVolts, {voltageRelativeError.Name}, \"volt\")".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValueStdErr = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.VoltageStandardErrorInVolts, {voltageRelativeError.Name}, \"volt\")".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValue = averageValue & \" ± \" & averageValueStdErr".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Average voltage\".{"PadRight"}(30)}} {{averageValue.{"PadRight"}(15)}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValue = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.CurrentAverageInAmps, {currentRelativeError.Name}, \"amp\")".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValueStdErr = {"Script"}.{"FormatEngineeringWithFullUnits"}({fourWireResult.Name}.CurrentStandardErrorInAmps, {currentRelativeError.Name}, \"amp\")".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"averageValue = averageValue & \" ± \" & averageValueStdErr".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"     {{\"Average current\".{"PadRight"}(30)}} {{averageValue.{"PadRight"}(15)}}<br/>\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
 
 			// Overload rows are printed in red and normal rows in black. The span opened here is
 			// closed in the row line below.
-			scriptBuilder.Subroutines.Append($"If {fourWireResult.Name}.{"VoltageOverload"} Then".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"If {fourWireResult.Name}.{"VoltageOverload"} Then".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:red;\"\">\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:red;\"\">\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.Subroutines.Append($"Else".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Else".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:black;\"\">\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:black;\"\">\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.Subroutines.Append($"End If".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"End If".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
-			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Voltage overload\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"VoltageOverload"}}}</span><br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Voltage overload\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"VoltageOverload"}}}</span><br/>\"").Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
 
-			scriptBuilder.Subroutines.Append($"If {fourWireResult.Name}.{"CurrentOverload"} Then".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"If {fourWireResult.Name}.{"CurrentOverload"} Then".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:red;\"\">\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:red;\"\">\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.Subroutines.Append($"Else".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Else".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:black;\"\">\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:black;\"\">\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.Subroutines.Append($"End If".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"End If".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
-			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Current overload\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"CurrentOverload"}}}</span><br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Current overload\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"CurrentOverload"}}}</span><br/>\"").Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
 
 			// Being in compliance is treated as a problem and printed in red.
-			scriptBuilder.Subroutines.Append($"If {fourWireResult.Name}.{"InCompliance"} Then".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"If {fourWireResult.Name}.{"InCompliance"} Then".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:red;\"\">\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:red;\"\">\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.Subroutines.Append($"Else".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Else".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:black;\"\">\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} &= $\"<span style = \"\"color:black;\"\">\"".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.Subroutines.Append($"End If".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"End If".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Subroutines.AppendLine();
-			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Compliance\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"InCompliance"}}}</span><br/><br/><br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Compliance\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"InCompliance"}}}</span><br/><br/><br/>\"").Indent(scriptBuilder.CurrentIndent));
 
-			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Start\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"StartTime"}}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"End\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"EndTime"}}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"Start\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"StartTime"}}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(($"{reportContents.Name} &= $\"     {{\"End\".{"PadRight"}(30)}} {{{fourWireResult.Name}.{"EndTime"}}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
 
 			// The format shows minutes, seconds and milliseconds. Hours are not printed.
-			scriptBuilder.Subroutines.AppendLine(($"{reportContents.Name} &= $\"     {{\"Duration\".{"PadRight"}(30)}} {{{"TimeSpan"}.{"FromSeconds"}({fourWireResult.Name}.{"DurationInSeconds"}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"").Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"Return {reportContents.Name}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine(($"{reportContents.Name} &= $\"     {{\"Duration\".{"PadRight"}(30)}} {{{"TimeSpan"}.{"FromSeconds"}({fourWireResult.Name}.{"DurationInSeconds"}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"").Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Return {reportContents.Name}".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
 
-			scriptBuilder.Subroutines.Append("End Function".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append("End Function".Indent(scriptBuilder.CurrentIndent));
 			return reportSubroutineName;
 		}
 
@@ -1116,11 +1116,11 @@ namespace PrisaDex.MeasurementNodes
 		{
 			scriptBuilder.StartOfMain.AppendLine();
 			// The guard creates each report window only once, even if the node runs again.
-			scriptBuilder.StartOfMain.Append($"If {report.Name} Is Nothing Then".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"If {report.Name} Is Nothing Then".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
 
 			var reportName = $"\"{"Summary Report"}\"";
-			scriptBuilder.StartOfMain.Append($"{report.Name} = {"Script"}.{"ShowReport"}({reportName})".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"{report.Name} = {"Script"}.{"ShowReport"}({reportName})".Indent(scriptBuilder.CurrentIndent));
 
 			var htmlTitle = $"\"<h1>M91 {"Summary Report"}";
 			// Marks reports that come from a simulated instrument, so their data is not taken for
@@ -1134,19 +1134,19 @@ namespace PrisaDex.MeasurementNodes
 			var logoImagePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "MeasureLINK\\Pre-installed Scripts\\prisadex-logo.png");
 			// A byte order mark and a UTF-8 meta tag come before the HTML, so characters like "±"
 			// display correctly.
-			scriptBuilder.StartOfMain.Append($"{report.Name}.ShowHtml(ChrW(&HFEFF) & {"\"<meta charset = \"\"UTF-8\"\"/><img src=\"\""}{logoImagePath}\"\"/> \" & \"<div  style = \"\"font-size:large\"{htmlTitle})".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"{report.Name}.ShowHtml(ChrW(&HFEFF) & {"\"<meta charset = \"\"UTF-8\"\"/><img src=\"\""}{logoImagePath}\"\"/> \" & \"<div  style = \"\"font-size:large\"{htmlTitle})".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.StartOfMain.Append($"End If".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"End If".Indent(scriptBuilder.CurrentIndent));
 		}
 
 		private void GenerateBuildInitializeRawDataReport(IScriptBuilder scriptBuilder, VariableInfo report)
 		{
 			scriptBuilder.StartOfMain.AppendLine();
-			scriptBuilder.StartOfMain.Append($"If {report.Name} Is Nothing Then".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"If {report.Name} Is Nothing Then".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
 
 			var reportName = $"\"{"Raw Data"}\"";
-			scriptBuilder.StartOfMain.Append($"{report.Name} = {"Script"}.{"ShowReport"}({reportName})".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"{report.Name} = {"Script"}.{"ShowReport"}({reportName})".Indent(scriptBuilder.CurrentIndent));
 
 			var htmlTitle = $"\"<h1>M91 {"Raw Data"}";
 			if (SelectedInstrument?.Device != null && SelectedInstrument.Device.IsSimulated)
@@ -1156,9 +1156,9 @@ namespace PrisaDex.MeasurementNodes
 			htmlTitle += $"</h1>\"";
 
 			var logoImagePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "MeasureLINK\\Pre-installed Scripts\\prisadex-logo.png");
-			scriptBuilder.StartOfMain.Append($"{report.Name}.ShowHtml(ChrW(&HFEFF) & {"\"<meta charset = \"\"UTF-8\"\"/><img src=\"\""}{logoImagePath}\"\"/> \" & \"<div  style = \"\"font-size:large\"{htmlTitle})".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"{report.Name}.ShowHtml(ChrW(&HFEFF) & {"\"<meta charset = \"\"UTF-8\"\"/><img src=\"\""}{logoImagePath}\"\"/> \" & \"<div  style = \"\"font-size:large\"{htmlTitle})".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
-			scriptBuilder.StartOfMain.Append($"End If".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.StartOfMain.Append($"End If".Indent(scriptBuilder.CurrentIndent));
 		}
 
 		private string GenerateShowRawDataSubroutine(IScriptBuilder scriptBuilder)
@@ -1170,24 +1170,24 @@ namespace PrisaDex.MeasurementNodes
 			var showRawDataSubRoutineName = $"ShowRawDataFourWire_{this.ScriptFriendlyAddress}";
 			// No trailing delimiter is used because this function takes only the loop values.
 			var loopParameters = this.AssembleLoopNamesAsParameters(scriptBuilder.Loops);
-			scriptBuilder.Subroutines.Append($"Function {showRawDataSubRoutineName}({loopParameters}) As String".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Function {showRawDataSubRoutineName}({loopParameters}) As String".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.Indent();
-			scriptBuilder.Subroutines.AppendLine($"Script.SetRunningStep(\"{this.CurrentAddress}\")".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine($"Script.SetRunningStep(\"{this.CurrentAddress}\")".Indent(scriptBuilder.CurrentIndent));
 
-			scriptBuilder.Subroutines.AppendLine(reportContents.BuildCode((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append(runInfo.BuildCode((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine(reportContents.BuildCode(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append(runInfo.BuildCode(scriptBuilder.CurrentIndent));
 			var runInfoLoops = this.AssembleLoopIdentificationString(scriptBuilder.Loops);
-			scriptBuilder.Subroutines.AppendLine($"{runInfo.Name} = \"Run\"{runInfoLoops}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine($"{runInfo.Name} = \"Run\"{runInfoLoops}".Indent(scriptBuilder.CurrentIndent));
 
-			scriptBuilder.Subroutines.Append($"{reportContents.Name} = $\"<h2>Four-wire Raw Data: {{{runInfo.Name}}}</h2>\"".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"{reportContents.Name} = $\"<h2>Four-wire Raw Data: {{{runInfo.Name}}}</h2>\"".Indent(scriptBuilder.CurrentIndent));
 
 			// The raw data is whatever JSON the instrument returns for its last four-wire
 			// measurement, pretty-printed by the script host.
-			scriptBuilder.Subroutines.AppendLine($"{reportContents.Name} &= {"Script"}.{"FormatJson"}({this.InstrumentName}.{"GetFourWireMeasurementResultsJson"})".Indent((int)scriptBuilder.CurrentIndent));
-			scriptBuilder.Subroutines.Append($"Return {reportContents.Name}".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.AppendLine($"{reportContents.Name} &= {"Script"}.{"FormatJson"}({this.InstrumentName}.{"GetFourWireMeasurementResultsJson"})".Indent(scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append($"Return {reportContents.Name}".Indent(scriptBuilder.CurrentIndent));
 			scriptBuilder.UnIndent();
 
-			scriptBuilder.Subroutines.Append("End Function".Indent((int)scriptBuilder.CurrentIndent));
+			scriptBuilder.Subroutines.Append("End Function".Indent(scriptBuilder.CurrentIndent));
 			return showRawDataSubRoutineName;
 		}
 

@@ -21,11 +21,11 @@ namespace PrisaDex.MeasurementNodes
             var series = new VariableInfo("series", "ChartSeries", isTransient: true);
             // Declared outside the If block so the same variable serves both the fit series and
             // the later Increment loop.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(series.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(series.BuildCode(), scriptBuilder.CurrentIndent));
 
             // create list of series
             var chartSeriesList = new VariableInfo("chartSeriesList", "New List(Of ChartSeries)", isTransient: true);
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(chartSeriesList.BuildCode(0, true), (int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(chartSeriesList.BuildCode(0, true), scriptBuilder.CurrentIndent));
 
             // raw data displayed boolean
             var rawDataDisplayed = new VariableInfo("rawDataDisplayed", "Boolean", "False", isTransient: true);
@@ -36,9 +36,9 @@ namespace PrisaDex.MeasurementNodes
             // The flags are declared only when a branch below uses them, so the generated script
             // never holds an unused declaration.
             if (ShowRawData || SaveRawData)
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(rawDataDisplayed.BuildCode(0, true), (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(rawDataDisplayed.BuildCode(0, true), scriptBuilder.CurrentIndent));
             if (ShowTables)
-                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent(tablesDisplayed.BuildCode(0, true), (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent(tablesDisplayed.BuildCode(0, true), scriptBuilder.CurrentIndent));
 
             // raw data report line
             string rawReportLine = null;
@@ -52,12 +52,12 @@ namespace PrisaDex.MeasurementNodes
             {
                 // The report is created on the first call only; the flag keeps later calls in the
                 // field loop appending to the same report instead of opening a new one.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {rawDataDisplayed.Name} Then", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {rawDataDisplayed.Name} Then", scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(rawReportLine, (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawDataDisplayed.Name} = True", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(rawReportLine, scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{rawDataDisplayed.Name} = True", scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
-                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent("End If", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
             }
 
             // Contact check tables and charts:
@@ -65,32 +65,32 @@ namespace PrisaDex.MeasurementNodes
             {
                 // Tables, charts and tabs are built once, on the first call; later calls only add
                 // data through the stored series.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {tablesDisplayed.Name} Then", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"If Not {tablesDisplayed.Name} Then", scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
                 var contactCheckTables = new VariableInfo("contactCheckTables", "New List(Of Table)", isTransient: true);
                 var contactCheckCharts = new VariableInfo("contactCheckCharts", "New List(Of Chart)", isTransient: true);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckTables.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckCharts.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckTables.BuildCode(), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckCharts.BuildCode(), scriptBuilder.CurrentIndent));
 
                 var measurementResult = "measurementResult";
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"For Each {measurementResult} As MeasurementResults In {contactCheckMeasurementResultsCollection.Name}", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"For Each {measurementResult} As MeasurementResults In {contactCheckMeasurementResultsCollection.Name}", scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
 
                 var table = new VariableInfo("table", "Table", isTransient: true);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(table.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{table.Name} = Script.CreateTable({measurementResult})", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{table.Name}.Title = {measurementResult}.DataName", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTables.Name}.Add({table.Name})", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(table.BuildCode(), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{table.Name} = Script.CreateTable({measurementResult})", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{table.Name}.Title = {measurementResult}.DataName", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTables.Name}.Add({table.Name})", scriptBuilder.CurrentIndent));
 
                 scriptBuilder.Subroutines.AppendLine();
                 var chart = new VariableInfo("chart", "Chart", isTransient: true);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(chart.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chart.Name} = Script.CreateChart()", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(chart.BuildCode(), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chart.Name} = Script.CreateChart()", scriptBuilder.CurrentIndent));
 
                 var xAxis = new VariableInfo("xAxis", "XAxis", isTransient: true);
                 var yAxis = new VariableInfo("yAxis", "YAxis", isTransient: true);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(xAxis.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(yAxis.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(xAxis.BuildCode(), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(yAxis.BuildCode(), scriptBuilder.CurrentIndent));
 
                 var xTitle = "\"Current [A]\"";
                 var yTitle = "\"Voltage [V]\"";
@@ -108,19 +108,19 @@ namespace PrisaDex.MeasurementNodes
                     yReading = "\"Measure I\"";
                 }
 
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{xAxis.Name} = {chart.Name}.AddXAxis({xTitle}, DataType.Double, XAxisScale.Linear)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{yAxis.Name} = {chart.Name}.AddYAxis({yTitle}, DataType.Double, YAxisScale.Linear)", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{xAxis.Name} = {chart.Name}.AddXAxis({xTitle}, DataType.Double, XAxisScale.Linear)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{yAxis.Name} = {chart.Name}.AddYAxis({yTitle}, DataType.Double, YAxisScale.Linear)", scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
 
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{series.Name} = {chart.Name}.AddSeries({measurementResult}, \"Fit\", {xAxis.Name}, {xReading}, {yAxis.Name}, \"Fit\")", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chartSeriesList.Name}.Add({series.Name})", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{series.Name} = {chart.Name}.AddSeries({measurementResult}, \"Fit\", {xAxis.Name}, {xReading}, {yAxis.Name}, \"Fit\")", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chartSeriesList.Name}.Add({series.Name})", scriptBuilder.CurrentIndent));
                 // Written into the script to mark that the data series added next stays out of
                 // chartSeriesList, unlike the fit series.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("' This series is not incremented", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("' This series is not incremented", scriptBuilder.CurrentIndent));
 
                 var dotPen = new VariableInfo("dotPen", "ChartPen", isTransient: true);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {dotPen.Name} As {dotPen.Type} = Script.CreatePen(Colors.Black, PointShape.Circle, 5, LineStyle.None, 0)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chart.Name}.AddSeries({measurementResult}, \"Data\", {xAxis.Name}, {xReading}, {yAxis.Name}, {yReading}, {dotPen.Name})", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {dotPen.Name} As {dotPen.Type} = Script.CreatePen(Colors.Black, PointShape.Circle, 5, LineStyle.None, 0)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chart.Name}.AddSeries({measurementResult}, \"Data\", {xAxis.Name}, {xReading}, {yAxis.Name}, {yReading}, {dotPen.Name})", scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
 
                 // get subcollection of iv results within scope
@@ -129,14 +129,14 @@ namespace PrisaDex.MeasurementNodes
                 // The position of the measurement result in the collection selects the matching
                 // contact pair fit, so ConvertToMeasurementResults and ContactPairIvResults must
                 // keep pairs in the same order.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {indexOfMeasurementResults.Name} As {indexOfMeasurementResults.Type} = {contactCheckMeasurementResultsCollection.Name}.IndexOf({measurementResult})", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {contactPairResults.Name} As {contactPairResults.Type} = {contactCheckResult.Name}.ContactPairIvResults({indexOfMeasurementResults.Name})", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {indexOfMeasurementResults.Name} As {indexOfMeasurementResults.Type} = {contactCheckMeasurementResultsCollection.Name}.IndexOf({measurementResult})", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"Dim {contactPairResults.Name} As {contactPairResults.Type} = {contactCheckResult.Name}.ContactPairIvResults({indexOfMeasurementResults.Name})", scriptBuilder.CurrentIndent));
                 // Chart title carries the pair name, the pass flag and R squared to five decimals,
                 // e.g. "... : True (0.99987)".
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chart.Name}.Title = {measurementResult}.DataName & \" : \" & {contactPairResults.Name}.RSquaredPass & \" (\" & {contactPairResults.Name}.RSquared.ToString(\"N5\") & \")\"", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckCharts.Name}.Add({chart.Name})", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{chart.Name}.Title = {measurementResult}.DataName & \" : \" & {contactPairResults.Name}.RSquaredPass & \" (\" & {contactPairResults.Name}.RSquared.ToString(\"N5\") & \")\"", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckCharts.Name}.Add({chart.Name})", scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Next", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Next", scriptBuilder.CurrentIndent));
 
 
                 scriptBuilder.Subroutines.AppendLine();
@@ -149,51 +149,51 @@ namespace PrisaDex.MeasurementNodes
                 // The script address is part of the tab variable name so that several nodes in one
                 // script do not clash.
                 var contactCheckTablesTab = new VariableInfo($"contactCheckTablesTab_{ScriptFriendlyAddress}", "ResultsTab", isTransient: true);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckTablesTab.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name} = Script.CreateResultsTab(\"Contact Check Tables\", {index}, 2)", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckTablesTab.BuildCode(), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name} = Script.CreateResultsTab(\"Contact Check Tables\", {index}, 2)", scriptBuilder.CurrentIndent));
                 // Grid placement is (row, column, rowSpan, columnSpan); pairs 0 and 1 fill column
                 // 0, pairs 2 and 3 fill column 1. Each index must exist in the script's table list
                 // or the script fails at run time.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(0), 0, 0, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(1), 1, 0, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(2), 0, 1, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(3), 1, 1, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(0), 0, 0, 1, 1)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(1), 1, 0, 1, 1)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(2), 0, 1, 1, 1)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(3), 1, 1, 1, 1)", scriptBuilder.CurrentIndent));
                 if (SampleGeometry == SampleType.HallBar)
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(4), 2, 0, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(5), 2, 1, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(4), 2, 0, 1, 1)", scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Add({contactCheckTables.Name}(5), 2, 1, 1, 1)", scriptBuilder.CurrentIndent));
                 }
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Show()", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckTablesTab.Name}.Show()", scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.AppendLine();
 
                 var contactCheckChartsTab = new VariableInfo($"contactCheckChartsTab_{ScriptFriendlyAddress}", "ResultsTab", isTransient: true);
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckChartsTab.BuildCode(), (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name} = Script.CreateResultsTab(\"Contact Check Charts\", {index}, 2)", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(contactCheckChartsTab.BuildCode(), scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name} = Script.CreateResultsTab(\"Contact Check Charts\", {index}, 2)", scriptBuilder.CurrentIndent));
                 // Charts use the same layout as the tables so that each chart sits at the same
                 // grid cell as its table.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(0), 0, 0, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(1), 1, 0, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(2), 0, 1, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(3), 1, 1, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(0), 0, 0, 1, 1)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(1), 1, 0, 1, 1)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(2), 0, 1, 1, 1)", scriptBuilder.CurrentIndent));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(3), 1, 1, 1, 1)", scriptBuilder.CurrentIndent));
                 if (SampleGeometry == SampleType.HallBar)
                 {
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(4), 2, 0, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
-                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(5), 2, 1, 1, 1)", (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(4), 2, 0, 1, 1)", scriptBuilder.CurrentIndent));
+                    scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Add({contactCheckCharts.Name}(5), 2, 1, 1, 1)", scriptBuilder.CurrentIndent));
                 }
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Show()", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{contactCheckChartsTab.Name}.Show()", scriptBuilder.CurrentIndent));
 
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{tablesDisplayed.Name} = True", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{tablesDisplayed.Name} = True", scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
-                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent("End If", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent("End If", scriptBuilder.CurrentIndent));
 
                 // Runs on every call, also after the tabs already exist, so each stored fit series
                 // advances once per contact check; the data series added above is not in this list
                 // and so is not incremented.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"For Each {series.Name} In {chartSeriesList.Name}", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"For Each {series.Name} In {chartSeriesList.Name}", scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{series.Name}.Increment()", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{series.Name}.Increment()", scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Next", (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Next", scriptBuilder.CurrentIndent));
             }
 
             return rawContactCheckReport.Name;
@@ -225,10 +225,10 @@ namespace PrisaDex.MeasurementNodes
             subroutineSignature.Append($"{separator}{loopFieldDescription.Name} As {loopFieldDescription.Type}) As ContactCheckMeasurementResult");
             scriptBuilder.Subroutines.Append(
                 ScriptHelpers.Indent(subroutineSignature.ToString(),
-                    (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
-            UpdateProgress(scriptBuilder.Subroutines, (int)(scriptBuilder.CurrentIndent), "Performing zero-field contact check");
+            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Performing zero-field contact check");
 
             var contactCheckTestSettings = GenerateContactCheckSetup(scriptBuilder);
 
@@ -237,17 +237,17 @@ namespace PrisaDex.MeasurementNodes
             var contactCheckMeasurementResult = new VariableInfo("contactCheckMeasurementResult", "ContactCheckMeasurementResult", isTransient: true);
             scriptBuilder.Subroutines.Append(
                 ScriptHelpers.Indent(contactCheckMeasurementResult.BuildCode(),
-                    (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(
                 ScriptHelpers.Indent($"{contactCheckMeasurementResult.Name} = {HallInstrumentName}.MeasureContactCheck({contactCheckTestSettings.Name})",
-                    (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
             // Only an exact empty string drops the separator; a null loopVarParams would still get
             // a comma.
             separator = loopVarParams == string.Empty ? string.Empty : ", ";
             var convertLine = $"{contactCheckMeasurementResult.Name}.ConvertToMeasurementResults({zeroFieldContactCheckMeasurementResultsCollection.Name}{separator}{loopVarParams})";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{convertLine}", (int)(scriptBuilder.CurrentIndent)));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{convertLine}", scriptBuilder.CurrentIndent));
 
             // generate required raw data and well as summary report depending upon the
             // selections made for this instance of the node.
@@ -260,29 +260,29 @@ namespace PrisaDex.MeasurementNodes
             {
                 scriptBuilder.Subroutines.Append(
                     ScriptHelpers.Indent("Dim rawHeader As String = ",
-                        (int)(scriptBuilder.CurrentIndent)));
+                        scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
                 // The header text is placed on the line after "Dim rawHeader As String =", one
                 // level deeper.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(BuildRawDataLoopHeaderString(scriptBuilder, "zero-field contact check", loopFieldDescription), (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(BuildRawDataLoopHeaderString(scriptBuilder, "zero-field contact check", loopFieldDescription), scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
                 scriptBuilder.Subroutines.Append(
                     ScriptHelpers.Indent($"{rawHallDataRef}.AppendHtml(rawHeader)",
-                        (int)(scriptBuilder.CurrentIndent)));
+                        scriptBuilder.CurrentIndent));
                 // The JSON is added after the header so that each check's raw data follows its own
                 // header in the report.
                 scriptBuilder.Subroutines.Append(
                     ScriptHelpers.Indent($"{rawHallDataRef}.AppendText(Script.FormatJson({HallInstrumentName}.GetContactCheckMeasurementResultsJson))",
-                        (int)(scriptBuilder.CurrentIndent)));
+                        scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.Subroutines.AppendLine();
-            UpdateProgress(scriptBuilder.Subroutines, (int)(scriptBuilder.CurrentIndent), "Zero-field contact check complete");
+            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Zero-field contact check complete");
 
             // The caller gets the raw contact check result, not the converted collection.
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {contactCheckMeasurementResult.Name}", (int)(scriptBuilder.CurrentIndent)));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {contactCheckMeasurementResult.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", (int)(scriptBuilder.CurrentIndent)));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", scriptBuilder.CurrentIndent));
         }
         #endregion Zero Field Contact Check BuildScript Methods
 
@@ -308,10 +308,10 @@ namespace PrisaDex.MeasurementNodes
             subroutineSignature.Append($"{separator}{loopFieldDescription.Name} As {loopFieldDescription.Type}) As ContactCheckMeasurementResult");
             scriptBuilder.Subroutines.Append(
                 ScriptHelpers.Indent(subroutineSignature.ToString(),
-                    (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
-            UpdateProgress(scriptBuilder.Subroutines, (int)(scriptBuilder.CurrentIndent), "Performing contact check");
+            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Performing contact check");
 
             var contactCheckTestSettings = GenerateContactCheckSetup(scriptBuilder);
 
@@ -320,15 +320,15 @@ namespace PrisaDex.MeasurementNodes
             var contactCheckMeasurementResult = new VariableInfo("contactCheckMeasurementResult", "ContactCheckMeasurementResult", isTransient: true);
             scriptBuilder.Subroutines.Append(
                 ScriptHelpers.Indent(contactCheckMeasurementResult.BuildCode(),
-                    (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(
                 ScriptHelpers.Indent($"{contactCheckMeasurementResult.Name} = {HallInstrumentName}.MeasureContactCheck({contactCheckTestSettings.Name})",
-                    (int)(scriptBuilder.CurrentIndent)));
+                    scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
             separator = loopVarParams == string.Empty ? string.Empty : ", ";
             var convertLine = $"{contactCheckMeasurementResult.Name}.ConvertToMeasurementResults({contactCheckMeasurementResultsCollection.Name}{separator}{loopVarParams})";
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{convertLine}", (int)(scriptBuilder.CurrentIndent)));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"{convertLine}", scriptBuilder.CurrentIndent));
 
             // generate required raw data and well as summary report depending upon the
             // selections made for this instance of the node.
@@ -340,25 +340,25 @@ namespace PrisaDex.MeasurementNodes
             {
                 scriptBuilder.Subroutines.Append(
                     ScriptHelpers.Indent("Dim rawHeader As String = ",
-                        (int)(scriptBuilder.CurrentIndent)));
+                        scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
                 // Header text differs from the zero-field version only by the check name.
-                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(BuildRawDataLoopHeaderString(scriptBuilder, "contact check", loopFieldDescription), (int)(scriptBuilder.CurrentIndent)));
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(BuildRawDataLoopHeaderString(scriptBuilder, "contact check", loopFieldDescription), scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
                 scriptBuilder.Subroutines.Append(
                     ScriptHelpers.Indent($"{rawHallDataRef}.AppendHtml(rawHeader)",
-                        (int)(scriptBuilder.CurrentIndent)));
+                        scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append(
                     ScriptHelpers.Indent($"{rawHallDataRef}.AppendText(Script.FormatJson({HallInstrumentName}.GetContactCheckMeasurementResultsJson))",
-                        (int)(scriptBuilder.CurrentIndent)));
+                        scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.Subroutines.AppendLine();
-            UpdateProgress(scriptBuilder.Subroutines, (int)(scriptBuilder.CurrentIndent), "Contact check complete");
+            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Contact check complete");
 
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {contactCheckMeasurementResult.Name}", (int)(scriptBuilder.CurrentIndent)));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent($"return {contactCheckMeasurementResult.Name}", scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
-            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", (int)(scriptBuilder.CurrentIndent)));
+            scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("End Function", scriptBuilder.CurrentIndent));
         }
         #endregion
     }

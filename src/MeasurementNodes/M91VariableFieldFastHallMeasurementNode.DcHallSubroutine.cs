@@ -72,19 +72,19 @@ namespace PrisaDex.MeasurementNodes
                 "Field",
                 isRequired: true);
 
-            scriptBuilder.Subroutines.Append(fieldValueInTesla.BuildCode((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(fieldValueInTesla.BuildCode(scriptBuilder.CurrentIndent));
             
             scriptBuilder.Subroutines.AppendLine(ScriptGenerator.ScriptHelpers.Indent(
                 fieldValueInTesla.Name + " = " + LoopField.Name + ".ConvertTo(FieldUnits.Tesla)",
                 scriptBuilder.CurrentIndent));
 
-            UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, "Performing DC Hall measurement");
+            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Performing DC Hall measurement");
 
             // Perform DC Hall measurement
             ScriptGenerator.VariableInfo setup = new ScriptGenerator.VariableInfo("setup", "DcHallMeasurementSetup",
                                                      isRequired: true);
 
-            scriptBuilder.Subroutines.Append(setup.BuildCode((int)scriptBuilder.CurrentIndent));
+            scriptBuilder.Subroutines.Append(setup.BuildCode(scriptBuilder.CurrentIndent));
 
             SampleType sampleType = SampleGeometry;
 
@@ -239,11 +239,11 @@ namespace PrisaDex.MeasurementNodes
             // no progress messages.
             if (AdditionalHallFieldWaitTime != null && AdditionalHallFieldWaitTime != 0)
             {
-                UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, Invariant($"Waiting for field settle {AdditionalHallFieldWaitTime} s"));
+                UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, Invariant($"Waiting for field settle {AdditionalHallFieldWaitTime} s"));
 
                 scriptBuilder.Subroutines.AppendLine(ScriptGenerator.ScriptHelpers.Indent(Invariant($"Wait({AdditionalHallFieldWaitTime})"), scriptBuilder.CurrentIndent));
 
-                UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, "Field ramp complete, starting DC Hall measurement");
+                UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "Field ramp complete, starting DC Hall measurement");
 
             }
 
@@ -399,7 +399,7 @@ namespace PrisaDex.MeasurementNodes
                     result.Name + ".ConvertToSummaryMeasurementResults(" + dcHallSummaryMeasurementResults.Name + ", " + MCSPlatformCommon.Drivers.ScpiUtilities.ToVb(UseSiUnits) + additionalParams + ")",
                     scriptBuilder.CurrentIndent));
 
-            UpdateProgress(scriptBuilder.Subroutines, (int)scriptBuilder.CurrentIndent, "DC Hall measurement complete");
+            UpdateProgress(scriptBuilder.Subroutines, scriptBuilder.CurrentIndent, "DC Hall measurement complete");
 
             scriptBuilder.Subroutines.Append(
                 ScriptGenerator.ScriptHelpers.Indent("return " + result.Name, scriptBuilder.CurrentIndent));

@@ -25,19 +25,19 @@ namespace PrisaDex.MeasurementNodes
                 // emitted script holds its own interpolated string that reads the field value at
                 // run time, not while generating.
                 string updateBar = $"$\"Ramping field to -{{{field.Name}.Value}}\"";
-                sb.Subroutines.Append(ScriptHelpers.Indent($"Script.UpdateStatusBar({updateBar})", (int)sb.CurrentIndent));
+                sb.Subroutines.Append(ScriptHelpers.Indent($"Script.UpdateStatusBar({updateBar})", sb.CurrentIndent));
                 VariableInfo negativeLoopField = new VariableInfo("negativeLoopField", "Field", null, null, true);
                 // The emitted script line builds a new Field with the sign flipped and the same
                 // units, so the controller receives the negative set point without changing the
                 // loop variable itself.
-                sb.Subroutines.Append(ScriptHelpers.Indent($"Dim {negativeLoopField.Name} As {negativeLoopField.Type} = Field.Create(-{field.Name}.Value, {field.Name}.Units)", (int)sb.CurrentIndent));
-                sb.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.GoToField({negativeLoopField.Name})", (int)sb.CurrentIndent));
+                sb.Subroutines.Append(ScriptHelpers.Indent($"Dim {negativeLoopField.Name} As {negativeLoopField.Type} = Field.Create(-{field.Name}.Value, {field.Name}.Units)", sb.CurrentIndent));
+                sb.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.GoToField({negativeLoopField.Name})", sb.CurrentIndent));
             }
             else
             {
                 string updateBar = $"$\"Ramping field to {{{field.Name}.Value}}\"";
-                sb.Subroutines.Append(ScriptHelpers.Indent($"Script.UpdateStatusBar({updateBar})", (int)sb.CurrentIndent));
-                sb.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.GoToField({field.Name})", (int)sb.CurrentIndent));
+                sb.Subroutines.Append(ScriptHelpers.Indent($"Script.UpdateStatusBar({updateBar})", sb.CurrentIndent));
+                sb.Subroutines.Append(ScriptHelpers.Indent($"{FieldControllerInstrumentName}.GoToField({field.Name})", sb.CurrentIndent));
             }
 
             // NaN is the marker for no extra wait; any number, including zero, still emits a
@@ -46,14 +46,14 @@ namespace PrisaDex.MeasurementNodes
             {
                 // Invariant formatting keeps a decimal point in the emitted Wait argument
                 // regardless of the machine's culture, e.g. 2.5 stays "2.5", not "2,5".
-                UpdateProgress(sb.Subroutines, (int)sb.CurrentIndent, FormattableString.Invariant($"Waiting for field settle ({additionalWaitSeconds} s)"));
-                sb.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"Wait({additionalWaitSeconds})"), (int)sb.CurrentIndent));
+                UpdateProgress(sb.Subroutines, sb.CurrentIndent, FormattableString.Invariant($"Waiting for field settle ({additionalWaitSeconds} s)"));
+                sb.Subroutines.Append(ScriptHelpers.Indent(FormattableString.Invariant($"Wait({additionalWaitSeconds})"), sb.CurrentIndent));
             }
             // An empty status skips the final progress update; callers pass text only when the
             // step should report completion.
             if (finalStatus != string.Empty)
             {
-                UpdateProgress(sb.Subroutines, (int)sb.CurrentIndent, finalStatus);
+                UpdateProgress(sb.Subroutines, sb.CurrentIndent, finalStatus);
             }
         }
         private ManualLoopInfo GetEmbeddedFieldLoopInfo()

@@ -41,14 +41,14 @@ namespace PrisaDex.MeasurementNodes
 
             scriptBuilder.Subroutines.AppendLine(ScriptGenerator.ScriptHelpers.Indent(
                 $"Function {functionName}({result.Name} As {result.Type}, {testTitle.Name} As {testTitle.Type}, {loopFieldDescription.Name} As {loopFieldDescription.Type}) As String",
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Indent();
 
             var resultString = new ScriptGenerator.VariableInfo("reportText", "String");
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(resultString.BuildCode(),
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             string scpiString;
 
@@ -56,7 +56,7 @@ namespace PrisaDex.MeasurementNodes
             // emitted VB interpolated string. The title and field description are therefore filled
             // in when the script runs, not when it is generated.
             scriptBuilder.Subroutines.AppendLine(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<h2>{{{testTitle.Name}}} [Field = {{{loopFieldDescription.Name}}}]</h2>\"",
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -79,7 +79,7 @@ namespace PrisaDex.MeasurementNodes
             string resistivityUnitsPropertyName = IsBulk ? UseSiUnits ? "ResistivityUnitsSi" : "ResistivityUnitsCgs" : "ResistivitySheetUnits";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<strong>Resistivity Setup </strong><br/><br/>\"",
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             var excitationNic = $"{result.Name}.Setup.ExcitationValue";
 
@@ -94,13 +94,13 @@ namespace PrisaDex.MeasurementNodes
             scpiString = $"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckString}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {excitationNic}, {{\"Excitation source current\",\"Excitation source voltage\"}}, {{\"amp\", \"volt\"}})}}\"";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             var blankingTime = $"{result.Name}.Setup.BlankingTimeInSeconds.Value";
 
             scpiString = $"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({blankingTime}, 0.0, \"sec\", \"Blanking time\")}}\"";            
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             if (IsBulk)
             {
@@ -109,7 +109,7 @@ namespace PrisaDex.MeasurementNodes
                 // comma would produce a broken literal or change the number's meaning.
                 scpiString = FormattableString.Invariant($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({SampleThickness}, 0.0, \"meter\", \"Sample thickness\")}}\"");
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                    (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.CurrentIndent));
             }
 
             if (IsHallBar)
@@ -118,16 +118,16 @@ namespace PrisaDex.MeasurementNodes
                 // while other setup values are read from the result when the script runs.
                 scpiString = FormattableString.Invariant($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({HallBarSeparation}, 0.0, \"meter\", \"Hall bar separation\")}}\"");
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                    (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.CurrentIndent));
                 scpiString = FormattableString.Invariant($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleWithUnits)}({HallBarWidth}, 0.0, \"meter\", \"Hall bar width\")}}\"");
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                    (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.CurrentIndent));
             }
 
             var maxNumberOfSamples = $"{result.Name}.Setup.MaxNumberOfSamples.Value";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= {nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimpleInt)}({maxNumberOfSamples}, \"Maximum number of samples\")",            
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -135,36 +135,36 @@ namespace PrisaDex.MeasurementNodes
             // "Infinity" falls through to an empty case, so it adds no line. Any other value
             // prints the actual minimum SNR.
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"Select Case {result.Name}.Setup.MinimumSnr.ToString",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"Case Is = \"Default\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scriptBuilder.Indent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}(30, 0, \"Minimum SNR (default)\")}}\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scriptBuilder.UnIndent();
 
             // An empty Case in VB does not fall through into Case Else, so nothing is written for
             // an infinite minimum SNR.
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"Case Is = \"Infinity\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"Case Else",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Indent();
 
             var minimumSnr = $"{result.Name}.Setup.MinimumSnr.Value";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({minimumSnr}, 0, \"Minimum SNR\")}}\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             // Two UnIndents are needed here: one closes the Case Else body and one closes the
             // Select body opened above.
             scriptBuilder.UnIndent();
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"End Select",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             var excitationMeasurementRange = $"{result.Name}.Setup.ExcitationMeasurementRange.Value";
@@ -174,21 +174,21 @@ namespace PrisaDex.MeasurementNodes
             // reverse.
             scpiString = $"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckString}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {excitationMeasurementRange}, {{\"Excitation current range\",\"Excitation voltage range\"}}, {{\"amp\", \"volt\"}})}}\"";
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             var measurementRange = $"{result.Name}.Setup.MeasurementRange.Value"; ;
 
             scpiString = $"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatHighLowChoice)}({contactCheckString}, {FullOptimization.ToVb()}, {nameof(HallMeasurementMode)}.{MeasurementMode}, {measurementRange}, {{\"Voltage measurement range\",\"Current measurement range\"}}, {{\"volt\", \"amp\"}})}}\"";
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<br/><strong>Resistivity Results</strong> <br/><br/>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scpiString = $"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({result.Name}.{resistivityResultsPropertyName}{bulkResultsConversionSnippet}, {result.Name}.{resistivityResultStandardErrorPropertyName}{bulkResultsConversionSnippet}, {result.Name}.{resistivityUnitsPropertyName}, \"Resistivity\")}}\"";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -197,35 +197,35 @@ namespace PrisaDex.MeasurementNodes
             // The SNR line is left out when the result reports NaN, so the report never prints a
             // meaningless value.
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"If Not Double.IsNaN({resistivitySnr}) Then",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Indent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({resistivitySnr}, 0, \"Resistivity SNR\")}}\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent("End If",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
             var numberOfSamples = $"{result.Name}.NumberOfSamples";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({numberOfSamples}, 0, \"Actual number of samples\")}}\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<br><B>    Geometry A Results </B><br><br>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
             scpiString = $"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({result.Name}.{resistivityResultsAPropertyName}{bulkResultsConversionSnippet}, {result.Name}.{resistivityResultStandardErrorAPropertyName}{bulkResultsConversionSnippet}, {result.Name}.{resistivityUnitsPropertyName}, \"resistivity\")}}\"";
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -236,19 +236,19 @@ namespace PrisaDex.MeasurementNodes
                 var fFactorAverageForLeftGeometryVariableName = $"{result.Name}.GeometryAFValueAverage";
 
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({fFactorAverageForLeftGeometryVariableName}, 0, \"Geometry A F value\")}}\"",                    
-                    (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.Subroutines.AppendLine();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<br><B>    Geometry B Results </B><br><br>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
             scpiString = $"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatUnits)}({result.Name}.{resistivityResultsBPropertyName}{bulkResultsConversionSnippet}, {result.Name}.{resistivityResultStandardErrorBPropertyName}{bulkResultsConversionSnippet}, {result.Name}.{resistivityUnitsPropertyName}, \"resistivity\")}}\"";
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent(scpiString,
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -259,12 +259,12 @@ namespace PrisaDex.MeasurementNodes
                 // The trailing line break is written in both branches, so the status flags that
                 // follow start on a new line whether or not the F value was printed.
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{{nameof(ReportHelper)}.{nameof(ReportHelper.FormatSimple)}({fFactorAverageForRightGeometryVariableName}, 0, \"Geometry B F value\")}}</br/>\"",                    
-                    (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.CurrentIndent));
             }
             else
             {
                 scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{ resultString.Name} &= \"</br/>\"",
-                    (int)scriptBuilder.CurrentIndent));
+                    scriptBuilder.CurrentIndent));
             }
 
             scriptBuilder.Subroutines.AppendLine();
@@ -291,32 +291,32 @@ namespace PrisaDex.MeasurementNodes
             var fValueUserFriendlyName = $"F value < 0.95";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"If {fValue} Then",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Indent();
 
             // Doubled quotes inside the VB string produce literal quotes around the style
             // attribute.
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<span style=\"\"color:red;\"\">\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"Else",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Indent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<span style=\"\"color:black;\"\">\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent("End If",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{\"{fValueUserFriendlyName}\".PadRight(30)}} {{{fValue}}}</span><br/>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -329,18 +329,18 @@ namespace PrisaDex.MeasurementNodes
             AddResultStatus(scriptBuilder, resultString, negativeResistivity, "Negative resistivity");
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"<br/><br/>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
             scriptBuilder.Subroutines.AppendLine();
 
             var startTime = $"{result.Name}.StartTime";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{\"Start\".PadRight(30)}} {{{startTime}}}<br/>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             var endTime = $"{result.Name}.EndTime";
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{\"End\".PadRight(30)}} {{{endTime}}}<br/>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
@@ -350,36 +350,36 @@ namespace PrisaDex.MeasurementNodes
             // seconds and milliseconds; for example, 75.5 seconds shows as 01:15.500. The mm
             // format alone would drop the hours, so a run of 3700 seconds would show as 01:40.000.
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"If {durationInSeconds} > 3600 Then",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Indent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({durationInSeconds}).ToString(\"hh\\:mm\\:ss\\.fff\")}}<br/>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"Else",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Indent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"{resultString.Name} &= $\"     {{\"Duration\".PadRight(30)}} {{TimeSpan.FromSeconds({durationInSeconds}).ToString(\"mm\\:ss\\.fff\")}}<br/>\"",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent("End If",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
 
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"return {resultString.Name}",                
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
 
             scriptBuilder.UnIndent();
             scriptBuilder.Subroutines.Append(ScriptGenerator.ScriptHelpers.Indent($"End Function",
-                (int)scriptBuilder.CurrentIndent));
+                scriptBuilder.CurrentIndent));
         }
 
         #endregion Helper methods

@@ -803,7 +803,7 @@ namespace PrisaDex
       // The enabled flag is inverted before sending, so the instrument receives false to enable
       // the source. The second field is 1 for current, as opposed to 0 for voltage below.
       enabled = !enabled;
-      Write($"{CalibrationSourceCommand} {enabled.ToScpi()},{1},{(int)range},{amplitude.ToString(CultureInfo.InvariantCulture)},{complianceVoltage.ToString(CultureInfo.InvariantCulture)}");
+      Write(FormattableString.Invariant($"{CalibrationSourceCommand} {enabled.ToScpi()},{1},{(int)range},{amplitude},{complianceVoltage}"));
     }
 
     [Scriptable]
@@ -819,7 +819,7 @@ namespace PrisaDex
       }
       // Same inversion as for the current source. The second field 0 selects the voltage source.
       enabled = !enabled;
-      Write($"{CalibrationSourceCommand} {enabled.ToScpi()},{0},{(int)range},{amplitude.ToString(CultureInfo.InvariantCulture)},{complianceCurrent.ToString(CultureInfo.InvariantCulture)}");
+      Write(FormattableString.Invariant($"{CalibrationSourceCommand} {enabled.ToScpi()},{0},{(int)range},{amplitude},{complianceCurrent}"));
     }
 
     #endregion Measurements

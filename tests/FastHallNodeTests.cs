@@ -83,6 +83,8 @@ namespace PrisaDex.Tests
             Assert.Contains(".MaxNumberOfSamples = SpecialInteger.Create(50)", fastHall);
             Assert.Contains("result = M91FastHall.MeasureFastHall(setup)", fastHall);
             Assert.DoesNotContain("MeasureDcHall", script);
+            // The summary report of a van der Pauw sample shows each geometry's own F value.
+            Assert.Contains("ReportHelper.FormatSimple(result.GeometryBFValueAverage, 0, \"Geometry B F value\")", script);
         }
 
         [Fact]
